@@ -1,0 +1,246 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO.Ports;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Net.WebSockets;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Media;
+using AudioSwitcher.AudioApi;
+using AudioSwitcher.AudioApi.CoreAudio;
+using ZalneRia.Entitys;
+using ZalneRia.Enums;
+using ZalneRia.Tools;
+using ZalneRiaComm.Entitys;
+using CommTools;
+using HandyControl.Controls;
+using HandyControl.Data;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using NewLife.Log;
+using Qiniu.Util;
+
+namespace ZalneRia
+{
+    /// <summary>
+    /// MainWindow.xaml 的交互逻辑
+    /// </summary>
+    public partial class MainWindow : HandyControl.Controls.Window
+    {
+        public static List<string> LocalIps = new List<string>();
+        private static readonly ILog Logger = XTrace.Log;
+        private static Dictionary<string, int> ICCID_RebootCount = new Dictionary<string, int>();
+        private static ConcurrentQueue<MsgInBox> MsgInQueen = new ConcurrentQueue<MsgInBox>();
+        private static ConcurrentQueue<MsgOutBox> MsgOutQueen = new ConcurrentQueue<MsgOutBox>();
+        private static BlockingCollection<string> NeedSendSocketQueue = new BlockingCollection<string>();
+        /// <summary>
+        /// 测试是否是/否/空号模式下查询到的详情缓存
+        /// </summary>
+        private static ConcurrentDictionary<string, (string, string)> CheckICCIDPhoneDic = new ConcurrentDictionary<string, (string, string)>();
+
+        /// <summary>
+        /// 挂断电话信号量
+        /// </summary>
+        private static ConcurrentDictionary<string, System.Threading.SemaphoreSlim> HangupSemaphoreDic = new ConcurrentDictionary<string, System.Threading.SemaphoreSlim>();
+
+        private void MI_DebugDeviceClick(object sender, RoutedEventArgs e)
+        {
+            if (this.DG_Root.SelectedCells.Count > 0)
+            {
+                List<string> Imeis = new List<string>();
+                foreach (var item in this.DG_Root.SelectedCells)
+                {
+                    // Every selected cell must belong to a ZalneRiaDevice row; otherwise kitem is
+                    // null and the next line throws.
+                    ZalneRiaDevice kitem = item.Item as ZalneRiaDevice;
+                    Imeis.Add(kitem.IMEI);
+                }
+                // Several selected cells in the same row map to one device, so duplicates are
+                // removed; for example, three cells from one row give one IMEI.
+                Imeis = Imeis.Distinct().ToList();
+                if (HandyControl.Controls.MessageBox.Show(new HandyControl.Data.MessageBoxInfo
+                {
+                    Message = "确定调试以下设备：" + Environment.NewLine + string.Join(Environment.NewLine, Imeis) + Environment.NewLine + "注意：关闭调试请重新插拔设备！",
+                    Caption = "确定调试以下设备？",
+                    Button = System.Windows.MessageBoxButton.OKCancel,
+                    IconBrushKey = "AccentBrush",
+                    IconKey = "AskGeometry",
+                    DefaultResult = System.Windows.MessageBoxResult.OK
+                }) == MessageBoxResult.OK)
+                {
+                    // Runs off the UI thread. One failure stops the loop, so the devices after the
+                    // one that failed are not switched, even though the log lists them all.
+                    _ = Task.Run(() =>
+                    {
+                        try
+                        {
+                            foreach (var imei in Imeis)
+                            {
+                                SetDebug(imei, true);
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Global.WriteLog("打开以下部分设备调试功能失败", string.Join(Environment.NewLine, Imeis) + Environment.NewLine + ex.ToString(), Brushes.Red);
+                        }
+                    });
+                }
+            }
+        }
+
+        private void OnReceiveMsg(ZalneRia.Entitys.DeviceData DD)
+        {
+            // Invoke is synchronous, so the receive thread waits until the UI has appended the
+            // text.
+            this.Dispatcher.Invoke(() =>
+              {
+                  try
+                  {
+                      if (CB_SelectedDevice.SelectedItem == null)
+                      {
+                          return;
+                      }
+                      ZalneRiaDevice ITEM = CB_SelectedDevice.SelectedItem as ZalneRiaDevice;
+                      // Only replies from the device picked in the debug combo box are shown;
+                      // replies from all other devices are dropped here.
+                      if (ITEM != null && ITEM.IMEI == DD.IMEI)
+                      {
+                          // These command types are logged raw first because their Data is
+                          // readable as-is.
+                          if (DD.Cmd == CommandType.Info || DD.Cmd == CommandType.Reboot || DD.Cmd == CommandType.DeviceControl || DD.Cmd == CommandType.PowerOn)
+                          {
+                              TB_DebugLog.AppendText($"{DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset):T} R -> {DD.Data}{Environment.NewLine}{Environment.NewLine}");
+                              if (DD.Cmd == CommandType.DeviceControl)
+                              {
+                                  try
+                                  {
+                                      // DeviceControl payloads are encrypted per device, with the
+                                      // IMEI passed alongside the USB key; a decrypt failure is
+                                      // swallowed so the raw line above still stays in the log.
+                                      string AtResult = EncryptTools.AESDecrypt(DD.Data.ToString(), Global.USBKey, DD.IMEI);
+                                      TB_DebugLog.AppendText($"{DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset):T} R -> AT:  {AtResult}{Environment.NewLine}{Environment.NewLine}");
+                                      Global.WriteLog("AT Msg ", AtResult, Brushes.Orange);
+                                  }
+                                  catch (Exception)
+                                  { }
+                              }
+                          }
+                          else
+                          {
+                              // Every other command type arrives encrypted, and a decrypt failure
+                              // here falls through to the outer catch, which logs only the
+                              // exception message.
+                              TB_DebugLog.AppendText($"{DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset):T} R -> {EncryptTools.AESDecrypt(DD.Data.ToString(), Global.USBKey, DD.IMEI)}{Environment.NewLine}{Environment.NewLine}");
+                          }
+                          TB_DebugLog.ScrollToEnd();
+                      }
+                  }
+                  catch (Exception ee)
+                  {
+                      TB_DebugLog.AppendText(ee.Message + Environment.NewLine + Environment.NewLine);
+                      TB_DebugLog.ScrollToEnd();
+                  }
+              }
+            );
+        }
+
+        private async void B_SendCmdClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                if (CB_SelectedDevice.SelectedItem == null)
+                {
+                    return;
+                }
+                ZalneRiaDevice ITEM = CB_SelectedDevice.SelectedItem as ZalneRiaDevice;
+                if (ITEM.Port != null && PortDIC.ContainsKey(ITEM.Port))
+                {
+                    // The combo box text must match a CommandType name exactly, or Enum.Parse
+                    // throws and the message is shown by the general catch.
+                    CommandType type = Enum.Parse<CommandType>(this.CB_CmdType.SelectedItem.ToString());
+                    // Scripts are sent as plain trimmed text, while every other type must be a
+                    // JSON object.
+                    if (type == CommandType.RUNLUA)
+                    {
+                        TB_DebugLog.AppendText($"{DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset):T} S -> {JsonConvert.SerializeObject(new ZalneRia.Entitys.DeviceData() { Cmd = type, IMEI = ITEM.IMEI, Data = TB_CMD.Text })}{Environment.NewLine}{Environment.NewLine}");
+                        // Awaited, so the UI stays responsive; the raw text is logged above and
+                        // the trimmed text is what gets sent.
+                        var Result = await SendDataAndWaitResult(PortDIC[ITEM.Port].SP, type, TB_CMD.Text.Trim(), true);
+                        // On success, Item2 holds a DeviceData JSON reply, and its Data is shown.
+                        if (Result.Item1)
+                            TB_DebugLog.AppendText($"{DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset):T} R -> {JsonConvert.DeserializeObject<ZalneRia.Entitys.DeviceData>(Result.Item2).Data.ToString()}{Environment.NewLine}{Environment.NewLine}");
+                        else
+                            TB_DebugLog.AppendText($"{DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset):T} R -> 执行失败！{Environment.NewLine}");
+                    }
+                    else
+                    {
+                        TB_DebugLog.AppendText($"{DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset):T} S -> {JsonConvert.SerializeObject(new ZalneRia.Entitys.DeviceData() { Cmd = type, IMEI = ITEM.IMEI, Data = JObject.Parse(TB_CMD.Text) })}{Environment.NewLine}{Environment.NewLine}");
+                        // Blocks on .Result, so the UI thread waits until the device replies; a
+                        // JSON error in the box surfaces as JsonReaderException before anything is
+                        // sent.
+                        _ = SendDataAndWaitResult(PortDIC[ITEM.Port].SP, type, JObject.Parse(TB_CMD.Text), true).Result;
+                    }
+                }
+            }
+            catch (JsonReaderException)
+            {
+                TB_DebugLog.AppendText($"{DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset):T} S -> 发送失败，Json格式有误！{Environment.NewLine}{Environment.NewLine}");
+            }
+            catch (Exception eee)
+            {
+                TB_DebugLog.AppendText($"{DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset):T} S -> 发送失败，{eee.Message}！{Environment.NewLine}{Environment.NewLine}");
+            }
+        }
+        /// <summary>
+        /// 给AT设备发送AT指令
+        /// </summary>
+        public void SendCmdToDevice(List<ZalneRiaDevice> Imeis, CommandType CT, string Cmd)
+        {
+            try
+            {
+                // Devices are sent to concurrently; each branch blocks on .Result, and an
+                // exception on any device is collected into an AggregateException that the catch
+                // below logs once for the whole list.
+                _ = Parallel.ForEach(Imeis, (item) =>
+                {
+                    // Devices with no port, or whose port is not open in PortDIC, are skipped
+                    // silently with no log entry.
+                    if (string.IsNullOrWhiteSpace(item.Port) || !PortDIC.ContainsKey(item.Port))
+                    {
+                        return;
+                    }
+                    if (CT == CommandType.RUNLUA)
+                    {
+                        Global.WriteLog("Device:" + item.IMEI + " Run Script", "S -> " + JsonConvert.SerializeObject(new ZalneRia.Entitys.DeviceData() { Cmd = CT, IMEI = item.IMEI, Data = Cmd }) + Environment.NewLine, null);
+                        var SendRes = SendDataAndWaitResult(PortDIC[item.Port].SP, CT, Cmd, true).Result;
+                        if (SendRes.Item1)
+                            Global.WriteLog("Device:" + item.IMEI + " Run Script", "R -> " + SendRes.Item2 + Environment.NewLine, null);
+                        else
+                            Global.WriteLog("Device:" + item.IMEI + " Run Script", "R -> 执行失败!" + Environment.NewLine, null);
+                        // Runs even when the send failed, so a failed result whose Item2 is not
+                        // DeviceData JSON throws here and ends up in the outer catch for the whole
+                        // batch.
+                        ZalneRia.MainWindow.SendCommand(ZalneRiaComm.Enums.CmdDataType.SendCommandResult, (ZalneRiaComm.Enums.DeviceManageCmdType.DeviceCMDResult, (item.IMEI, CT, Cmd, JsonConvert.DeserializeObject<ZalneRia.Entitys.DeviceData>(SendRes.Item2).Data)));
+                    }
+                    else
+                    {
+                        // Cmd is parsed as a JSON object once for the log and again for the send;
+                        // invalid JSON fails before any write to the port.
+                        Global.WriteLog("Device:" + item.IMEI + " Run Cmd", "S -> " + JsonConvert.SerializeObject(new ZalneRia.Entitys.DeviceData() { Cmd = CT, IMEI = item.IMEI, Data = JObject.Parse(Cmd) }) + Environment.NewLine, null);
+                        _ = SendDataAndWaitResult(PortDIC[item.Port].SP, CT, JObject.Parse(Cmd), true).Result;
+                    }
+                });
+            }
+            catch (Exception eee)
+            {
+                Global.WriteLog("Device Run Script", $"给设备发送控制指令失败 CT:{CT} Cmd:{Cmd} {Environment.NewLine}" + string.Join(Environment.NewLine, Imeis.Select(J => J.IMEI)) + Environment.NewLine + eee.ToString(), null);
+            }
+        }
+    }
+}

@@ -1,0 +1,54 @@
+namespace SIPSorcery.net.BFCP.Packetization;
+
+/// <summary>
+/// Length covers the 2-byte common header, the content and the padding up to a multiple of 4. For
+/// example, 3 content bytes give 2+3+1 = 6 bytes.
+/// </summary>
+public abstract class BfcpAttribute
+{
+    private const int AttributeCommonHeaderLenght = 2;
+    private const int AttributeLengthMultiplier = 4;
+
+    protected BfcpAttribute(bool mandatory, byte length)
+    {
+        Mandatory = mandatory;
+        Length = length;
+    }
+
+    public abstract BfcpAttributeType Type { get; }
+
+    private byte _length;
+
+    public bool Mandatory { get; }
+
+    public byte Length
+    {
+        get
+        {
+            // A non-zero length, whether passed in or computed earlier, is cached and never
+            // recomputed, so later changes to the content do not update it.
+            if (_length > 0)
+            {
+                return _length;
+            }
+
+            _length = (byte)(ContentLength + AttributeCommonHeaderLenght + PaddingSize);
+            return _length;
+        }
+        init => _length = value;
+    }
+
+    protected abstract byte ContentLength { get; }
+
+
+    public int PaddingSize
+    {
+        get
+        {
+            // For example, a 2-byte content gives (2+2)%4 = 0, so no padding is needed, while a
+            // 5-byte content gives 7%4 = 3 and so 1 byte of padding.
+            var reminder = (ContentLength + AttributeCommonHeaderLenght) % AttributeLengthMultiplier;
+            return reminder == 0 ? 0 : (AttributeLengthMultiplier - reminder);
+        }
+    }
+}

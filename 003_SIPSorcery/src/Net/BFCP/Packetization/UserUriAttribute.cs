@@ -1,0 +1,14 @@
+namespace SIPSorcery.net.BFCP.Packetization;
+
+public class UserUriAttribute : BfcpAttribute
+{
+    public UserUriAttribute(bool mandatory=true, byte length=0) : base(mandatory, length)
+    { }
+    
+    public override BfcpAttributeType Type => BfcpAttributeType.UserUri;
+    public string Text { get; init; }
+    /// <summary>
+    /// The length counts characters; Text must not be null.
+    /// </summary>
+    protected override byte ContentLength => (byte)Text.Length;
+}

@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace SIPSorcery.SIP
+{
+    public interface ISipRequestProtection
+    {
+        bool Validate(IPEndPoint endPoint);
+    }
+}
