@@ -23,11 +23,11 @@ public class BeneficiaryInformationAttribute : GroupedBfcpAttribute
             int length = 2;
             if (UserDisplayName != null)
             {
-                length += UserDisplayName.Length;
+                length += UserDisplayName.Length + UserDisplayName.PaddingSize;
             }
             if (UserUri != null)
             {
-                length += UserUri.Length;
+                length += UserUri.Length + UserUri.PaddingSize;
             }
             length += base.ContentLength;
             return (byte)length;

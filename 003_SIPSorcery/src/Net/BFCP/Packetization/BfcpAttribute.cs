@@ -1,8 +1,9 @@
 namespace SIPSorcery.net.BFCP.Packetization;
 
 /// <summary>
-/// Length covers the 2-byte common header, the content and the padding up to a multiple of 4. For
-/// example, 3 content bytes give 2+3+1 = 6 bytes.
+/// Length covers the 2-byte common header and the content, not the padding (RFC 8855); on the wire
+/// PaddingSize zero bytes follow up to a multiple of 4. For example, 3 content bytes give a Length
+/// of 2+3 = 5 and 3 bytes of padding.
 /// </summary>
 public abstract class BfcpAttribute
 {
@@ -32,7 +33,7 @@ public abstract class BfcpAttribute
                 return _length;
             }
 
-            _length = (byte)(ContentLength + AttributeCommonHeaderLenght + PaddingSize);
+            _length = (byte)(ContentLength + AttributeCommonHeaderLenght);
             return _length;
         }
         init => _length = value;

@@ -99,52 +99,41 @@ internal static class BfcpConvertor
             #region Floor Control only
 
             case BfcpAttributeType.BeneficiaryId:
-                BeneficiaryIdAttribute beneficiaryIdAttribute = new BeneficiaryIdAttribute(mandatory, length);
-                beneficiaryIdAttribute.BeneficiaryId = reader.GetUInt16();
+                BeneficiaryIdAttribute beneficiaryIdAttribute = new BeneficiaryIdAttribute(mandatory, length) { BeneficiaryId = reader.GetUInt16() };
                 return beneficiaryIdAttribute;
 
             case BfcpAttributeType.FloorId:
-                FloorIdAttribute floorIdAttribute = new FloorIdAttribute(mandatory, length);
-                floorIdAttribute.FloorId = reader.GetUInt16();
+                FloorIdAttribute floorIdAttribute = new FloorIdAttribute(mandatory, length) { FloorId = reader.GetUInt16() };
                 return floorIdAttribute;
 
             case BfcpAttributeType.FloorRequestId:
-                FloorRequestIdAttribute floorRequestId = new FloorRequestIdAttribute(mandatory, length);
-                floorRequestId.FloorRequestId = reader.GetUInt16();
+                FloorRequestIdAttribute floorRequestId = new FloorRequestIdAttribute(mandatory, length) { FloorRequestId = reader.GetUInt16() };
                 return floorRequestId;
 
             case BfcpAttributeType.Priority:
-                PriorityAttribute priorityAttribute = new PriorityAttribute(mandatory, length);
-                priorityAttribute.Priority = (BfcpPriority)reader.Get(3);
-                reader.Get(13);
+                PriorityAttribute priorityAttribute = new PriorityAttribute(mandatory, length) { Priority = (BfcpPriority)reader.Get(3) };
+                reader.Get(5); reader.GetByte(); // the 13 reserved bits, read within byte bounds
                 return priorityAttribute;
 
             case BfcpAttributeType.RequestStatus:
-                RequestStatusAttribute requestStatus = new RequestStatusAttribute(mandatory, length);
-                requestStatus.RequestStatus = (BfcpRequestStatus)reader.GetByte();
-                requestStatus.QueuePosition = reader.GetByte();
+                RequestStatusAttribute requestStatus = new RequestStatusAttribute(mandatory, length) { RequestStatus = (BfcpRequestStatus)reader.GetByte(), QueuePosition = reader.GetByte() };
                 return requestStatus;
 
             case BfcpAttributeType.ErrorCode:
                 EnsureAttributeLength(attributeType, length, 2 + 1);
-                ErrorCodeAttribute errorCode = new ErrorCodeAttribute(mandatory, length);
-                errorCode.ErrorCode = (BfcpErrorCode)reader.GetByte();
-                errorCode.ErrorSpecificDetails = reader.GetBytes(length - 2 - 1);
+                ErrorCodeAttribute errorCode = new ErrorCodeAttribute(mandatory, length) { ErrorCode = (BfcpErrorCode)reader.GetByte(), ErrorSpecificDetails = reader.GetBytes(length - 2 - 1) };
                 return errorCode;
 
             case BfcpAttributeType.ErrorInfo:
-                ErrorInfoAttribute errorInfo = new ErrorInfoAttribute(mandatory, length);
-                errorInfo.Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2));
+                ErrorInfoAttribute errorInfo = new ErrorInfoAttribute(mandatory, length) { Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2)) };
                 return errorInfo;
 
             case BfcpAttributeType.ParticipantProviderInfo:
-                ParticipantProviderInfoAttribute participantProviderInfo = new ParticipantProviderInfoAttribute(mandatory, length);
-                participantProviderInfo.Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2));
+                ParticipantProviderInfoAttribute participantProviderInfo = new ParticipantProviderInfoAttribute(mandatory, length) { Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2)) };
                 return participantProviderInfo;
 
             case BfcpAttributeType.StatusInfo:
-                StatusInfoAttribute statusInfo = new StatusInfoAttribute(mandatory, length);
-                statusInfo.Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2));
+                StatusInfoAttribute statusInfo = new StatusInfoAttribute(mandatory, length) { Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2)) };
                 return statusInfo;
 
             case BfcpAttributeType.SupportedAttributes:
@@ -155,8 +144,7 @@ internal static class BfcpConvertor
                     reader.Get(1);
                     supportedAttributes[i] = attributeType1;
                 }
-                SupportedAttributesAttribute supportedAttributesAttribute = new SupportedAttributesAttribute(mandatory, length);
-                supportedAttributesAttribute.SupportedAttributes = supportedAttributes;
+                SupportedAttributesAttribute supportedAttributesAttribute = new SupportedAttributesAttribute(mandatory, length) { SupportedAttributes = supportedAttributes };
                 return supportedAttributesAttribute;
 
             case BfcpAttributeType.SupportedPrimitives:
@@ -165,18 +153,15 @@ internal static class BfcpConvertor
                 {
                     supportedPrimitives[j] = (BfcpPrimitive)reader.GetByte();
                 }
-                SupportedPrimitivesAttribute supportedPrimitivesAttribute = new SupportedPrimitivesAttribute(mandatory, length);
-                supportedPrimitivesAttribute.SupportedPrimitives = supportedPrimitives;
+                SupportedPrimitivesAttribute supportedPrimitivesAttribute = new SupportedPrimitivesAttribute(mandatory, length) { SupportedPrimitives = supportedPrimitives };
                 return supportedPrimitivesAttribute;
 
             case BfcpAttributeType.UserDisplayName:
-                UserDisplayNameAttribute userDisplayName = new UserDisplayNameAttribute(mandatory, length);
-                userDisplayName.Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2));
+                UserDisplayNameAttribute userDisplayName = new UserDisplayNameAttribute(mandatory, length) { Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2)) };
                 return userDisplayName;
 
             case BfcpAttributeType.UserUri:
-                UserUriAttribute userUri = new UserUriAttribute(mandatory, length);
-                userUri.Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2));
+                UserUriAttribute userUri = new UserUriAttribute(mandatory, length) { Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2)) };
                 return userUri;
 
             case BfcpAttributeType.BeneficiaryInformation:
@@ -309,6 +294,7 @@ internal static class BfcpConvertor
         bitWriter.Write(attribute.Length);
                     
         WriteExactAttribute(bitWriter, attribute.Type, attribute, attribute.Length);
+        bitWriter.SkipBytes(attribute.PaddingSize);
     }
 
     private static void WriteExactAttribute(StreamBitWriter bitWriter, BfcpAttributeType attributeType, BfcpAttribute attribute, int attributeLength)

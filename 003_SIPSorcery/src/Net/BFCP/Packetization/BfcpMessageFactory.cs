@@ -8,7 +8,7 @@ public static class BfcpMessageFactory
     /// Replies echo the request's version, conference, user and transaction ids, so the peer can
     /// match the reply to its request; only the primitive and the payload are new.
     /// </summary>
-    public static BfcpMessage CreateResponse(this BfcpMessage requestMessage, BfcpPrimitive primitive, BfcpAttribute[] attributes)
+    public static BfcpMessage CreateResponse(this BfcpMessage requestMessage, BfcpPrimitive primitive, params BfcpAttribute[] attributes)
     {
         var requestHeader = requestMessage.Header;
         var payload = new BfcpMessagePayload(attributes);
@@ -44,7 +44,7 @@ public static class BfcpMessageFactory
             new FloorIdAttribute {FloorId = conference.FloorId},
             new FloorRequestInformationAttribute(floorRequest.Id, conference.FloorId, floorRequest.Status)
         ]);
-        var header = new BfcpMessageHeader(version, false, BfcpPrimitive.Floorstatus, conference.Id, conference.UserId,0, payload.Length);
+        var header = new BfcpMessageHeader(version, false, BfcpPrimitive.FloorStatus, conference.Id, conference.UserId,0, payload.Length);
         return new BfcpMessage(header, payload);
     }
     

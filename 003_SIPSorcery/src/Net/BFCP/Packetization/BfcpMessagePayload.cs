@@ -10,7 +10,7 @@ public class BfcpMessagePayload
     }
 
     /// <summary>
-    /// Sum of each attribute's Length, which is expected to include its own header and padding.
+    /// Sum of each attribute's Length and its padding, i.e. the payload's size on the wire.
     /// </summary>
-    public int Length => Attributes.Sum(a => a.Length);
+    public int Length => Attributes.Sum(a => a.Length + a.PaddingSize);
 }

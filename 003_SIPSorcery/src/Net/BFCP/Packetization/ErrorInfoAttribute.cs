@@ -8,8 +8,7 @@ public class ErrorInfoAttribute : BfcpAttribute
     public override BfcpAttributeType Type => BfcpAttributeType.ErrorInfo;
     public string Text { get; init; }
     /// <summary>
-    /// Counts characters, not encoded bytes, so non-ASCII text gives a short length; the byte cast
-    /// wraps above 255.
+    /// Counts the UTF-8 bytes of the text; the byte cast wraps above 255.
     /// </summary>
-    protected override byte ContentLength => (byte)Text.Length;
+    protected override byte ContentLength => (byte)System.Text.Encoding.UTF8.GetByteCount(Text);
 }

@@ -47,31 +47,31 @@ public class FloorRequestInformationAttribute : GroupedBfcpAttribute
     {
         get
         {
-            // The two id bytes are counted first; each optional child adds its own Length.
+            // The two id bytes are counted first; each optional child adds its own padded size.
             var contentLength = 2; // ushort FloorRequestId
             if (OverallRequestStatus != null)
             {
-                contentLength += OverallRequestStatus.Length;
+                contentLength += OverallRequestStatus.Length + OverallRequestStatus.PaddingSize;
             }
             if (FloorRequestStatuses != null)
             {
-                contentLength += FloorRequestStatuses.Sum(x => x.Length);
+                contentLength += FloorRequestStatuses.Sum(x => x.Length + x.PaddingSize);
             }
             if (BeneficiaryInformation != null)
             {
-                contentLength += BeneficiaryInformation.Length;
+                contentLength += BeneficiaryInformation.Length + BeneficiaryInformation.PaddingSize;
             }
             if (RequestedByInformation != null)
             {
-                contentLength += RequestedByInformation.Length;
+                contentLength += RequestedByInformation.Length + RequestedByInformation.PaddingSize;
             }
             if (Priority != null)
             {
-                contentLength += Priority.Length;
+                contentLength += Priority.Length + Priority.PaddingSize;
             }
             if (ParticipantProviderInfo != null)
             {
-                contentLength += ParticipantProviderInfo.Length;
+                contentLength += ParticipantProviderInfo.Length + ParticipantProviderInfo.PaddingSize;
             }
 
             // Extension attributes from the base are added last.

@@ -21,12 +21,12 @@ public class FloorRequestStatusAttribute : GroupedBfcpAttribute
             var contentLength = 2; // ushort floorId;
             if (RequestStatus != null)
             {
-                contentLength += RequestStatus.Length;
+                contentLength += RequestStatus.Length + RequestStatus.PaddingSize;
             }
             
             if (StatusInfo != null)
             {
-                contentLength += StatusInfo.Length;
+                contentLength += StatusInfo.Length + StatusInfo.PaddingSize;
             }
 
             contentLength += base.ContentLength;

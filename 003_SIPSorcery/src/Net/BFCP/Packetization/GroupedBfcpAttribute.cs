@@ -13,5 +13,5 @@ public abstract class GroupedBfcpAttribute : BfcpAttribute
     /// <summary>
     /// Null extensions count as zero bytes.
     /// </summary>
-    protected override byte ContentLength => ExtensionAttributes == null ? (byte)0 : (byte)ExtensionAttributes.Sum(x=> x.Length);
+    protected override byte ContentLength => ExtensionAttributes == null ? (byte)0 : (byte)ExtensionAttributes.Sum(x=> x.Length + x.PaddingSize);
 }

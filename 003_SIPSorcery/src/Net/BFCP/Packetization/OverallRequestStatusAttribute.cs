@@ -22,12 +22,12 @@ public class OverallRequestStatusAttribute : GroupedBfcpAttribute
             
             if (RequestStatus != null)
             {
-                contentLength += RequestStatus.Length;
+                contentLength += RequestStatus.Length + RequestStatus.PaddingSize;
             }
             
             if (StatusInfo != null)
             {
-                contentLength += StatusInfo.Length;
+                contentLength += StatusInfo.Length + StatusInfo.PaddingSize;
             }
 
             contentLength += base.ContentLength;

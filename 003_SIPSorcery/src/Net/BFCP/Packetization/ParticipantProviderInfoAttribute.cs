@@ -8,7 +8,7 @@ public class ParticipantProviderInfoAttribute : BfcpAttribute
     public override BfcpAttributeType Type => BfcpAttributeType.ParticipantProviderInfo;
     public string Text { get; init; }
     /// <summary>
-    /// Character count used as the byte length; a null Text throws when the length is read.
+    /// UTF-8 byte count of the text; a null Text throws when the length is read.
     /// </summary>
-    protected override byte ContentLength => (byte)Text.Length;
+    protected override byte ContentLength => (byte)System.Text.Encoding.UTF8.GetByteCount(Text);
 }

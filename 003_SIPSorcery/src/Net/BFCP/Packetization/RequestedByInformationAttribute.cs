@@ -21,12 +21,12 @@ public class RequestedByInformationAttribute : GroupedBfcpAttribute
             
             if (UserDisplayName != null)
             {
-                contentLength += UserDisplayName.Length;
+                contentLength += UserDisplayName.Length + UserDisplayName.PaddingSize;
             }
             
             if (UserUri != null)
             {
-                contentLength += UserUri.Length;
+                contentLength += UserUri.Length + UserUri.PaddingSize;
             }
 
             contentLength += base.ContentLength;

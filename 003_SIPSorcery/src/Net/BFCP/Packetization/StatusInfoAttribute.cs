@@ -8,7 +8,7 @@ public class StatusInfoAttribute : BfcpAttribute
     public override BfcpAttributeType Type => BfcpAttributeType.StatusInfo;
     public string Text { get; init; }
     /// <summary>
-    /// Length is the character count; Text must be set before the length is read.
+    /// Length is the UTF-8 byte count; Text must be set before the length is read.
     /// </summary>
-    protected override byte ContentLength => (byte)Text.Length;
+    protected override byte ContentLength => (byte)System.Text.Encoding.UTF8.GetByteCount(Text);
 }

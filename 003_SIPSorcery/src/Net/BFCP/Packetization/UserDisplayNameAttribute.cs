@@ -8,7 +8,7 @@ public class UserDisplayNameAttribute : BfcpAttribute
     public override BfcpAttributeType Type => BfcpAttributeType.UserDisplayName;
     public string Text { get; init; }
     /// <summary>
-    /// The character count is used as the byte length, so non-ASCII names come out short.
+    /// The UTF-8 byte count of the name.
     /// </summary>
-    protected override byte ContentLength => (byte)Text.Length;
+    protected override byte ContentLength => (byte)System.Text.Encoding.UTF8.GetByteCount(Text);
 }

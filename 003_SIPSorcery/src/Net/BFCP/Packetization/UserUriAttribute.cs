@@ -8,7 +8,7 @@ public class UserUriAttribute : BfcpAttribute
     public override BfcpAttributeType Type => BfcpAttributeType.UserUri;
     public string Text { get; init; }
     /// <summary>
-    /// The length counts characters; Text must not be null.
+    /// The length counts UTF-8 bytes; Text must not be null.
     /// </summary>
-    protected override byte ContentLength => (byte)Text.Length;
+    protected override byte ContentLength => (byte)System.Text.Encoding.UTF8.GetByteCount(Text);
 }
