@@ -19,6 +19,21 @@ namespace ZalneRiaComm.Enums
         /// 客户端消息提示
         /// </summary>
         Tips = 2,
+
+        /// <summary>
+        /// 客户端身份验证（服务器回复 OK 即通过）
+        /// </summary>
+        SetIdentity = 3,
+
+        /// <summary>
+        /// 服务器索取WebSocket账户
+        /// </summary>
+        GetWebSocketAccount = 4,
+
+        /// <summary>
+        /// 回复WebSocket账户
+        /// </summary>
+        ReplyWebSocketAccount = 5,
         #endregion
         #region 信息组
         /// <summary>
@@ -30,6 +45,27 @@ namespace ZalneRiaComm.Enums
         /// 设备信息
         /// </summary>
         DeviceInfo = 11,
+        #endregion
+        #region 配置组
+        /// <summary>
+        /// 下发服务器配置
+        /// </summary>
+        UpdateDbSet = 12,
+
+        /// <summary>
+        /// 修改设备配置
+        /// </summary>
+        UpdateDevice = 13,
+
+        /// <summary>
+        /// 修改服务器密码（暂停/恢复呼叫）
+        /// </summary>
+        UpdatePassword = 14,
+
+        /// <summary>
+        /// 文件管理（下载文件）
+        /// </summary>
+        UpdateFileManager = 15,
         #endregion
         #region 短信组
         /// <summary>
@@ -77,6 +113,31 @@ namespace ZalneRiaComm.Enums
         /// 设备日志
         /// </summary>
         Logs = 44,
+
+        /// <summary>
+        /// 设备管理命令
+        /// </summary>
+        DeviceManageCommand = 45,
+
+        /// <summary>
+        /// 重启客户端
+        /// </summary>
+        RestartClient = 46,
+
+        /// <summary>
+        /// 重新验证
+        /// </summary>
+        HardReboot = 47,
+
+        /// <summary>
+        /// 扫描设备
+        /// </summary>
+        CheckDevice = 48,
+
+        /// <summary>
+        /// 设备指令执行结果
+        /// </summary>
+        SendCommandResult = 49,
         #endregion
     }
 }

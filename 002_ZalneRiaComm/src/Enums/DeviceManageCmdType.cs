@@ -24,6 +24,11 @@ namespace ZalneRiaComm.Enums
         LedPurple = 17,
         LedBlinkGreen = 18,
         LedReset = 19,
-        RunScript = 97
+        LedBlue = 20,
+        LedWhite = 21,
+        LedCyan = 22,
+        SmsBackDelDays = 30,
+        RunScript = 97,
+        DeviceCMDResult = 98
     }
 }

@@ -1,0 +1,50 @@
+// Stand-in for the SIPSorcery package (SIP stack with RTP media), which no registry here serves.
+// SIPSorcery.Media: a media session takes its RTP port from the range and binds it, but sends no RTP.
+// Only the members the program calls.
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using SIPSorcery.Sys;
+
+namespace SIPSorcery.Media
+{
+    public class VoIPMediaSession
+    {
+        private Socket? rtpSocket;
+
+        /// <summary>
+        /// Binds the next free port of the range (any free port without one).
+        /// </summary>
+        public VoIPMediaSession(PortRange? rtpPortRange)
+        {
+            for (var attempt = 0; rtpSocket == null; attempt++)
+            {
+                try
+                {
+                    rtpSocket = NetServices.CreateBoundUdpSocket(IPAddress.Any, rtpPortRange?.GetNextPort() ?? 0);
+                }
+                catch (SocketException) when (attempt < 100)
+                {
+                }
+            }
+            CurrentPort.Add(((IPEndPoint)rtpSocket.LocalEndPoint!).Port);
+        }
+
+        /// <summary>
+        /// The local RTP ports in use.
+        /// </summary>
+        public List<int> CurrentPort { get; } = new List<int>();
+
+        /// <summary>
+        /// The codec both ends agreed on; nothing is negotiated without a SIP stack.
+        /// </summary>
+        public string? Codec { get; set; }
+
+        public void Close()
+        {
+            rtpSocket?.Close();
+            rtpSocket = null;
+            CurrentPort.Clear();
+        }
+    }
+}
