@@ -6,7 +6,6 @@ using NewLife.Data;
 using NewLife.Http;
 using System;
 using System.Collections.Concurrent;
-using System.Data;
 using System.IO.Ports;
 using System.Linq;
 using System.Net.WebSockets;
@@ -23,18 +22,10 @@ using System.Xml.Linq;
 using ZalneRiaComm.Entitys;
 using ZalneRia.SIP;
 using ZalneRia.Entitys;
-using ZalneRia.Commands;
-using ZalneRia.Windows.Pages;
 using ZalneRia.Tools;
-using ZalneRia.Windows;
-using ZalneRia.Exceptions;
 using ZalneRia.Enums;
 using HandyControl.Controls;
-using WPFAudioDevices;
-using WPFAudioDevices.Entities;
 using Newtonsoft.Json;
-using ZalneRia.Windows.UControl;
-using ZalneRia.Windows.Pages.Aggregator;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement;
 
 namespace ZalneRia
@@ -158,7 +149,7 @@ namespace ZalneRia
                                     J.Value.InDevice = null;
                                     J.Value.OutDevice = null;
 
-                                    SendDataAndNoResult(J.Value.SP, J.Value.Device?.IMEI, CommandType.Reboot);//掉线重启设备
+                                    SendDataAndNoResult(J.Value.SP, J.Value.Device?.IMEI, CommandType.Reboot, null);//掉线重启设备
 
                                     DeleteDevice(J.Value);
                                     Global.WriteLog("DataCheck", $"Check[{J.Value.Device.IMEI}] 声卡编号重复,已重启并重新识别");
@@ -178,7 +169,7 @@ namespace ZalneRia
                                         vi.InDevice = null;
                                         vi.OutDevice = null;
 
-                                        SendDataAndNoResult(vi.SP, vi.Device?.IMEI, CommandType.Reboot);//掉线重启设备
+                                        SendDataAndNoResult(vi.SP, vi.Device?.IMEI, CommandType.Reboot, null);//掉线重启设备
 
                                         DeleteDevice(vi);
                                         Global.WriteLog("DataCheck", $"Check[{vi.Device.IMEI}] 声卡编号重复,已重启并重新识别");

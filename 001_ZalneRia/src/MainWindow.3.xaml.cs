@@ -2,8 +2,6 @@ using ZalneRia.Entitys;
 using ZalneRia.Enums;
 using ZalneRia.SIP;
 using ZalneRia.Tools;
-using ZalneRia.Windows;
-using ZalneRia.WorkEntity;
 using ZalneRiaComm.Enums;
 using CommTools;
 using HandyControl.Controls;
@@ -11,7 +9,6 @@ using HandyControl.Data;
 using Newtonsoft.Json;
 using NewLife.Log;
 using SIPSorcery.SIP;
-using SIPSorceryMedia.Abstractions;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -27,7 +24,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using SysProcess = System.Diagnostics.Process;
-using SystemInfo = CommTools.SystemInfo;
 using MessageBox = HandyControl.Controls.MessageBox;
 
 namespace ZalneRia;
@@ -74,7 +70,7 @@ public partial class MainWindow : HandyControl.Controls.Window
                     StringBuilder SB = new StringBuilder();
                     while (true)
                     {
-                        if (Count++ >= 100 || !Global.LogQueue.TryDequeue(out KeyValuePair<SolidColorBrush, string> var))
+                        if (Count++ >= 100 || !Global.LogQueue.TryDequeue(out System.Collections.Generic.KeyValuePair<SolidColorBrush, string> var))
                         {
                             break;
                         }
@@ -119,14 +115,14 @@ public partial class MainWindow : HandyControl.Controls.Window
                         continue;
                     }
                     List<ReportItem> ReportItem = new List<ReportItem>();
-                    foreach (KeyValuePair<string, CallDevice> var in CallDeviceDIC)
+                    foreach (System.Collections.Generic.KeyValuePair<string, CallDevice> var in CallDeviceDIC)
                     {
                         try
                         {
                             var item = new ReportItem()
                             {
                                 IMEI = var.Value.Device.IMEI,
-                                CCID = var.Value.Device.CCID,
+                                CCID = var.Value.Device.ICCID,
                                 ICCID = var.Value.Device.ICCID,
                                 SimId = Global.UIM.Sim.SimId,
                                 UsedMin = var.Value.Device.UsedMin,
@@ -157,7 +153,7 @@ public partial class MainWindow : HandyControl.Controls.Window
                     }
                     if (ReportItem.Count > 0)
                     {
-                        if (!SendCommand(CmdDataType.ReportInfo, await CompressClass.CompressAsync(JsonConvert.SerializeObject(ReportItem))))
+                        if (!SendCommand(CmdDataType.DeviceInfo, await CompressClass.CompressAsync(JsonConvert.SerializeObject(ReportItem))))
                         {
                             Global.WriteLog("设备上报", "上报数据失败", null);
                             await Task.Delay(1000 * 5);
@@ -316,8 +312,8 @@ public partial class MainWindow : HandyControl.Controls.Window
                                                         if (IU.Value?.ToString().Trim() == "默认绑定")
                                                         {
                                                             CD.Device.ServerHost = Global.UIM.SC.ServerHost;
-                                                            CD.Device.SipAccount = CD.Device.CCID;
-                                                            CD.Device.SipPass = CD.Device.CCID;
+                                                            CD.Device.SipAccount = CD.Device.ICCID;
+                                                            CD.Device.SipPass = CD.Device.ICCID;
                                                         }
                                                         else
                                                         {
@@ -410,7 +406,7 @@ public partial class MainWindow : HandyControl.Controls.Window
                             case CmdDataType.RestartClient:
                                 Global.NeedCheckPaused = false;
                                 Global.Paused = true;
-                                foreach (KeyValuePair<string, CallDevice> kv in PortDIC)
+                                foreach (System.Collections.Generic.KeyValuePair<string, CallDevice> kv in PortDIC)
                                 {
                                     kv.Value.SP.Close();
                                     kv.Value.SP.Dispose();
@@ -483,7 +479,7 @@ public partial class MainWindow : HandyControl.Controls.Window
                     }
                     if (InQueen.Count > 0)
                     {
-                        if (!SendCommand(CmdDataType.UpdateMsgIn, CommTools.CompressClass.Compress(JsonConvert.SerializeObject(InQueen))))
+                        if (!SendCommand(CmdDataType.MsgIn, CommTools.CompressClass.Compress(JsonConvert.SerializeObject(InQueen))))
                         {
                             foreach (ZalneRiaComm.Entitys.MsgInBox DataItem in InQueen)
                             {
@@ -503,7 +499,7 @@ public partial class MainWindow : HandyControl.Controls.Window
                     }
                     if (OutQueen.Count > 0)
                     {
-                        if (!SendCommand(CmdDataType.UpdateMsgOut, CommTools.CompressClass.Compress(JsonConvert.SerializeObject(OutQueen))))
+                        if (!SendCommand(CmdDataType.MsgOut, CommTools.CompressClass.Compress(JsonConvert.SerializeObject(OutQueen))))
                         {
                             foreach (ZalneRiaComm.Entitys.MsgOutBox DataItem in OutQueen)
                             {
@@ -523,7 +519,7 @@ public partial class MainWindow : HandyControl.Controls.Window
                     }
                     if (CdrList.Count > 0)
                     {
-                        if (!SendCommand(CmdDataType.UpdateCallRecord, CommTools.CompressClass.Compress(JsonConvert.SerializeObject(CdrList))))
+                        if (!SendCommand(CmdDataType.Cdr, CommTools.CompressClass.Compress(JsonConvert.SerializeObject(CdrList))))
                         {
                             foreach (CDR DataItem in CdrList)
                             {
@@ -607,7 +603,7 @@ public partial class MainWindow : HandyControl.Controls.Window
         {
             List<string> Imeis = null;
             List<ZalneRiaDevice> Devices = null;
-            if (dmct != DeviceManageCmdType.ScanDevice && dmct != DeviceManageCmdType.GetDevices && dmct != DeviceManageCmdType.UpdateDevice && dmct != DeviceManageCmdType.Execute)
+            if (dmct != DeviceManageCmdType.Scan && dmct != DeviceManageCmdType.List && dmct != DeviceManageCmdType.ImportSip && dmct != DeviceManageCmdType.RunScript)
             {
                 Global.WriteLog("[云管理][设备]", $"{dmct} -> {Data}", null);
                 if (Data != null)
@@ -618,17 +614,17 @@ public partial class MainWindow : HandyControl.Controls.Window
             }
             switch (dmct)
             {
-                case DeviceManageCmdType.ScanDevice:
+                case DeviceManageCmdType.Scan:
                     Global.WriteLog("[云管理][设备]", "扫描设备", null);
                     Global.UIM.IsCheckingDevice = true;
                     CheckDevice(true);
                     Task.Delay(2000).ContinueWith(t => { Global.UIM.IsCheckingDevice = false; });
                     break;
-                case DeviceManageCmdType.GetDevices:
+                case DeviceManageCmdType.List:
                     Global.WriteLog("[云管理][设备]", $"获取设备列表", null);
-                    SendCommand(CmdDataType.DeviceManageCommand, new { Cmd = DeviceManageCmdType.GetDevices, Data = CallDeviceDIC.Select(J => J.Value.Device) });
+                    SendCommand(CmdDataType.DeviceManageCommand, new { Cmd = DeviceManageCmdType.List, Data = CallDeviceDIC.Select(J => J.Value.Device) });
                     break;
-                case DeviceManageCmdType.UpdateDevice:
+                case DeviceManageCmdType.ImportSip:
                     Global.WriteLog("[云管理][设备]", $"下发设备配置", null);
                     List<ZalneRiaDevice> UpdateDevices = new List<ZalneRiaDevice>();
                     List<ZalneRiaDevice> InDevices = JsonConvert.DeserializeObject<List<ZalneRiaDevice>>(Data);
@@ -661,21 +657,21 @@ public partial class MainWindow : HandyControl.Controls.Window
                         DbHelper.UpdateDatas(UpdateDevices);
                     }
                     break;
-                case DeviceManageCmdType.ResetDeviceMin:
+                case DeviceManageCmdType.CleanMinutes:
                     Device_ResetDeviceMin(Devices);
                     break;
-                case DeviceManageCmdType.ReloadAudioCard:
+                case DeviceManageCmdType.RereadAudioCard:
                     Device_ReloadAudioCard(Devices);
                     break;
-                case DeviceManageCmdType.RebootDevice:
+                case DeviceManageCmdType.Reboot:
                     Device_RebootDevice(Devices);
                     break;
                 case DeviceManageCmdType.SmsBackDelDays:
                     break;
-                case DeviceManageCmdType.DeleteItem:
+                case DeviceManageCmdType.Delete:
                     Device_DeleteItem(Devices);
                     break;
-                case DeviceManageCmdType.CheckSip:
+                case DeviceManageCmdType.GetApiSip:
                     Device_GetDeviceSipFromApi(Devices);
                     break;
                 case DeviceManageCmdType.LedBlue:
@@ -693,7 +689,7 @@ public partial class MainWindow : HandyControl.Controls.Window
                 case DeviceManageCmdType.LedPurple:
                     SetLEDColor(Devices, "4");
                     break;
-                case DeviceManageCmdType.Execute:
+                case DeviceManageCmdType.RunScript:
                     Global.WriteLog("[云管理][设备]", $"执行指令", null);
                     var o = Newtonsoft.Json.Linq.JObject.Parse(Data);
                     Imeis = JsonConvert.DeserializeObject<List<string>>(o["Imeis"].ToString());

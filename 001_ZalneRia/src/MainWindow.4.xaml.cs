@@ -17,10 +17,8 @@ using ZalneRiaComm;
 using ZalneRiaComm.Enums;
 using HandyControl.Controls;
 using Newtonsoft.Json;
-using SIPSorcery.Net;
 using SIPSorcery.SIP;
 using SIPSorcery.SIP.App;
-using SIPSorceryMedia.Abstractions;
 using SIPSorceryMedia.Windows;
 
 namespace ZalneRia
@@ -31,11 +29,6 @@ namespace ZalneRia
     public partial class MainWindow : HandyControl.Controls.Window
     {
         #region 【声明】
-
-        /// <summary>
-        ///     SIP
-        /// </summary>
-        private SIP.Core MainCore;
 
         /// <summary>
         /// Keyed by port name. A device counts as attached only while its Port is present here.
@@ -185,7 +178,7 @@ namespace ZalneRia
                                     // The device must acknowledge Trying. Otherwise the call is
                                     // rejected and the account is removed.
                                     var tryingResult = SendDataAndWaitResult(CCVD.SP, CommandType.Call,
-                                        new CallData { CS = CallStatus.Trying, DT = DirectionType.InBound, Phone = Callee });
+                                        new CallData { CS = CallStatus.Trying, DT = DirectionType.呼入, Phone = Callee });
                                     if (!tryingResult.Result.Success)
                                     {
                                         Global.WriteLog($"IncomingCall[{CCVD.Device.IMEI}]",
@@ -425,7 +418,7 @@ namespace ZalneRia
                                                 (int)(CCVD.Cdr.EndTime - CCVD.Cdr.StartTime).TotalSeconds;
                                         }
 
-                                        if (Client.DT == DirectionType.InBound)
+                                        if (Client.DT == DirectionType.呼入)
                                         {
                                             var callMinute = 0;
                                             CCVD.Device.CallCount++;
@@ -489,7 +482,7 @@ namespace ZalneRia
                                         CCVD.Cdr.Caller = Caller;
                                         CCVD.Cdr.Callee = Callee;
                                         if (string.IsNullOrEmpty(CCVD.Cdr.Status))
-                                            CCVD.Cdr.Status = Client.DT == DirectionType.InBound
+                                            CCVD.Cdr.Status = Client.DT == DirectionType.呼入
                                                 ? "主叫挂断"
                                                 : "被叫挂断";
                                         // The record is queued before CCVD.Cdr is cleared below.
@@ -627,6 +620,7 @@ namespace ZalneRia
 
             void Run()
             {
+                CheckSoundDeviceLoop();
             }
         }
 

@@ -24,7 +24,6 @@ using HandyControl.Data;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NewLife.Log;
-using Qiniu.Util;
 
 namespace ZalneRia
 {
@@ -226,7 +225,7 @@ namespace ZalneRia
                         // Runs even when the send failed, so a failed result whose Item2 is not
                         // DeviceData JSON throws here and ends up in the outer catch for the whole
                         // batch.
-                        ZalneRia.MainWindow.SendCommand(ZalneRiaComm.Enums.CmdDataType.SendCommandResult, (ZalneRiaComm.Enums.DeviceManageCmdType.DeviceCMDResult, (item.IMEI, CT, Cmd, JsonConvert.DeserializeObject<ZalneRia.Entitys.DeviceData>(SendRes.Item2).Data)));
+                        SendCommand(ZalneRiaComm.Enums.CmdDataType.SendCommandResult, (ZalneRiaComm.Enums.DeviceManageCmdType.DeviceCMDResult, (item.IMEI, CT, Cmd, JsonConvert.DeserializeObject<ZalneRia.Entitys.DeviceData>(SendRes.Item2).Data)));
                     }
                     else
                     {

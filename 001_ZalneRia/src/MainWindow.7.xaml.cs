@@ -2,11 +2,8 @@ using AudioSwitcher.AudioApi.CoreAudio;
 using ZalneRia.Datas;
 using ZalneRia.Entitys;
 using ZalneRia.Enums;
-using ZalneRia.Modules;
 using ZalneRia.SIP;
-using ZalneRia.SIP.ViewModels;
 using ZalneRia.Tools;
-using ZalneRia.Views.Windows;
 using ZalneRiaComm;
 using ZalneRiaComm.Entitys;
 using CommTools;
@@ -16,7 +13,6 @@ using LiteDB;
 using Newtonsoft.Json;
 using NewLife.Threading;
 using SIPSorcery.SIP;
-using SIPSorceryMedia.Abstractions;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -47,17 +43,10 @@ namespace ZalneRia
     /// </summary>
     public partial class MainWindow : HandyControl.Controls.Window
     {
-        private const int SendBaseTimeout = 3000;
-        bool IsCheckingAudioControlPort = false;
-        CoreAudioController? CAC = null;
-        Dictionary<string, int> CheckingAudioCommPortNameDIC = new Dictionary<string, int>() { };
-        private SIP.Core? MainCore = null;
-        public ConcurrentDictionary<string, CallDevice> CallDeviceDIC = new ConcurrentDictionary<string, CallDevice>() { };
-        ConcurrentDictionary<string, bool> DeviceIsReCheck = new ConcurrentDictionary<string, bool>() { };
         /// <summary>
         /// 检查设备声音驱动线程
         /// </summary>
-        void CheckSoundDevice()
+        void CheckSoundDeviceLoop()
         {
             // This is a thread loop that never ends. A failure on one device is logged per device,
             // and the outer catch keeps the loop alive. Devices are scanned one after another, so

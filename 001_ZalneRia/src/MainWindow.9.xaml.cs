@@ -1,15 +1,7 @@
 using AudioSwitcher.AudioApi.CoreAudio;
 using ZalneRia;
-using ZalneRia.APIServices;
-using ZalneRia.Config;
-using ZalneRia.Yeastar;
-using ZalneRia.Controls;
 using ZalneRia.Entitys;
 using ZalneRia.Enums;
-using ZalneRia.Pages;
-using ZalneRia.Sockets;
-using ZalneRia.SoftMX;
-using ZalneRia.ST;
 using ZalneRia.Tools;
 using ZalneRiaComm.Entitys;
 using CommTools;
@@ -41,7 +33,7 @@ namespace ZalneRia
 /// </summary>
 public partial class MainWindow : HandyControl.Controls.Window
 {
-private async Task ReadCmdDataAsync(SerialPort sp)
+private async Task ReadCmdDataAsync(SerialPort sp, string CmdID, string CmdData)
 {
 string portNmae = sp.PortName;
 #region READ DATA
@@ -148,7 +140,7 @@ Global.WriteLog(dd.IMEI ?? "", $" -> ICCID Is Empty , Reload. {PortDIC[portNmae]
 // The status query is resent after one second and ICCIDReloadCount then goes up by one, so the
 // device is asked again roughly once per status report until it exceeds 15 and the reboot branch
 // takes over.
-_ = Task.Delay(1000).ContinueWith(_ => SendDataAndWaitResult(sp, CommandType.DeviceStatus, null, checkReceive: true));//延时1秒发送数据获取状态并核验发送
+_ = Task.Delay(1000).ContinueWith(_ => SendDataAndWaitResult(sp, CommandType.DeviceStatus, null, NeedRetry: true));//延时1秒发送数据获取状态并核验发送
 PortDIC[portNmae].ICCIDReloadCount++;
 break;
 }
@@ -164,7 +156,7 @@ case CommandType.Call:
 // Otherwise the device is told the call failed.
 if (string.IsNullOrEmpty(dd.IMEI) || !CallDeviceDIC.ContainsKey(dd.IMEI) || !PortDIC.ContainsKey(portNmae))
 {
-await SendDataAndWaitResult(sp, CommandType.Call, new CallData() { CS = CallStatus.Error }, checkReceive: true);
+await SendDataAndWaitResult(sp, CommandType.Call, new CallData() { CS = CallStatus.Error }, NeedRetry: true);
 return;
 }
 CallData? callData = JsonConvert.DeserializeObject<CallData>(EncryptTools.AESDecrypt(dd.Data.ToString()!, Global.USBKey, dd.IMEI!));
@@ -172,34 +164,34 @@ SendRepData(sp, CmdID!, dd.IMEI!, CommandType.Call);
 switch (callData!.CS)
 {
 case CallStatus.Trying:
-if (callData.DT == DirectionType.Callee)
+if (callData.DT == DirectionType.呼出)
 {
 //收到号码，开始执行呼叫
 if (CheckICCIDPhoneDic.ContainsKey(dd.IMEI))
 {
 CheckICCIDPhoneDic[dd.IMEI] = (CheckICCIDPhoneDic[dd.IMEI].Item1, callData.Phone!);
-await SendDataAndWaitResult(PortDIC[portNmae].SP!, CommandType.Call, new CallData() { CS = CallStatus.Hangup }, checkReceive: true);
+await SendDataAndWaitResult(PortDIC[portNmae].SP!, CommandType.Call, new CallData() { CS = CallStatus.Hangup }, NeedRetry: true);
 return;
 }
 // A new SIP call is started only when the session is idle (NONE or DISCONNECTED). A session
 // already in use makes the device report an error.
-if (CallDeviceDIC.ContainsKey(dd.IMEI) && CallDeviceDIC[dd.IMEI].SC != null && (CallDeviceDIC[dd.IMEI].SC!.LastCallStatus == SipCallStatus.NONE
+if (CallDeviceDIC.ContainsKey(dd.IMEI) && CallDeviceDIC[dd.IMEI].SC != null && (CallDeviceDIC[dd.IMEI].SC!.LastCallStatus == SipCallStatus.NULL
 ||
 CallDeviceDIC[dd.IMEI].SC!.LastCallStatus == SipCallStatus.DISCONNECTED))
 {
 if (!await CallNumber(callData.Phone!, dd.IMEI))
 {
-await SendDataAndWaitResult(PortDIC[portNmae].SP!, CommandType.Call, new CallData() { CS = CallStatus.Error }, checkReceive: true);
+await SendDataAndWaitResult(PortDIC[portNmae].SP!, CommandType.Call, new CallData() { CS = CallStatus.Error }, NeedRetry: true);
 }
 }
 else
 {
-await SendDataAndWaitResult(PortDIC[portNmae].SP!, CommandType.Call, new CallData() { CS = CallStatus.Error }, checkReceive: true);
+await SendDataAndWaitResult(PortDIC[portNmae].SP!, CommandType.Call, new CallData() { CS = CallStatus.Error }, NeedRetry: true);
 }
 }
 break;
 case CallStatus.Rinning://设备收到运营商呼叫，认为是主叫
-if (callData.DT == DirectionType.Caller)
+if (callData.DT == DirectionType.呼入)
 {
 if (CallDeviceDIC.ContainsKey(dd.IMEI!) && CallDeviceDIC[dd.IMEI].SC != null)
 {
@@ -226,13 +218,13 @@ Global.WriteLog($"Device {dd.IMEI} ", $"[{CallDeviceDIC[dd.IMEI].Device!.Caller}
 }
 else
 {
-await SendDataAndWaitResult(PortDIC[portNmae].SP!, CommandType.Call, new CallData() { CS = CallStatus.Hangup }, checkReceive: true);
+await SendDataAndWaitResult(PortDIC[portNmae].SP!, CommandType.Call, new CallData() { CS = CallStatus.Hangup }, NeedRetry: true);
 SendPoweron(sp, dd.IMEI!);
 }
 }
 break;
 case CallStatus.Answer:
-if (callData.DT == DirectionType.Callee)
+if (callData.DT == DirectionType.呼出)
 {
 //设备已摘机,设置状态
 if (CallDeviceDIC.ContainsKey(dd.IMEI!))
@@ -241,7 +233,7 @@ CallDeviceDIC[dd.IMEI!].Device!.Status = $"通话中";
 }
 break;
 }
-else if (callData.DT == DirectionType.Caller)
+else if (callData.DT == DirectionType.呼入)
 {
 //设备已摘机，接受SIP电话
 Global.WriteLog($"Device {dd.IMEI} Device Answered", $"Phone[{callData.Phone}] DT[{CallDeviceDIC[dd.IMEI!].SC!.DT}] Callee[{CallDeviceDIC[dd.IMEI!].Cdr?.Callee}]!");
@@ -283,7 +275,7 @@ await HangupCall(dd.IMEI, string.IsNullOrWhiteSpace(callData.Phone) ? CallDevice
 Global.WriteLog($"Device {dd.IMEI}", $"呼叫失败！号码：{callData.Phone}", System.Windows.Media.Brushes.Gray);
 // After an error the SIP side is hung up first, then the device is told to hang up, keeping the
 // direction it reported.
-await SendDataAndWaitResult(sp, CommandType.Call, new CallData() { CS = CallStatus.Hangup, DT = callData.DT }, checkReceive: true);
+await SendDataAndWaitResult(sp, CommandType.Call, new CallData() { CS = CallStatus.Hangup, DT = callData.DT }, NeedRetry: true);
 }
 else
 {
@@ -328,7 +320,7 @@ ReceiveTime = sms.Time
 MsgInQueen.Enqueue(msg);
 Dispatcher.Invoke(() =>
 {
-SMSList.Add(sms);
+Global.UIM.SL.Add(sms);
 });
 Global.WriteLog($"Device DataReceived", JsonConvert.SerializeObject(sms), System.Windows.Media.Brushes.Blue);
 // A database failure is only logged. The message has already been queued and shown, so it is not
@@ -375,7 +367,7 @@ SendTime = sms1.Time
 MsgOutQueen.Enqueue(msg1);
 Dispatcher.Invoke(() =>
 {
-SMSList.Add(sms1);
+Global.UIM.SL.Add(sms1);
 });
 try
 {
@@ -417,7 +409,7 @@ Setup_DeviceConnectInfo? info = JsonConvert.DeserializeObject<Setup_DeviceConnec
 // Any mismatch clears the audio IDs so they are detected again.
 if (info!.LastComPort == portNmae && info.LastAudioDevice == PortDIC[portNmae].Device!.AudioDeviceID && info.LastMicDevice == PortDIC[portNmae].Device!.MicDeviceID)
 {
-await SendDataAndWaitResult(sp, CommandType.DeviceControl, new ControlData() { DT = DeviceType.Audio, CT = ControlType.Open }, checkReceive: true);
+await SendDataAndWaitResult(sp, CommandType.DeviceControl, new ControlData() { DT = DeviceType.Audio, CT = ControlType.Open }, NeedRetry: true);
 }
 else
 {
@@ -486,7 +478,7 @@ SendRepData(sp, CmdID!, dd.IMEI!, CommandType.Info);
 break;
 case CommandType.DeviceInfo:
 //留存设备信息
-var deviceInfo = JsonConvert.DeserializeObject<DeviceInfo>(EncryptTools.AESDecrypt(dd.Data.ToString()!, Global.USBKey, dd.IMEI!));
+DeviceInfo? deviceInfo = JsonConvert.DeserializeObject<DeviceInfo>(EncryptTools.AESDecrypt(dd.Data.ToString()!, Global.USBKey, dd.IMEI!));
 SendRepData(sp, CmdID!, dd.IMEI!, CommandType.DeviceInfo);
 if (!string.IsNullOrEmpty(deviceInfo!.IMEI) && PortDIC.ContainsKey(portNmae))
 {

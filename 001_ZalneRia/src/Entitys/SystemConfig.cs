@@ -108,6 +108,18 @@ namespace ZalneRia.Entitys
         /// 上报短信URL
         /// </summary>
         string reportMsgUrl;
+        /// <summary>
+        /// 是否上报设备状态
+        /// </summary>
+        bool isDeviceReport = true;
+        /// <summary>
+        /// 默认SIP服务器
+        /// </summary>
+        string? serverHost;
+        /// <summary>
+        /// 扫描设备时是否允许绑定
+        /// </summary>
+        bool isAutoBind;
 
         public bool IsAutoCheckUSB { get => isAutoCheckUSB; set { isAutoCheckUSB = value; OnPropertyChanged(nameof(IsAutoCheckUSB)); } }
         public bool IsSaveUsbPortInfo { get => isSaveUsbPortInfo; set { isSaveUsbPortInfo = value; OnPropertyChanged(nameof(IsSaveUsbPortInfo)); } }
@@ -157,6 +169,9 @@ namespace ZalneRia.Entitys
         public string GetSipUrl { get => sipUrl; set { sipUrl = value; OnPropertyChanged(nameof(GetSipUrl)); } }
         public bool IsReportMsg { get => isReportMsg; set { isReportMsg = value; OnPropertyChanged(nameof(IsReportMsg)); } }
         public string ReportMsgUrl { get => reportMsgUrl; set { reportMsgUrl = value; OnPropertyChanged(nameof(ReportMsgUrl)); } }
+        public bool IsDeviceReport { get => isDeviceReport; set { isDeviceReport = value; OnPropertyChanged(nameof(IsDeviceReport)); } }
+        public string? ServerHost { get => serverHost; set { serverHost = value; OnPropertyChanged(nameof(ServerHost)); } }
+        public bool IsAutoBind { get => isAutoBind; set { isAutoBind = value; OnPropertyChanged(nameof(IsAutoBind)); } }
         /// <summary>
         /// Read-only pass-through to Global.AuthKey, so it is never kept in this object and raises
         /// no notification.

@@ -40,5 +40,11 @@ namespace ZalneRia.Entitys
         public ObservableCollection<ZalneRiaDevice> CDL { get => cdl; set { cdl = value; OnPropertyChanged(nameof(CDL)); } }
         public ObservableCollection<SMS> SL { get => sl; set { sl = value; OnPropertyChanged(nameof(SL)); } }
         public ObservableCollection<SimCardBindingInfo> SCBI { get => scbi; set { scbi = value; OnPropertyChanged(nameof(SCBI)); } }
+        /// <summary>
+        /// 云端账户编号与密钥，重新验证时使用
+        /// </summary>
+        public string? ID { get; set; }
+        public string? KEY { get; set; }
+        public SimInfo Sim { get; set; } = new SimInfo();
     }
 }

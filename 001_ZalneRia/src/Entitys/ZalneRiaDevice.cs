@@ -1,4 +1,3 @@
-using ZalneRia.Device.Object;
 using ZalneRia.SIP;
 using ZalneRia.Tools;
 using HandyControl.Data;
@@ -112,6 +111,44 @@ namespace ZalneRia.Entitys
                 // reads 10:00+00:00, which is local wall-clock time labelled as UTC.
                 UpdateTime = DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset);
                 OnPropertyChanged(nameof(CallInRewrite)); } }
+
+        /// <summary>
+        /// 呼出主叫改写
+        /// </summary>
+        [ExcelIgnore]
+        public string? CallOutRewrite { get; set; }
+
+        /// <summary>
+        /// 是否允许呼出
+        /// </summary>
+        [ExcelIgnore]
+        public bool IsEnableDial { get; set; } = true;
+
+        /// <summary>
+        /// 上报用的运行数据，不保存也不导出
+        /// </summary>
+        [ExcelIgnore] [BsonIgnore]
+        public int TimeLen { get; set; }
+        [ExcelIgnore] [BsonIgnore]
+        public int SumTimeLen { get; set; }
+        [ExcelIgnore] [BsonIgnore]
+        public string? Sim { get; set; }
+        [ExcelIgnore] [BsonIgnore]
+        public int Sip403Count { get; set; }
+        [ExcelIgnore] [BsonIgnore]
+        public int SipTimeoutCount { get; set; }
+        [ExcelIgnore] [BsonIgnore]
+        public bool IsInstallDriver { get; set; }
+        [ExcelIgnore] [BsonIgnore]
+        public long UsedClientAudioLen { get; set; }
+        [ExcelIgnore] [BsonIgnore]
+        public bool IsGetLocalIp { get; set; }
+        [ExcelIgnore] [BsonIgnore]
+        public double Lat { get; set; }
+        [ExcelIgnore] [BsonIgnore]
+        public double Lng { get; set; }
+        [ExcelIgnore] [BsonIgnore]
+        public int YesterdayMin { get; set; }
 
         /// <summary>
         /// Runtime status through Callee is neither stored nor exported, so it starts at defaults

@@ -34,6 +34,10 @@ namespace ZalneRia.Enums
         /// </summary>
         Setup, //6
         /// <summary>
+        /// 激活设备（回复激活码）
+        /// </summary>
+        Active, //7
+        /// <summary>
         /// 执行LUA脚本
         /// </summary>
         RUNLUA = 97,

@@ -1,7 +1,6 @@
 using ZalneRia.Entitys;
 using ZalneRia.Tools;
 using NewLife;
-using SIPSorcery.Net;
 using SIPSorcery.Sys;
 using System;
 using System.Collections.Concurrent;
