@@ -15,6 +15,7 @@ namespace CommTools
         private readonly SemaphoreSlim connectLock = new SemaphoreSlim(1, 1);
         private readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
         private readonly TaskCompletionSource<Func<CmdDataType, object?, Task>> callbackSet = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        private Func<CmdDataType, object?, Task>? callback;
         private ClientWebSocket? client;
         private CancellationTokenSource? receiveCts;
 
@@ -60,10 +61,11 @@ namespace CommTools
         }
 
         /// <summary>
-        /// 设置收到命令时的回调；之前收到的帧在设置后依次交出
+        /// 设置（或替换）收到命令时的回调；设置之前收到的帧在设置后依次交出
         /// </summary>
         public void SetCallback(Func<CmdDataType, object?, Task> callback)
         {
+            this.callback = callback;
             callbackSet.TrySetResult(callback);
         }
 
@@ -114,8 +116,8 @@ namespace CommTools
                     }
                     var frame = CCVDCommander.UnpackCmd(message.ToArray());
                     message.SetLength(0);
-                    var callback = await callbackSet.Task;
-                    await callback(frame.Cmd, frame.Data);
+                    var handler = callback ?? await callbackSet.Task;
+                    await handler(frame.Cmd, frame.Data);
                 }
             }
             catch (Exception)

@@ -378,7 +378,7 @@ public partial class MainWindow : HandyControl.Controls.Window
                             case CmdDataType.UpdatePassword:
                                 if (Data.ToString().Length > 0)
                                 {
-                                    Global.UIM.PauseAllCall = bool.Parse(Data?.ToString() != "RESUME" ? "ON" : Data.ToString());
+                                    Global.UIM.PauseAllCall = Data?.ToString() != "RESUME";
                                 }
                                 Global.WriteLog("[云管理][密码]", "修改服务器密码:" + (Global.UIM.PauseAllCall ? "启用" : "关闭"), null);
                                 break;

@@ -180,10 +180,9 @@ namespace ZalneRia
                     else
                     {
                         TB_DebugLog.AppendText($"{DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset):T} S -> {JsonConvert.SerializeObject(new ZalneRia.Entitys.DeviceData() { Cmd = type, IMEI = ITEM.IMEI, Data = JObject.Parse(TB_CMD.Text) })}{Environment.NewLine}{Environment.NewLine}");
-                        // Blocks on .Result, so the UI thread waits until the device replies; a
-                        // JSON error in the box surfaces as JsonReaderException before anything is
-                        // sent.
-                        _ = SendDataAndWaitResult(PortDIC[ITEM.Port].SP, type, JObject.Parse(TB_CMD.Text), true).Result;
+                        // Awaited, so the UI stays responsive while the device replies; a JSON error
+                        // in the box surfaces as JsonReaderException before anything is sent.
+                        _ = await SendDataAndWaitResult(PortDIC[ITEM.Port].SP, type, JObject.Parse(TB_CMD.Text), true);
                     }
                 }
             }

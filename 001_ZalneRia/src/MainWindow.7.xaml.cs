@@ -163,8 +163,8 @@ namespace ZalneRia
                                     {
                                         // This flag is raised while one module's audio is closed
                                         // and reopened, so other code can tell that endpoint
-                                        // changes are expected. It is not cleared if an exception
-                                        // leaves the block early.
+                                        // changes are expected. It is cleared on every way out of the
+                                        // block, including an exception.
                                         IsCheckingAudioControlPort = true;
                                         item.Device.Status = $"初始化语音通道 {(CheckingAudioCommPortNameDIC.ContainsKey(item.Port) && CheckingAudioCommPortNameDIC[item.Port] > 0 ? (object)CheckingAudioCommPortNameDIC[item.Port] : "")}";
                                         Global.WriteLog("CheckSoundDevice", $"Check " + item.Device.IMEI + " Sounds Device", Brushes.Gray);
@@ -199,6 +199,7 @@ namespace ZalneRia
                                         }
                                         else
                                         {
+                                            IsCheckingAudioControlPort = false;
                                             continue;
                                         }
                                         //延迟3秒模块和系统响应
@@ -362,6 +363,7 @@ namespace ZalneRia
                                 catch (Exception ex)
                                 {
                                     Global.WriteLog("CheckSoundDevice " + item.Device.IMEI, ex.ToString(), Brushes.Red);
+                                    IsCheckingAudioControlPort = false;
                                 }
                             }
                             #endregion

@@ -129,6 +129,7 @@ break;
 PortDIC[portNmae].Device!.Status = $"读取ICCID失败，重试中[{PortDIC[portNmae].ICCIDReloadCount + 1}]";
 Task.Run(() =>
 {
+SendDataAndNoResult(sp, dd.IMEI, CommandType.Reboot, null);
 });
 // Resetting the reload count here means another 16 reload rounds must pass before the next reboot
 // attempt is counted.
@@ -381,7 +382,7 @@ Global.WriteLog($"Device Msg ", JsonConvert.SerializeObject(msg1), System.Window
 if (Global.UIM.SC.IsReportMsg)
 {
 //上报短信
-this.ReportMsg(sms1, isInbox: true);
+this.ReportMsg(sms1, isInbox: false);
 }
 break;
 case SmsCmd.发送:
@@ -498,8 +499,8 @@ PortDIC[portNmae].Device = new ZalneRiaDevice()
 IMEI = dd.IMEI,
 LocalPort = GetPort(dd.IMEI!)
 };
-// This is the first time this IMEI is seen: the port entry becomes its CallDeviceDIC entry, and
-// its stored CDRs are loaded into the UI list.
+// This is the first time this IMEI is seen: the port entry becomes its CallDeviceDIC entry, the
+// device joins the device list, and its stored CDRs are loaded into the UI list.
 CallDeviceDIC.AddOrUpdate(dd.IMEI, PortDIC[portNmae],
 (key, value) =>
 {
@@ -508,6 +509,7 @@ return this.PortDIC[portNmae];
 await Dispatcher.InvokeAsync(() =>
 {
 //加载此设备的CDR记录到前端
+Global.UIM.CDL.Add(CallDeviceDIC[dd.IMEI].Device!);
 List<CDR> newCdrs = Cdrs.Where(c => c.IMEI == dd.IMEI).ToList();
 newCdrs.ForEach(d => this.cdrSource.Add(d));
 });
