@@ -7,7 +7,7 @@ using NAudio.CoreAudioApi;
 
 namespace AudioSwitcher.AudioApi.CoreAudio
 {
-    public class CoreAudioController : IDisposable
+    public class CoreAudioController
     {
         private readonly MMDeviceEnumerator enumerator = new MMDeviceEnumerator();
 
@@ -29,8 +29,6 @@ namespace AudioSwitcher.AudioApi.CoreAudio
             }
             return new CoreAudioDevice(enumerator.GetDefaultAudioEndpoint(flow, Role.Multimedia).ID);
         }
-
-        public void Dispose() => enumerator.Dispose();
     }
 
     public class CoreAudioDevice

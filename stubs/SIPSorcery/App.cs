@@ -31,18 +31,8 @@ namespace SIPSorcery.SIP.App
     {
         public SIPRegistrationUserAgent(SIPTransport transport, string username, string password, string server, int expiry)
         {
-            Transport = transport;
-            Username = username;
-            Password = password;
-            Server = server;
-            Expiry = expiry;
         }
 
-        public SIPTransport Transport { get; }
-        public string Username { get; }
-        public string Password { get; }
-        public string Server { get; }
-        public int Expiry { get; }
         public bool IsStarted { get; private set; }
 
         /// <summary>
@@ -63,20 +53,15 @@ namespace SIPSorcery.SIP.App
     }
 
     /// <summary>
-    /// The server side of one incoming call: remembers the answers given to it.
+    /// The server side of one incoming call: remembers the last answer given to it.
     /// </summary>
     public class SIPServerUserAgent
     {
         public SIPServerUserAgent(SIPTransport transport, SIPRequest callRequest)
         {
-            Transport = transport;
-            CallRequest = callRequest;
         }
 
-        public SIPTransport Transport { get; }
-        public SIPRequest CallRequest { get; }
         public SIPResponseStatusCodesEnum? LastStatus { get; private set; }
-        public bool IsCancelled { get; private set; }
 
         public Task Progress(SIPResponseStatusCodesEnum status)
         {
@@ -84,22 +69,17 @@ namespace SIPSorcery.SIP.App
             return Task.CompletedTask;
         }
 
-        public void Reject(SIPResponseStatusCodesEnum status)
-        {
-            LastStatus = status;
-            IsCancelled = true;
-        }
+        public void Reject(SIPResponseStatusCodesEnum status) => LastStatus = status;
     }
 
+    /// <summary>
+    /// No call is ever set up through this stand-in, so hanging up or cancelling has nothing to end.
+    /// </summary>
     public class SIPUserAgent
     {
         public SIPUserAgent(SIPTransport transport)
         {
-            Transport = transport;
         }
-
-        public SIPTransport Transport { get; }
-        public bool IsCallActive { get; private set; }
 
         /// <summary>
         /// No SIP stack: the far end never sees the answer, so it is not reported as made.
@@ -111,8 +91,12 @@ namespace SIPSorcery.SIP.App
         /// </summary>
         public Task<bool> Call(string destination, string? username, string? password, VoIPMediaSession mediaSession) => Task.FromResult(false);
 
-        public void Cancel() => IsCallActive = false;
+        public void Cancel()
+        {
+        }
 
-        public void Hangup() => IsCallActive = false;
+        public void Hangup()
+        {
+        }
     }
 }

@@ -38,7 +38,7 @@ namespace SIPSorcery.Media
         /// <summary>
         /// The codec both ends agreed on; nothing is negotiated without a SIP stack.
         /// </summary>
-        public string? Codec { get; set; }
+        public string? Codec { get; }
 
         public void Close()
         {

@@ -22,25 +22,16 @@ namespace SIPSorcery.SIP
 
     public enum SIPMethodsEnum
     {
-        UNKNOWN,
-        INVITE,
-        ACK,
-        BYE,
-        CANCEL,
-        REGISTER
+        INVITE = 1
     }
 
     public enum SIPResponseStatusCodesEnum
     {
-        Trying = 100,
         Ringing = 180,
         SessionProgress = 183,
-        Ok = 200,
         NotFound = 404,
-        RequestTimeout = 408,
         TemporarilyUnavailable = 480,
         BusyHere = 486,
-        RequestTerminated = 487,
         Decline = 603
     }
 
@@ -182,8 +173,6 @@ namespace SIPSorcery.SIP
 
         public IPAddress Address { get; }
         public int Port { get; }
-
-        public override string ToString() => new IPEndPoint(Address, Port).ToString();
     }
 
     public class SIPRequest
@@ -202,16 +191,11 @@ namespace SIPSorcery.SIP
         public string StatusLine => $"{Method} {URI} SIP/2.0";
     }
 
+    /// <summary>
+    /// A registrar's answer; none ever arrives without a SIP stack.
+    /// </summary>
     public class SIPResponse
     {
-        public SIPResponse(SIPResponseStatusCodesEnum status, string? reasonPhrase)
-        {
-            Status = status;
-            ReasonPhrase = reasonPhrase;
-        }
-
-        public SIPResponseStatusCodesEnum Status { get; }
-        public string? ReasonPhrase { get; }
     }
 
     /// <summary>

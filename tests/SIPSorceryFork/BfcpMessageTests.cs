@@ -175,6 +175,16 @@ public class BfcpMessageTests
     }
 
     [Fact]
+    public void Convertor_RefusesUnknownOrTooShortAttributes()
+    {
+        byte[] header = [0x20, (byte)BfcpPrimitive.FloorRequest, 0x00, 0x01, 0, 0, 0, 1, 0, 1, 0, 1];
+
+        Assert.Throws<ArgumentOutOfRangeException>(() => BfcpConvertor.GetMessage(header.Concat(new byte[] { 0x7F << 1 | 1, 4, 0, 1 }).ToArray()));
+        Assert.Throws<ArgumentOutOfRangeException>(() => BfcpConvertor.GetMessage(header.Concat(new byte[] { 0x05, 1, 0, 0 }).ToArray()));
+        Assert.Throws<ArgumentOutOfRangeException>(() => BfcpConvertor.GetMessage(header.Concat(new byte[] { 0x0D, 2, 0, 0 }).ToArray()));
+    }
+
+    [Fact]
     public void MessageExtension_IsAckAndGetAttributeOrDefault()
     {
         var request = BfcpMessageFactory.CreateFloorRequestMessage(1, Conf);

@@ -59,6 +59,28 @@ public class NetTests
         Assert.False(receiver.IsConnected);
     }
 
+    [Fact]
+    public void IceTcpFramedConnection_RefusesPacketsPastItsQueueCap()
+    {
+        var (a, b) = ConnectedPair();
+        using var other = b;
+        var closed = 0;
+        var connection = new IceTcpFramedConnection(a, 1000, (_, _, _) => { }, _ => closed++);
+        byte[] rtcp = [0x80, 200, 0, 1];
+        for (var i = 0; i < 512; i++)
+        {
+            Assert.Equal(SocketError.Success, connection.Send(rtcp, rtcp.Length));
+        }
+
+        Assert.Equal(SocketError.NoBufferSpaceAvailable, connection.Send(rtcp, rtcp.Length));
+        Assert.Equal(1, connection.DroppedPackets);
+        Assert.Equal(512 * 6, connection.PriorityQueuedBytes);
+
+        connection.Dispose();
+        connection.Dispose();
+        Assert.Equal((0, 1), (connection.QueuedBytes, closed));
+    }
+
     private class CountingChannel : IBfcpChannel
     {
         public int Sends;
