@@ -391,6 +391,7 @@ namespace ZalneRia
             {
                 Global.WriteLog("DataCheck ", $"Check[{Device.Device.IMEI}] 重置当月分钟数统计");
                 Device.Device.UsedMin = 0;
+                Device.Device.YesterdayMin = Device.Device.TodayMin;
                 Device.Device.TodayMin = 0;
                 Device.Device.UsedMinTime = CurTime;
             }
@@ -398,6 +399,7 @@ namespace ZalneRia
             if (!Device.Device.UsedMinTime.HasValue || Device.Device.UsedMinTime.Value.Date != CurTime.Date)
             {
                 Global.WriteLog("DataCheck ", $"Check[{Device.Device.IMEI}] 重置当日分钟数统计");
+                Device.Device.YesterdayMin = Device.Device.TodayMin;
                 Device.Device.TodayMin = 0;
                 Device.Device.UsedMinTime = CurTime;
             }

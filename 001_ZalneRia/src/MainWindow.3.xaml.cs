@@ -260,6 +260,7 @@ public partial class MainWindow : HandyControl.Controls.Window
                                 ZalneRiaServerSet NewSet = JsonConvert.DeserializeObject<ZalneRiaServerSet>(Data.ToString());
                                 Global.UIM.SC = NewSet;
                                 DbHelper.UpdateData(NewSet);
+                                File.WriteAllText(Global.ConfigPath, JsonConvert.SerializeObject(Global.UIM.SC));
                                 Global.WriteLog("Access", "服务器配置有变动，正保存...", Brushes.Blue);
                                 Global.UIM.IsCheckingDevice = true;
                                 CheckDevice(true, null);

@@ -454,6 +454,8 @@ namespace ZalneRia
                                             CheckDeviceUsedMin(CCVD,
                                                 DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset));
                                             CCVD.Device.TodayMin += callMinute;
+                                            CCVD.Device.TimeLen = callSecond1;
+                                            CCVD.Device.SumTimeLen += callSecond1;
                                             CCVD.Device.UsedMin += callMinute;
                                             // CallCount was incremented above, so it is at least 1
                                             // here and the division cannot be by zero.

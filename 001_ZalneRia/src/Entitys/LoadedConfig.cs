@@ -16,5 +16,10 @@ namespace ZalneRia.Entitys
         /// 验证服务器地址，以 / 结尾
         /// </summary>
         public string? AuthHost { get; set; }
+        /// <summary>
+        /// 向验证服务器重新验证时用的帐号与密钥，启动时放入 UIModels.ID/KEY
+        /// </summary>
+        public string? ID { get; set; }
+        public string? KEY { get; set; }
     }
 }

@@ -50,6 +50,11 @@ namespace ZalneRia.Tools
         /// </summary>
         public static string USBKey { get; set; } = "";
 
+        /// <summary>
+        /// 待写入日志文件的日志行，由日志写入线程取出；先于 RSO 与 LoadedConf 初始化，它们读取失败时要写日志
+        /// </summary>
+        public static ConcurrentQueue<System.Collections.Generic.KeyValuePair<SolidColorBrush, string>> LogQueue { get; } = new();
+
         public static RealSystemOption RSO { get; } = ReadSystemOption();
 
         /// <summary>
@@ -85,11 +90,6 @@ namespace ZalneRia.Tools
         public static bool NeedSave { get; set; } = true;
         public static bool NeedCheckPaused { get; set; } = true;
         public static bool Paused { get; set; }
-
-        /// <summary>
-        /// 待写入日志文件的日志行，由日志写入线程取出
-        /// </summary>
-        public static ConcurrentQueue<System.Collections.Generic.KeyValuePair<SolidColorBrush, string>> LogQueue { get; } = new();
 
         public static void WriteLog(string msg) => WriteLog("", msg, null);
 
