@@ -491,6 +491,14 @@ namespace ZalneRia
                                         // Clearing it also ends the talk-time ticker task started
                                         // on CONFIRMED.
                                         CdrQueen.Enqueue(CCVD.Cdr);
+                                        try
+                                        {
+                                            DbHelper.SaveData(CCVD.Cdr);
+                                        }
+                                        catch (Exception e)
+                                        {
+                                            Global.WriteLog($"CallStateChange[{CCVD.Device.IMEI}]", "保存通话记录失败。" + e.Message, Brushes.Red);
+                                        }
 
                                         // For answered calls with under 5 s of talk, the recording
                                         // stream entry is dropped after 2 s so the recording stops

@@ -63,6 +63,13 @@ namespace SIPSorcery.SIP.App
 
         public SIPResponseStatusCodesEnum? LastStatus { get; private set; }
 
+        /// <summary>
+        /// The caller cancelled before the answer; never raised without a SIP stack.
+        /// </summary>
+#pragma warning disable CS0067
+        public event Action<SIPServerUserAgent, SIPRequest>? CallCancelled;
+#pragma warning restore CS0067
+
         public Task Progress(SIPResponseStatusCodesEnum status)
         {
             LastStatus = status;
@@ -80,6 +87,15 @@ namespace SIPSorcery.SIP.App
         public SIPUserAgent(SIPTransport transport)
         {
         }
+
+        /// <summary>
+        /// The far end hung up (BYE), and a DTMF key (0-9, 10 '*', 11 '#', 12-15 'A'-'D') with its
+        /// duration; neither is raised without a SIP stack.
+        /// </summary>
+#pragma warning disable CS0067
+        public event Action<SIPDialogue>? OnCallHungup;
+        public event Action<byte, int>? OnDtmfTone;
+#pragma warning restore CS0067
 
         /// <summary>
         /// No SIP stack: the far end never sees the answer, so it is not reported as made.

@@ -5,9 +5,20 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using SIPSorcery.Sys;
+using SIPSorceryMedia.Abstractions;
 
 namespace SIPSorcery.Media
 {
+    public class VoIPMediaSessionConfig
+    {
+        /// <summary>
+        /// The audio source and sink the session carries; nothing is sent without RTP.
+        /// </summary>
+        public MediaEndPoints? MediaEndPoint { get; set; }
+
+        public PortRange? RtpPortRange { get; set; }
+    }
+
     public class VoIPMediaSession
     {
         private Socket? rtpSocket;
@@ -15,8 +26,9 @@ namespace SIPSorcery.Media
         /// <summary>
         /// Binds the next free port of the range (any free port without one).
         /// </summary>
-        public VoIPMediaSession(PortRange? rtpPortRange)
+        public VoIPMediaSession(VoIPMediaSessionConfig config)
         {
+            var rtpPortRange = config.RtpPortRange;
             for (var attempt = 0; rtpSocket == null; attempt++)
             {
                 try

@@ -199,6 +199,13 @@ namespace SIPSorcery.SIP
     }
 
     /// <summary>
+    /// An established call; none is set up without a SIP stack.
+    /// </summary>
+    public class SIPDialogue
+    {
+    }
+
+    /// <summary>
     /// Resolves a SIP URI's host to an end point through System.Net.Dns, keeping the answers.
     /// </summary>
     public static class SIPDns

@@ -60,7 +60,8 @@ namespace SIPSorcery.Sys
                 throw;
             }
             var bound = ((IPEndPoint)socket.LocalEndPoint!).Port;
-            SocketHistoryDIC.GetOrAdd(bound, _ => new ConcurrentDictionary<Socket, DateTimeOffset>())[socket] = DateTimeOffset.UtcNow;
+            // Recorded in the program's clock, UTC plus eight hours, which its socket recycler compares with.
+            SocketHistoryDIC.GetOrAdd(bound, _ => new ConcurrentDictionary<Socket, DateTimeOffset>())[socket] = DateTimeOffset.UtcNow.AddHours(8);
             return socket;
         }
     }

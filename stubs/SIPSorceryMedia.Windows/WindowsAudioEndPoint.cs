@@ -4,10 +4,11 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using SIPSorceryMedia.Abstractions;
 
 namespace SIPSorceryMedia.Windows
 {
-    public class WindowsAudioEndPoint
+    public class WindowsAudioEndPoint : IAudioSource, IAudioSink
     {
         /// <summary>
         /// Open capture handles, per capture device name.

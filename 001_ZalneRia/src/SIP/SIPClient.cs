@@ -6,6 +6,7 @@ using SIPSorcery.Media;
 using SIPSorcery.SIP;
 using SIPSorcery.SIP.App;
 using SIPSorcery.Sys;
+using SIPSorceryMedia.Abstractions;
 using SIPSorceryMedia.Windows;
 using ZalneRia.Tools;
 using ZalneRiaComm.Enums;
@@ -36,6 +37,9 @@ namespace ZalneRia.SIP
             SipServer = server;
             ServerUri = SIPURI.ParseSIPURIRelaxed(server);
             userAgent = new SIPUserAgent(transport);
+            // 对端挂断已接通的通话（BYE）
+            userAgent.OnCallHungup += _ => EndCall();
+            userAgent.OnDtmfTone += (key, duration) => OnCallStatusChanged?.Invoke(this, SipCallStatus.DTMF, "0123456789*#ABCD"[key].ToString());
             if (password != null)
             {
                 // 0 表示使用服务器给出的过期时间
@@ -64,7 +68,7 @@ namespace ZalneRia.SIP
         public DirectionType DT { get; private set; }
 
         /// <summary>
-        /// 最近一次已报告的呼叫状态，在事件处理完后才更新
+        /// 最近一次已报告的呼叫状态；DISCONNECTED 在事件处理完后才更新，其余状态在报告前更新
         /// </summary>
         public SipCallStatus LastCallStatus { get; private set; }
 
@@ -91,6 +95,11 @@ namespace ZalneRia.SIP
         public void Active(SIPRequest inviteRequest)
         {
             serverUserAgent = new SIPServerUserAgent(transport, inviteRequest);
+            // 主叫在接听前取消（CANCEL）
+            serverUserAgent.CallCancelled += (uas, cancelRequest) =>
+            {
+                if (uas == serverUserAgent) EndCall();
+            };
             DT = DirectionType.呼入;
             Cdr = new SIPCDR(inviteRequest.Header.CallId, inviteRequest.Header.From, inviteRequest.URI);
             MediaSession = null;
@@ -108,7 +117,7 @@ namespace ZalneRia.SIP
             }
             if (!ringingOnly)
             {
-                MediaSession ??= new VoIPMediaSession(rtpPortRange);
+                OpenAudio();
             }
             await serverUserAgent.Progress(ringingOnly ? SIPResponseStatusCodesEnum.Ringing : SIPResponseStatusCodesEnum.SessionProgress);
             ChangeStatus(SipCallStatus.CONNECTING);
@@ -123,7 +132,6 @@ namespace ZalneRia.SIP
             {
                 return false;
             }
-            MediaSession ??= new VoIPMediaSession(rtpPortRange);
             if (!OpenAudio() || !await userAgent.Answer(serverUserAgent, MediaSession))
             {
                 return false;
@@ -145,7 +153,6 @@ namespace ZalneRia.SIP
             var destination = new SIPURI { User = phone, Host = ServerUri.Host };
             DT = DirectionType.呼出;
             Cdr = new SIPCDR(Guid.NewGuid().ToString("N"), new SIPFromHeader(FromName, new SIPURI { User = UserName, Host = ServerUri.Host }, null), destination);
-            MediaSession = new VoIPMediaSession(rtpPortRange);
             ChangeStatus(SipCallStatus.CALLING);
             if (!OpenAudio() || !await userAgent.Call(destination.ToString(), UserName, password, MediaSession))
             {
@@ -186,7 +193,7 @@ namespace ZalneRia.SIP
         }
 
         /// <summary>
-        /// 打开线路声卡；声卡已不可用时记下该通话并报告 OnDeviceOffline
+        /// 打开线路声卡，并以它为音源和放音建立媒体会话；声卡已不可用时记下该通话并报告 OnDeviceOffline
         /// </summary>
         private bool OpenAudio()
         {
@@ -198,6 +205,11 @@ namespace ZalneRia.SIP
                 return false;
             }
             WAEP ??= new WindowsAudioEndPoint(InDeviceName ?? AudioInDevice.FriendlyName, OutDeviceName ?? AudioOutDevice.FriendlyName);
+            MediaSession ??= new VoIPMediaSession(new VoIPMediaSessionConfig
+            {
+                MediaEndPoint = new MediaEndPoints { AudioSource = WAEP, AudioSink = WAEP },
+                RtpPortRange = rtpPortRange
+            });
             return true;
         }
 
@@ -219,11 +231,21 @@ namespace ZalneRia.SIP
             serverUserAgent = null;
         }
 
+        /// <summary>
+        /// DISCONNECTED 的处理要读到之前的状态；其余状态先更新，处理中拒接时 EndCall 才看得到呼叫
+        /// </summary>
         private void ChangeStatus(SipCallStatus status)
         {
+            if (status != SipCallStatus.DISCONNECTED)
+            {
+                LastCallStatus = status;
+            }
             StatusMessage?.Invoke(this, Cdr?.Destination.User, status.ToString());
             OnCallStatusChanged?.Invoke(this, status, null);
-            LastCallStatus = status;
+            if (status == SipCallStatus.DISCONNECTED)
+            {
+                LastCallStatus = status;
+            }
         }
     }
 }
