@@ -49,7 +49,7 @@ namespace DapperHelper
             try
             {
                 var result = new ListData<T>();
-                var data = ic.QueryMultiple(sql, param, transaction, commandTimeout, commandType);
+                using var data = ic.QueryMultiple(sql, param, transaction, commandTimeout, commandType);
                 result.TotalCount = data.Read<int>().Single();
                 result.Data = data.Read<T>();
                 return result;
@@ -399,10 +399,10 @@ namespace DapperHelper
                 {
                     return "";
                 }
-                string[] strsql = sql.ToUpper().Split(new char[] { ' ', '=', '(', ')', '!', '.', '\'' });
+                string[] strsql = sql.ToUpper().Split(new char[] { ' ', '=', '(', ')', '!', '.', '\'', '\t', '\r', '\n', ';', '/', '*', '-', '#' });
                 if (strsql.Length > 1)
                 {
-                    if (strsql.Contains("AND") || strsql.Contains("OR") || strsql.Contains("NOT") || strsql.Contains("SELECT") || strsql.Contains("WHERE") || strsql.Contains("AS") || strsql.Contains("IS") || strsql.Contains("EXCEPT") || strsql.Contains("UNION") || strsql.Contains("BETWEEN") || strsql.Contains("CAST") || strsql.Contains("FROM"))
+                    if (sql.Contains(';') || strsql.Contains("AND") || strsql.Contains("OR") || strsql.Contains("NOT") || strsql.Contains("SELECT") || strsql.Contains("WHERE") || strsql.Contains("AS") || strsql.Contains("IS") || strsql.Contains("EXCEPT") || strsql.Contains("UNION") || strsql.Contains("BETWEEN") || strsql.Contains("CAST") || strsql.Contains("FROM"))
                     {
                         throw new Exception();
                     }

@@ -113,6 +113,10 @@ public class DatabaseHelperTests : IDisposable
         Assert.Equal("", "  ".CheckSqlInject());
         var ex = Assert.Throws<Exception>(() => "1 OR 1=1".CheckSqlInject());
         Assert.Equal("当前参数无法识别，已停止执行！", ex.Message);
+        foreach (var text in new[] { "1\tOR\n1=1", "1/**/OR/**/1=1", "1;DROP TABLE Gadget" })
+        {
+            Assert.Throws<Exception>(() => text.CheckSqlInject());
+        }
     }
 
     [Fact]
