@@ -2,6 +2,7 @@ using NewLife.Log;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -170,6 +171,8 @@ public partial class UnixSoundDevice : ISoundDevice, IDisposable
         // closed.
         var wavStreamHeader = WavHeader.FromStream(wavStream);
 
+        // Re-arms CloseAllPlayback, which returns early once this flag is set.
+        _playbackClosed = false;
         OpenPlayback();
 
         InitPlaybackPlay(_playbackHandle, wavStreamHeader, ref pcm, ref initRet);
@@ -181,13 +184,13 @@ public partial class UnixSoundDevice : ISoundDevice, IDisposable
 
     public void StartPlay(CancellationToken cancellationToken)
     {
-        // A second call returns while a session is active. Only CloseAllPlayback clears this flag.
+        // A second call returns while a session is active. CloseAllPlayback clears this flag, and
+        // so does a failed open.
         if (_inPlaying) return;
+        if (_disposed) throw new ObjectDisposedException(nameof(UnixSoundDevice));
         _inPlaying = true;
 
-        if (_disposed) throw new ObjectDisposedException(nameof(UnixSoundDevice));
-
-        OpenPlayback();
+        try { OpenPlayback(); } catch { _inPlaying = false; throw; }
 
         // init
         nint pcm = default;
@@ -274,6 +277,8 @@ public partial class UnixSoundDevice : ISoundDevice, IDisposable
         // The header is written before capture starts so the samples follow it in the stream.
         wavStreamHeader.WriteToStream(saveStream);
 
+        // Re-arms CloseAllRecording for this capture.
+        _recordingClosed = false;
         OpenRecording();
 
         // Capture uses the same hardware setup as playback, applied to the recording handle.
@@ -287,9 +292,8 @@ public partial class UnixSoundDevice : ISoundDevice, IDisposable
     public void StartRecord(CancellationToken token)
     {
         if (_inRecording) return;
-        _inRecording = true;
-
         if (_disposed) throw new ObjectDisposedException(nameof(UnixSoundDevice));
+        _inRecording = true;
 
         // init
         nint pcm = default;
@@ -303,7 +307,7 @@ public partial class UnixSoundDevice : ISoundDevice, IDisposable
 
         // Re-arms CloseAllRecording for this session.
         _recordingClosed = false;
-        OpenRecording();
+        try { OpenRecording(); } catch { _inRecording = false; throw; }
         InitPlaybackPlay(_recordingHandle, wavStreamHeader, ref pcm, ref initRet);
 
         // record
@@ -346,7 +350,7 @@ public partial class UnixSoundDevice : ISoundDevice, IDisposable
                 format = snd_pcm_format_t.SND_PCM_FORMAT_S16_LE;
                 break;
             case 3:
-                format = snd_pcm_format_t.SND_PCM_FORMAT_S24_LE;
+                format = snd_pcm_format_t.SND_PCM_FORMAT_S24_3LE;
                 break;
             default:
                 throw new AlsaDeviceException(1, "UNSUPPORTED BITS PER SAMPLE");
@@ -444,14 +448,14 @@ public partial class UnixSoundDevice : ISoundDevice, IDisposable
                 var lines = volume.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var line in lines)
                 {
-                    // Takes the first token after "Mono:". TryParse stores 0 when that token is
-                    // not a number.
+                    // Takes the first numeric token after "Mono:" (a capture line reads
+                    // "Mono: Capture 63 [100%]"). TryParse stores 0 when there is none.
                     if (line.Trim().StartsWith("Mono:"))
                     {
                         long.TryParse(
                             line.Trim()
                             .Replace("Mono:", "")
-                            .Split(' ', StringSplitOptions.RemoveEmptyEntries)[0]
+                            .Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(t => long.TryParse(t, out _))
                             , out lValue);
                         break;
                     }
@@ -510,7 +514,7 @@ public partial class UnixSoundDevice : ISoundDevice, IDisposable
         OpenMixer();
 
         CheckAlsaResult(
-            AlsaNative.snd_mixer_selem_set_playback_switch_all(_element, on ? 0 : 1),
+            AlsaNative.snd_mixer_selem_set_capture_switch_all(_element, on ? 0 : 1),
             "Failed to set recording switch.");
 
         CloseAllMixer();
