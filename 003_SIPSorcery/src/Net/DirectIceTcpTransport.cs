@@ -57,10 +57,10 @@ namespace SIPSorcery.Net
         internal long DroppedPackets => _connections.Values.Sum(x => x.DroppedPackets);
         internal long SendFailures => _connections.Values.Sum(x => x.SendFailures);
         /// <summary>
-        /// Reports the oldest queue age across connections and 0 when none exist, since Max throws
-        /// on an empty sequence.
+        /// Reports the oldest queue age across connections and 0 when none exist; the default
+        /// keeps Max from throwing when the last connection closes meanwhile.
         /// </summary>
-        internal double QueueAgeMs => _connections.Count == 0 ? 0 : _connections.Values.Max(x => x.QueueAgeMs);
+        internal double QueueAgeMs => _connections.Values.Select(x => x.QueueAgeMs).DefaultIfEmpty(0).Max();
 
         internal bool TryGetTcpPathInfo(IPEndPoint remoteEndPoint, out TcpPathInfo info)
         {
@@ -469,6 +469,15 @@ namespace SIPSorcery.Net
                         break;
                     }
                 }
+            }
+
+            // A transport disposed meanwhile has already reset its connections: this one is
+            // dropped instead of started.
+            if (Volatile.Read(ref _closed) != 0)
+            {
+                _connections.TryRemove(key, out _);
+                connection.Dispose();
+                return null;
             }
 
             // The connection is started before the queued first packet is flushed, so the opening

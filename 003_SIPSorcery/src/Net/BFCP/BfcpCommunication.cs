@@ -127,13 +127,14 @@ internal abstract class BfcpCommunication : IBfcpCommunication
     }
 
     /// <summary>
-    /// Only stores the status and logs it. Callers that must inform the subscriber call it
-    /// separately.
+    /// Stores the status, logs it and raises FloorStatusChanged. Callers that must inform the
+    /// subscriber call it separately.
     /// </summary>
     protected void ChangeFloorStatus(BfcpRequestStatus floorRequestStatus)
     {
         Logger.LogDebug("Bfcp floor status changed {floorRequestStatus}", floorRequestStatus);
         _floorRequestStatus = floorRequestStatus;
+        FloorStatusChanged?.Invoke(floorRequestStatus);
     }
 
     /// <summary>

@@ -49,9 +49,9 @@ public class BfcpSession : IDisposable
 
     public Task Start()
     {
-        // With no BFCP m-line in the remote description nothing starts. The communication object
-        // exists only after CreateBfcpSdpMediaAnnouncement has run.
-        if (_offerBfcpMediaAnnouncement == null)
+        // With no BFCP m-line in the remote description nothing starts, nor before
+        // CreateBfcpSdpMediaAnnouncement has created the communication object.
+        if (_offerBfcpMediaAnnouncement == null || _bfcpCommunication == null)
         {
             return Task.CompletedTask;
         }
@@ -168,9 +168,12 @@ public class BfcpSession : IDisposable
 
     public void SetDestinationAddress(IPAddress remoteAddress)
     {
-        // Throws if no destination was set, because the remote description carried no usable
-        // address.
-        _bfcpChannel.DestinationEndPoint.Address = remoteAddress;
+        // Nothing to change when no destination was set, because the remote description carried
+        // no BFCP line or no usable address.
+        if (_bfcpChannel.DestinationEndPoint != null)
+        {
+            _bfcpChannel.DestinationEndPoint.Address = remoteAddress;
+        }
     }
 
     private IPEndPoint GetAnnouncementDestination(SDPMediaAnnouncement announcement, IPAddress connectionAddress)

@@ -39,12 +39,15 @@ public class RtxRtpPacket : RTPPacket
 
     /// <summary>
     /// The payload type passed here replaces the RTX one on the parsed header, so the packet reads
-    /// as the original stream.
+    /// as the original stream. A buffer that does not parse as an RTX packet throws.
     /// </summary>
     public RtxRtpPacket(byte[] packet, int originalPayloadTypeType)
     {
         _originalPayloadType = originalPayloadTypeType;
-        TryParse(packet, this, out _);
+        if (!TryParse(packet, this, out _))
+        {
+            throw new ArgumentException("The buffer is not a valid RTX packet.", nameof(packet));
+        }
     }
 
     public RtxRtpPacket(RTPPacket packet, ushort rtxSeqNumber, int rtxPayloadType)

@@ -36,7 +36,7 @@ namespace SIPSorcery.core.BFCP.Channels
             var transactionId = _transactionEngine.GetUniqueTransactionId();
             message.Header.TransactionId = transactionId;
 
-            var bfcpTransaction = new BfcpTransaction(message, this);
+            var bfcpTransaction = new BfcpTransaction(message, this, isRequestTransaction: true);
             _transactionEngine.AddTransaction(bfcpTransaction);
 
             Logger.LogDebug("Bfcp request sent. {bfcpPrimitive}, {transactionId}", message.Header.Primitive, message.Header.TransactionId);
@@ -74,7 +74,9 @@ namespace SIPSorcery.core.BFCP.Channels
         {
             try
             {
-                if(!Equals(DestinationEndPoint, remoteEndPoint))
+                // The sender becomes the destination only when the remote description gave none, so
+                // no other host can take over the session.
+                if(DestinationEndPoint == null)
                 {
                     DestinationEndPoint = remoteEndPoint;
                 }
@@ -82,7 +84,9 @@ namespace SIPSorcery.core.BFCP.Channels
                 Logger.LogDebug("Bfcp message received {localPort}, {remoteEndPoint}, {bfcpPrimitive}, {transactionId}", localPort, remoteEndPoint, message.Header.Primitive, message.Header.TransactionId);
 
                 bool isAck = message.IsAck();
-                if (_transactionEngine.TryGetTransaction(message.Header.TransactionId, out var bfcpTransaction))
+                // A reply (R bit set) belongs to one of our requests, a request to one of our
+                // replies; both sides count ids from one, so the id alone does not tell them apart.
+                if (_transactionEngine.TryGetTransaction(message.Header.TransactionId, message.Header.TransactionResponder, out var bfcpTransaction))
                 {
                     if (isAck)
                     {

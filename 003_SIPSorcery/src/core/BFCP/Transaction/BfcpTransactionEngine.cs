@@ -6,7 +6,7 @@ namespace SIPSorcery.core.BFCP.Transaction;
 
 /// <summary>
 /// Background loop that drives retransmission and removes expired transactions, keyed by
-/// transaction id.
+/// transaction id and whether the transaction is a request of ours or a reply to the peer.
 /// </summary>
 internal class BfcpTransactionEngine : IDisposable
 {
@@ -18,7 +18,7 @@ internal class BfcpTransactionEngine : IDisposable
     private const int TransactionCheckIntervalMs = 50;
 
     private readonly ILogger _logger;
-    private readonly ConcurrentDictionary<int, BfcpTransaction> _transactions = new();
+    private readonly ConcurrentDictionary<(int Id, bool IsRequest), BfcpTransaction> _transactions = new();
     private readonly CancellationTokenSource _cts = new();
     private readonly AutoResetEvent _transactionCome = new(false);
 
@@ -33,18 +33,21 @@ internal class BfcpTransactionEngine : IDisposable
 
     public void AddTransaction(BfcpTransaction transaction)
     {
-        // Keeps the counter at the latest added id, so GetUniqueTransactionId continues from it
-        // rather than from its own count.
-        Interlocked.Exchange(ref _transactionCounter, transaction.Id);
-        // A duplicate id is ignored; the first transaction with that id stays.
-        _transactions.TryAdd(transaction.Id, transaction);
+        // Keeps the counter at the latest id of our own requests, so GetUniqueTransactionId
+        // continues from it; the peer's ids in our replies do not move it.
+        if (transaction.IsRequestTransaction)
+        {
+            Interlocked.Exchange(ref _transactionCounter, transaction.Id);
+        }
+        // A duplicate is ignored; the first transaction with that id and kind stays.
+        _transactions.TryAdd((transaction.Id, transaction.IsRequestTransaction), transaction);
         
         _transactionCome.Set();
     }
 
-    public bool TryGetTransaction(int transactionId, out BfcpTransaction transaction)
+    public bool TryGetTransaction(int transactionId, bool isRequestTransaction, out BfcpTransaction transaction)
     {
-        return _transactions.TryGetValue(transactionId, out transaction);
+        return _transactions.TryGetValue((transactionId, isRequestTransaction), out transaction);
     }
 
     public ushort GetUniqueTransactionId()
@@ -91,7 +94,7 @@ internal class BfcpTransactionEngine : IDisposable
                 // round.
                 foreach (var transaction in _transactions.Values.Where(t=>t.State==BfcpTransactionStateEnum.Expired))
                 {
-                    _transactions.TryRemove(transaction.Id, out _);
+                    _transactions.TryRemove((transaction.Id, transaction.IsRequestTransaction), out _);
                 }
                 await Task.Delay(TransactionCheckIntervalMs, _cts.Token);
             }
