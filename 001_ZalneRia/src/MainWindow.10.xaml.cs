@@ -39,9 +39,11 @@ namespace ZalneRia
                 string portName;
                 try
                 {
-                    // Indexing past the end of GetPortNames throws, and the catch returns; that is
-                    // the only way out of the loop. s.MaxId advances even when a later step fails.
-                    portName = SerialPort.GetPortNames()[s.MaxId++];
+                    // Indexing past the end of GetPortNames throws before s.MaxId advances, and the
+                    // catch returns; that is the only way out of the loop. s.MaxId advances even
+                    // when a later step fails.
+                    portName = SerialPort.GetPortNames()[s.MaxId];
+                    s.MaxId++;
                 }
                 catch { return; }
 

@@ -259,15 +259,15 @@ namespace ZalneRia
                                     {
                                         if (Global.UIM.IsDebug)
                                         {
-                                            Global.WriteLog("DataCheck", $"Check[{J.Key}] 已开启暂停呼叫 -> 已注册 -> 是否正在通话{J.Value.SC.IsCallActive}");
+                                            Global.WriteLog("DataCheck", $"Check[{J.Key}] 已开启暂停呼叫 -> 已注册 -> 是否正在通话{J.Value.SC?.IsCallActive}");
                                         }
-                                        while (J.Value.SC.IsCallActive)
+                                        while (J.Value.SC?.IsCallActive == true)
                                         {
                                             Thread.Sleep(100);
                                         }
                                         if (Global.UIM.IsDebug)
                                         {
-                                            Global.WriteLog("DataCheck", $"Check[{J.Key}] 已开启暂停呼叫 -> 已注册 -> 是否正在通话{J.Value.SC.IsCallActive}"
+                                            Global.WriteLog("DataCheck", $"Check[{J.Key}] 已开启暂停呼叫 -> 已注册 -> 是否正在通话{J.Value.SC?.IsCallActive}"
                                                 + $" -> 移除注册");
                                         }
                                         MainCore.RemoveAccount(J.Value.SC);
@@ -486,8 +486,12 @@ namespace ZalneRia
                 ServerName = "ZALNERIA-API-SERVER"
             };
 
-            httpServer.Map("/api/msg/send", (string imei, string phone, string msg) =>
+            httpServer.Map("/api/msg/send", (string key, string imei, string phone, string msg) =>
             {
+                if (string.IsNullOrEmpty(Global.UIM.SC.HttpApiKey) || key != Global.UIM.SC.HttpApiKey)
+                {
+                    return new ApiResult { Code = -1, Message = "接口密钥错误" };
+                }
                 if (string.IsNullOrWhiteSpace(imei))
                 {
                     return new ApiResult { Code = -1, Message = "IMEI不能为空" };

@@ -542,6 +542,7 @@ public partial class MainWindow : HandyControl.Controls.Window
             Thread.CurrentThread.Name = $"Socket消息发送";
             while (!NeedSendSocketQueue.IsCompleted)
             {
+                string res = null;
                 try
                 {
                     if (!Global.IsAuthed)
@@ -549,7 +550,7 @@ public partial class MainWindow : HandyControl.Controls.Window
                         Thread.Sleep(1000);
                         continue;
                     }
-                    string res = NeedSendSocketQueue.Take();
+                    res = NeedSendSocketQueue.Take();
                     if (!string.IsNullOrWhiteSpace(res))
                     {
                         ZalneRiaComm.WorkEntity.SocketData T = JsonConvert.DeserializeObject<ZalneRiaComm.WorkEntity.SocketData>(res);
@@ -559,6 +560,12 @@ public partial class MainWindow : HandyControl.Controls.Window
                 catch (Exception e)
                 {
                     Global.WriteLog("Socket发送", "消息发送失败：" + e.ToString(), null);
+                    // 发送失败的消息放回队列，稍后重发
+                    if (!string.IsNullOrWhiteSpace(res))
+                    {
+                        NeedSendSocketQueue.Add(res);
+                        Thread.Sleep(1000);
+                    }
                 }
             }
         }, TaskCreationOptions.LongRunning);
@@ -847,7 +854,7 @@ public partial class MainWindow : HandyControl.Controls.Window
                     CCVD.SC.OnDeviceOffline -= OnDeviceOffline;
                     CCVD.SC.OnDeviceOffline += OnDeviceOffline;
                 }
-                if (CCVD.SC.Account != null)
+                if (CCVD.SC?.Account != null)
                 {
                     CCVD.SC.Account.RegistrationSuccessful += (SipUrl, SipResponse) =>
                     {

@@ -289,19 +289,22 @@ namespace ZalneRia
                                     $"正在通话：主叫[{Caller}] 被叫[{Callee}] 类型[{Client.DT}]", Brushes.Green);
                                 CCVD.Device.Status = "通话中";
                                 // Background ticker that refreshes the talk-time display every 200
-                                // ms until the CDR or its AnswerTime is cleared on disconnect.
+                                // ms until this call's CDR or its AnswerTime is cleared on
+                                // disconnect; a later call's status is left alone.
+                                var talkCdr = CCVD.Cdr;
                                 Task.Run(() =>
                                 {
-                                    while (CCVD.Cdr != null && CCVD.Cdr.AnswerTime != null)
+                                    while (CCVD.Cdr == talkCdr && talkCdr?.AnswerTime is DateTimeOffset answerTime)
                                     {
                                         CCVD.Device.Status = "通话中 [ " +
                                                              (DateTimeOffset.UtcNow
                                                                   .AddSeconds(Global.DateTimeZoneOffset) -
-                                                              CCVD.Cdr.AnswerTime.Value).ToString("h\\:mm\\:ss") + " ]";
+                                                              answerTime).ToString("h\\:mm\\:ss") + " ]";
                                         Thread.Sleep(200);
                                     }
 
-                                    CCVD.Device.Status = "已挂断";
+                                    if (CCVD.Cdr == null || CCVD.Cdr == talkCdr)
+                                        CCVD.Device.Status = "已挂断";
                                 });
                                 if (!string.IsNullOrEmpty(CCVD.Port) && PortDIC.ContainsKey(CCVD.Port))
                                 {

@@ -73,20 +73,20 @@ namespace ZalneRia
                     DefaultResult = System.Windows.MessageBoxResult.OK
                 }) == MessageBoxResult.OK)
                 {
-                    // Runs off the UI thread. One failure stops the loop, so the devices after the
-                    // one that failed are not switched, even though the log lists them all.
+                    // Runs off the UI thread. A failure is logged for its device and the others are
+                    // still switched.
                     _ = Task.Run(() =>
                     {
-                        try
+                        foreach (var imei in Imeis)
                         {
-                            foreach (var imei in Imeis)
+                            try
                             {
                                 SetDebug(imei, true);
                             }
-                        }
-                        catch (Exception ex)
-                        {
-                            Global.WriteLog("打开以下部分设备调试功能失败", string.Join(Environment.NewLine, Imeis) + Environment.NewLine + ex.ToString(), Brushes.Red);
+                            catch (Exception ex)
+                            {
+                                Global.WriteLog("打开以下部分设备调试功能失败", imei + Environment.NewLine + ex.ToString(), Brushes.Red);
+                            }
                         }
                     });
                 }
@@ -221,10 +221,9 @@ namespace ZalneRia
                             Global.WriteLog("Device:" + item.IMEI + " Run Script", "R -> " + SendRes.Item2 + Environment.NewLine, null);
                         else
                             Global.WriteLog("Device:" + item.IMEI + " Run Script", "R -> 执行失败!" + Environment.NewLine, null);
-                        // Runs even when the send failed, so a failed result whose Item2 is not
-                        // DeviceData JSON throws here and ends up in the outer catch for the whole
-                        // batch.
-                        SendCommand(ZalneRiaComm.Enums.CmdDataType.SendCommandResult, (ZalneRiaComm.Enums.DeviceManageCmdType.DeviceCMDResult, (item.IMEI, CT, Cmd, JsonConvert.DeserializeObject<ZalneRia.Entitys.DeviceData>(SendRes.Item2).Data)));
+                        // Runs even when the send failed; a failed send reports "执行失败" as its
+                        // result instead of device data.
+                        SendCommand(ZalneRiaComm.Enums.CmdDataType.SendCommandResult, (ZalneRiaComm.Enums.DeviceManageCmdType.DeviceCMDResult, (item.IMEI, CT, Cmd, SendRes.Item1 ? JsonConvert.DeserializeObject<ZalneRia.Entitys.DeviceData>(SendRes.Item2).Data : "执行失败")));
                     }
                     else
                     {

@@ -280,9 +280,9 @@ namespace ZalneRia
                                                             SendDataAndNoResult(hitem.SP, hitem.Device.IMEI, CommandType.Reboot, null);
                                                             DeleteDevice(hitem);
                                                         }
-                                                        // This leaves the endpoint loop. The check below
-                                                        // then finds empty names and counts the run as a
-                                                        // failed attempt.
+                                                        // This leaves the endpoint loop. The counter of this
+                                                        // port is gone, so the run is not counted as a
+                                                        // failed attempt; the defaults are still restored.
                                                         break;
                                                     }
                                                     else if (_item.DataFlow == NAudio.CoreAudioApi.DataFlow.Capture)
@@ -328,7 +328,7 @@ namespace ZalneRia
                                                 // DeviceConnectInfo query on the quick path.
                                                 SendDataAndWaitResult(item.SP, CommandType.Setup, new SetupData { ST = SetupType.Update, Key = "DeviceConnectInfo", Value = new Setup_DeviceConnectInfo { LastComPort = item.Port, LastMicDevice = item.InDevice.ID, LastAudioDevice = item.OutDevice.ID } }, true);
                                             }
-                                            else
+                                            else if (CheckingAudioCommPortNameDIC.ContainsKey(item.Port))
                                             {
                                                 CheckingAudioCommPortNameDIC[item.Port]++;
                                                 item.Device.Status = $"第{(CheckingAudioCommPortNameDIC.ContainsKey(item.Port) && CheckingAudioCommPortNameDIC[item.Port] > 0 ? (object)CheckingAudioCommPortNameDIC[item.Port] : "")}次普通识别：NO";

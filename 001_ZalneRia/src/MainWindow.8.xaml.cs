@@ -55,6 +55,7 @@ namespace ZalneRia
                     {
                         if (Global.CWS.State == WebSocketState.Connecting || Global.CWS.State == WebSocketState.Open)
                             await Global.CWS.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+                        Global.CWS.Dispose();
                     }
                     Global.CWS = new ClientWebSocket();
                     var timestamp = StringHelper.GetUnixTimestamp().ToString();
@@ -72,8 +73,8 @@ namespace ZalneRia
                     {
                         Global.UIM.DeviceDT.WsStatus = true;
                         Global.WriteLog("Socket", "已连接");
-                        // Each receive is decoded on its own, using only result.Count bytes of
-                        // this 32 KB buffer.
+                        // Each receive fills this 32 KB buffer; a text message is gathered until its
+                        // last frame before it is decoded.
                         byte[] rec = new byte[1024 * 32];
                         var result = await Global.CWS.ReceiveAsync(new ArraySegment<byte>(rec), CancellationToken.None);
                         // The loop runs until the server sends a close frame, or until the state
@@ -84,7 +85,13 @@ namespace ZalneRia
                             {
                                 if (result.MessageType == WebSocketMessageType.Text)
                                 {
-                                    var msg = Encoding.UTF8.GetString(rec, 0, result.Count);
+                                    var msgBytes = new List<byte>(rec.Take(result.Count));
+                                    while (!result.EndOfMessage)
+                                    {
+                                        result = await Global.CWS.ReceiveAsync(new ArraySegment<byte>(rec), CancellationToken.None);
+                                        msgBytes.AddRange(rec.Take(result.Count));
+                                    }
+                                    var msg = Encoding.UTF8.GetString(msgBytes.ToArray());
                                     try
                                     {
                                         var socketData = JsonConvert.DeserializeObject<SocketData>(msg);
@@ -244,8 +251,9 @@ namespace ZalneRia
                                                                         }
                                                                     }
                                                                 }
-                                                                catch (Exception)
+                                                                catch (Exception ex)
                                                                 {
+                                                                    Global.WriteLog("[云管理][设备]", $"设备配置信息修改失败：{ex.Message}");
                                                                 }
                                                             });
                                                         }
@@ -455,9 +463,9 @@ namespace ZalneRia
                                                                     {
                                                                         // Files up to 1 MiB go as one binary message; larger
                                                                         // files are split into two. For example, a
-                                                                        // 3,000,000-byte file goes as two 1,500,000-byte
-                                                                        // messages. The one-second delay comes before any
-                                                                        // data is sent.
+                                                                        // 3,000,001-byte file goes as a 1,500,001-byte and a
+                                                                        // 1,500,000-byte message. The one-second delay comes
+                                                                        // before any data is sent.
                                                                         Task[] tasks = new Task[1] { Task.Delay(1000) };
                                                                         if (fs.Length > 1024 * 1024)
                                                                             tasks = new Task[2] { Task.Delay(1000), Task.Delay(1000) };
@@ -465,27 +473,28 @@ namespace ZalneRia
                                                                         var l = fs.Length / (tasks.Length * 1.0);
                                                                         foreach (var task in tasks)
                                                                         {
-                                                                            var buf = new byte[(int)l];
-                                                                            var rt = fs.Read(buf, 0, buf.Length);
+                                                                            var buf = new byte[(int)Math.Ceiling(l)];
+                                                                            var rt = fs.ReadAtLeast(buf, buf.Length, false);
 
-                                                                            // Sends are not awaited, so the parts are handed to
-                                                                            // the socket back to back.
-                                                                            _ = Global.CWS.SendAsync(new ArraySegment<byte>(buf), WebSocketMessageType.Binary, true, CancellationToken.None);
+                                                                            // Each part is sent after the one before it has gone,
+                                                                            // as the socket takes one send at a time.
+                                                                            await Global.CWS.SendAsync(new ArraySegment<byte>(buf, 0, rt), WebSocketMessageType.Binary, true, CancellationToken.None);
                                                                         }
                                                                     }
 
                                                                     // An empty binary message after the parts marks the
                                                                     // end of the file for the receiver.
-                                                                    _ = Global.CWS.SendAsync(new ArraySegment<byte>(new byte[1024 * 1024 * 2], 0, 0), WebSocketMessageType.Binary, true, CancellationToken.None);
+                                                                    await Global.CWS.SendAsync(new ArraySegment<byte>(new byte[1024 * 1024 * 2], 0, 0), WebSocketMessageType.Binary, true, CancellationToken.None);
                                                                     Thread.Sleep(100);
                                                                     break;
                                                                 }
                                                                 catch (Exception ex)
                                                                 {
                                                                     Debug.WriteLine("ws " + ex.Message);
-                                                                    // Any error, such as the file being locked, restarts
-                                                                    // the whole send. The loop has no limit on retries.
-                                                                    continue;
+                                                                    // Any error, such as the file being missing or locked,
+                                                                    // ends the send; a restart would send parts twice.
+                                                                    Global.WriteLog("[云管理][日志]", $"发送日志文件失败 {_dir} {ex.Message}");
+                                                                    break;
                                                                 }
                                                             }
                                                         });

@@ -237,7 +237,7 @@ break;
 else if (callData.DT == DirectionType.呼入)
 {
 //设备已摘机，接受SIP电话
-Global.WriteLog($"Device {dd.IMEI} Device Answered", $"Phone[{callData.Phone}] DT[{CallDeviceDIC[dd.IMEI!].SC!.DT}] Callee[{CallDeviceDIC[dd.IMEI!].Cdr?.Callee}]!");
+Global.WriteLog($"Device {dd.IMEI} Device Answered", $"Phone[{callData.Phone}] DT[{CallDeviceDIC[dd.IMEI!].SC?.DT}] Callee[{CallDeviceDIC[dd.IMEI!].Cdr?.Callee}]!");
 // SIP Answer is sent only if the session isn't already CONFIRMED, so a duplicate answer event is
 // ignored.
 if (CallDeviceDIC.ContainsKey(dd.IMEI!) && CallDeviceDIC[dd.IMEI!].SC != null && CallDeviceDIC[dd.IMEI!].SC!.LastCallStatus != SipCallStatus.CONFIRMED)

@@ -25,10 +25,10 @@ namespace ZalneRia.Entitys
         [JsonIgnore]
         public ObjectId Id { get; set; }
         /// <summary>
-        /// Read-only and derived from Id, so it is never persisted on its own and shows the empty
-        /// ObjectId's text until a database id is assigned.
+        /// Read-only and derived from Id, so it is never persisted on its own and is empty until a
+        /// database id is assigned.
         /// </summary>
-        public string ID { get { return Id.ToString(); } }
+        public string ID { get { return Id?.ToString() ?? ""; } }
         /// <summary>
         /// 状态
         /// </summary>

@@ -45,6 +45,10 @@ namespace ZalneRia.Entitys
         /// </summary>
         int httpPort = 80;
         /// <summary>
+        /// 本地HTTP接口的密钥，请求须带相同的 key；为空时拒绝所有请求
+        /// </summary>
+        string httpApiKey = "";
+        /// <summary>
         /// RTP起始端口
         /// </summary>
         int rtpStartPort = 6000;
@@ -131,6 +135,7 @@ namespace ZalneRia.Entitys
         public int RinningType { get => rinningType; set { rinningType = value; OnPropertyChanged(nameof(RinningType)); } }
         public int CodecNegotiateMode { get => negotiate; set { negotiate = value; OnPropertyChanged(nameof(CodecNegotiateMode)); } }
         public int HttpPort { get => httpPort; set { httpPort = value; OnPropertyChanged(nameof(HttpPort)); } }
+        public string HttpApiKey { get => httpApiKey; set { httpApiKey = value; OnPropertyChanged(nameof(HttpApiKey)); } }
         /// <summary>
         /// The RTP range defaults to 6000 to 60000; nothing here checks that start is below end or
         /// that either lies within 1 to 65535.
@@ -149,10 +154,7 @@ namespace ZalneRia.Entitys
         /// </summary>
         public float Windows7MicVolume { get => windows7MicVolume; set { windows7MicVolume = value; OnPropertyChanged(nameof(Windows7MicVolume)); } }
         public int DeviceCallOutInterval { get => deviceCallOutInterval; set { deviceCallOutInterval = value; OnPropertyChanged(nameof(DeviceCallOutInterval)); } }
-        /// <summary>
-        /// Does not raise PropertyChanged, so bound controls will not see code-side changes.
-        /// </summary>
-        public int CallInCaller { get => callInCaller; set { callInCaller = value; } }
+        public int CallInCaller { get => callInCaller; set { callInCaller = value; OnPropertyChanged(nameof(CallInCaller)); } }
         public int CompressAudioCode { get => compressAudioCode; set { compressAudioCode = value; OnPropertyChanged(nameof(CompressAudioCode)); } }
         public bool MediaInterruptedHangupCall { get => mediaInterruptedHangupCall; set { mediaInterruptedHangupCall = value; OnPropertyChanged(nameof(MediaInterruptedHangupCall)); } }
         public DeviceWorkMode WorkMode { get => workMode; set { workMode = value; OnPropertyChanged(nameof(WorkMode)); } }

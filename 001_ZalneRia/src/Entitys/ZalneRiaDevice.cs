@@ -203,14 +203,11 @@ namespace ZalneRia.Entitys
         [ExcelFormat("yyyy-MM-dd HH:mm:ss")]
         public DateTimeOffset? LastCallTime { get => lastCallTime; 
             set { lastCallTime = value; OnPropertyChanged(nameof(LastCallTime)); } }
-        /// <summary>
-        /// The setter raises no PropertyChanged, so bound views won't refresh when it changes.
-        /// </summary>
         private int todayMin;
         [ExcelColumnName("今日分钟数")]
         [ExcelColumnWidth(15)]
         [DisplayName("今日分钟")]
-        public int TodayMin { get => todayMin; set { todayMin = value; } }
+        public int TodayMin { get => todayMin; set { todayMin = value; OnPropertyChanged(nameof(TodayMin)); } }
         /// <summary>
         /// Minutes used in the month held by UsedMinTime.
         /// </summary>

@@ -40,6 +40,11 @@ namespace ZalneRia.SIP
         public DateTimeOffset StartedTime { get; set; }
 
         /// <summary>
+        /// Dispose 后为 true，超时检测线程随之结束
+        /// </summary>
+        private volatile bool IsDisposed;
+
+        /// <summary>
         /// SIP 通话核心初始化
         /// </summary>
         public Core()
@@ -65,14 +70,14 @@ namespace ZalneRia.SIP
 
         /// <summary>
         /// Every 5 seconds after the previous pass ends, runs one timeout pass on its own thread
-        /// and waits at most about 40 seconds for it.
+        /// and waits at most about 40 seconds for it, until the Core is disposed.
         /// </summary>
         private void StartCheckThread()
         {
             Task.Factory.StartNew(() =>
             {
                 System.Threading.Thread.CurrentThread.Name = " SIP超时检测";
-                while (true)
+                while (!IsDisposed)
                 {
                     //超时自动检测,会影响接听
                     System.Threading.Thread taskThread = new System.Threading.Thread((o) =>
@@ -184,9 +189,9 @@ namespace ZalneRia.SIP
                 SIPTransportManager sipTransportManager = new SIPTransportManager();
                 sipTransportManager.IncomingCall += SIPCallIncoming;
                 // Blocks until the transport is bound; the manager may bind a different port than
-                // the one asked for, so callers check its Port.
+                // the one asked for, so callers check its Port, and it is stored under that port.
                 sipTransportManager.InitialiseSIP(Port).Wait();
-                STDIC.TryAdd(Port, sipTransportManager);
+                STDIC.TryAdd(sipTransportManager.Port, sipTransportManager);
                 return sipTransportManager;
             }
         }
@@ -265,9 +270,9 @@ namespace ZalneRia.SIP
             }
             if (cd.SC?.Account != null)
             {
-                // Also removes the entry under the device's current client's user name, which may
-                // differ from the configured account.
-                _sipClients.Remove(cd.SC.UserName);
+                // Also removes and stops the device's current client, whose user name may differ
+                // from the configured account.
+                RemoveAccount(cd.SC);
             }
             return AddSIPClient(cd, IsUseServerExpire, ExpireSec);
         }
@@ -375,12 +380,14 @@ namespace ZalneRia.SIP
                 }
                 _sipClients.Clear();
             }
-            // Transports are shut down but left in the shared STDIC, which every Core instance
-            // uses.
+            // Transports are shut down and taken out of the shared STDIC, so a later GetManager
+            // binds a new one.
+            IsDisposed = true;
             foreach (var st in STDIC)
             {
                 st.Value.Shutdown();
             }
+            STDIC.Clear();
             PortDeviceDIC.Clear();
             GC.SuppressFinalize(this);
         }

@@ -27,10 +27,11 @@ namespace ZalneRia.Tools
             {
                 try
                 {
-                    ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2",
+                    using ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2",
                    "SELECT * FROM Win32_PnPEntity");
                     Regex regex = new Regex(@"\(COM\d+\)");
-                    foreach (var s in searcher.Get())
+                    using var found = searcher.Get();
+                    foreach (var s in found)
                     {
                         // Only captions naming a COM port, such as "USB-SERIAL CH340 (COM3)", are
                         // kept.
