@@ -4,7 +4,7 @@ using System.Net.Http.Json;
 using ZalneRia.Tools;
 
 
-namespace ZalneRia.Entitys.ThridApiData
+namespace ZalneRia.Entitys.ThirdApiData
 {
     /// <summary>
     /// SIP account returned by the outside platform; the lowercase names match its JSON fields.

@@ -11,7 +11,7 @@ using System.Windows.Media;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ZalneRia.Entitys;
-using ZalneRia.Entitys.ThridApiData;
+using ZalneRia.Entitys.ThirdApiData;
 using ZalneRia.Enums;
 using ZalneRia.Tools;
 using ZalneRiaComm.Entitys;
