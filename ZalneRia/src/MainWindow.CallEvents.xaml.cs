@@ -41,7 +41,7 @@ namespace ZalneRia
         /// <summary>
         /// Finished call records wait here. Entries are added on DISCONNECTED.
         /// </summary>
-        private ConcurrentQueue<CDR> CdrQueen = new();
+        private ConcurrentQueue<CDR> CdrQueue = new();
 
 
         /// <summary>
@@ -401,23 +401,23 @@ namespace ZalneRia
                                         CCVD.Cdr.EndTime =
                                             DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset)
                                                 .AddSeconds(0.5);
-                                        var callSecond1 = 0;
-                                        var callSecond2 = 0;
+                                        var talkSeconds = 0;
+                                        var ringSeconds = 0;
                                         if (CCVD.Cdr.AnswerTime != null)
                                         {
                                             // AnswerTime is present, so ring time runs from
                                             // StartTime to answer and talk time runs from answer
                                             // to EndTime.
-                                            callSecond2 = (int)(CCVD.Cdr.AnswerTime -
+                                            ringSeconds = (int)(CCVD.Cdr.AnswerTime -
                                                                 CCVD.Cdr.StartTime).Value.TotalSeconds;
-                                            callSecond1 =
+                                            talkSeconds =
                                                 (int)(CCVD.Cdr.EndTime - CCVD.Cdr.AnswerTime).Value.TotalSeconds;
                                         }
                                         else
                                         {
                                             // The call was never answered, so the whole span
                                             // counts as ring time and talk time stays 0.
-                                            callSecond2 =
+                                            ringSeconds =
                                                 (int)(CCVD.Cdr.EndTime - CCVD.Cdr.StartTime).TotalSeconds;
                                         }
 
@@ -428,7 +428,7 @@ namespace ZalneRia
                                             // Only answered calls with a positive talk time are
                                             // billed and counted as answered. Unanswered inbound
                                             // calls still raise CallCount, so they lower AnsRate.
-                                            if (callSecond1 > 0)
+                                            if (talkSeconds > 0)
                                             {
                                                 // Rounds talk time up to billed minutes. One extra
                                                 // second is added first, or three when the remainder
@@ -437,17 +437,17 @@ namespace ZalneRia
                                                 // Example: 118 s becomes 121 s and bills 3 minutes,
                                                 // 59 s becomes 62 s and bills 2 minutes, and 30 s
                                                 // becomes 31 s and bills 1 minute.
-                                                if (callSecond1 % 60 > 57)
-                                                    callSecond1 += 3;
+                                                if (talkSeconds % 60 > 57)
+                                                    talkSeconds += 3;
                                                 else
-                                                    callSecond1++;
+                                                    talkSeconds++;
                                                 // Ceiling division. An exact multiple of 60 bills
                                                 // whole minutes, and any remainder adds one more
                                                 // minute. Example: 120 s bills 2 minutes and 121 s
                                                 // bills 3.
-                                                callMinute = callSecond1 % 60 == 0
-                                                    ? callSecond1 / 60
-                                                    : callSecond1 / 60 + 1;
+                                                callMinute = talkSeconds % 60 == 0
+                                                    ? talkSeconds / 60
+                                                    : talkSeconds / 60 + 1;
                                                 CCVD.Device.AnsCount++;
                                             }
 
@@ -457,8 +457,8 @@ namespace ZalneRia
                                             CheckDeviceUsedMin(CCVD,
                                                 DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset));
                                             CCVD.Device.TodayMin += callMinute;
-                                            CCVD.Device.TimeLen = callSecond1;
-                                            CCVD.Device.SumTimeLen += callSecond1;
+                                            CCVD.Device.TimeLen = talkSeconds;
+                                            CCVD.Device.SumTimeLen += talkSeconds;
                                             CCVD.Device.UsedMin += callMinute;
                                             // CallCount was incremented above, so it is at least 1
                                             // here and the division cannot be by zero.
@@ -468,13 +468,13 @@ namespace ZalneRia
                                                 DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset);
                                             CCVD.Device.UpdateTime = CCVD.Device.UsedMinTime.Value;
                                             Global.WriteLog($"CallStateChange[{CCVD.Device.IMEI}]",
-                                                $"已挂断：主叫[{Caller}] 被叫[{Callee}] 类型[{Client.DT}] 状态[{(lastCallStatus == SipCallStatus.CONFIRMED ? "已接通" : "未接通")}] 振铃时长[{callSecond2}] 通话时长[{callSecond1}]",
+                                                $"已挂断：主叫[{Caller}] 被叫[{Callee}] 类型[{Client.DT}] 状态[{(lastCallStatus == SipCallStatus.CONFIRMED ? "已接通" : "未接通")}] 振铃时长[{ringSeconds}] 通话时长[{talkSeconds}]",
                                                 Brushes.Green);
                                         }
                                         else
                                         {
                                             Global.WriteLog($"CallStateChange[{CCVD.Device.IMEI}]",
-                                                $"已挂断：主叫[{Caller}] 被叫[{Callee}] 类型[{Client.DT}] 状态[{(lastCallStatus == SipCallStatus.CONFIRMED ? "已接通" : "未接通")}] 振铃时长[{callSecond2}] 通话时长[{callSecond1}]",
+                                                $"已挂断：主叫[{Caller}] 被叫[{Callee}] 类型[{Client.DT}] 状态[{(lastCallStatus == SipCallStatus.CONFIRMED ? "已接通" : "未接通")}] 振铃时长[{ringSeconds}] 通话时长[{talkSeconds}]",
                                                 Brushes.Green);
                                         }
 
@@ -482,8 +482,8 @@ namespace ZalneRia
                                         // Ring time over two seconds is reduced by one second.
                                         // Example: a ring time of 7 s is stored as 6 s, while 2 s
                                         // stays 2 s.
-                                        CCVD.Cdr.RingSec = callSecond2 > 2 ? callSecond2 - 1 : callSecond2;
-                                        CCVD.Cdr.AnswerSec = callSecond1;
+                                        CCVD.Cdr.RingSec = ringSeconds > 2 ? ringSeconds - 1 : ringSeconds;
+                                        CCVD.Cdr.AnswerSec = talkSeconds;
                                         CCVD.Cdr.Caller = Caller;
                                         CCVD.Cdr.Callee = Callee;
                                         if (string.IsNullOrEmpty(CCVD.Cdr.Status))
@@ -493,7 +493,7 @@ namespace ZalneRia
                                         // The record is queued before CCVD.Cdr is cleared below.
                                         // Clearing it also ends the talk-time ticker task started
                                         // on CONFIRMED.
-                                        CdrQueen.Enqueue(CCVD.Cdr);
+                                        CdrQueue.Enqueue(CCVD.Cdr);
                                         try
                                         {
                                             DbHelper.SaveData(CCVD.Cdr);
@@ -506,7 +506,7 @@ namespace ZalneRia
                                         // For answered calls with under 5 s of talk, the recording
                                         // stream entry is dropped after 2 s so the recording stops
                                         // in the meantime.
-                                        if (cdr.IsAnswered && callSecond1 < 5 && Client.WAEP != null)
+                                        if (cdr.IsAnswered && talkSeconds < 5 && Client.WAEP != null)
                                         {
                                             var uuid = Client.WAEP.uuid;
                                             Task.Delay(2000).ContinueWith(t =>

@@ -70,11 +70,11 @@ public partial class MainWindow : HandyControl.Controls.Window
                     StringBuilder SB = new StringBuilder();
                     while (true)
                     {
-                        if (Count++ >= 100 || !Global.LogQueue.TryDequeue(out System.Collections.Generic.KeyValuePair<SolidColorBrush, string> var))
+                        if (Count++ >= 100 || !Global.LogQueue.TryDequeue(out System.Collections.Generic.KeyValuePair<SolidColorBrush, string> log))
                         {
                             break;
                         }
-                        SB.Append(var.Value);
+                        SB.Append(log.Value);
                     }
                     if (SB.Length > 0)
                     {
@@ -114,46 +114,46 @@ public partial class MainWindow : HandyControl.Controls.Window
                     {
                         continue;
                     }
-                    List<ReportItem> ReportItem = new List<ReportItem>();
-                    foreach (System.Collections.Generic.KeyValuePair<string, CallDevice> var in CallDeviceDIC)
+                    List<ReportItem> ReportItems = new List<ReportItem>();
+                    foreach (System.Collections.Generic.KeyValuePair<string, CallDevice> kv in CallDeviceDIC)
                     {
                         try
                         {
                             var item = new ReportItem()
                             {
-                                IMEI = var.Value.Device.IMEI,
-                                CCID = var.Value.Device.ICCID,
-                                ICCID = var.Value.Device.ICCID,
+                                IMEI = kv.Value.Device.IMEI,
+                                CCID = kv.Value.Device.ICCID,
+                                ICCID = kv.Value.Device.ICCID,
                                 SimId = Global.UIM.Sim.SimId,
-                                UsedMin = var.Value.Device.UsedMin,
-                                MaxMin = var.Value.Device.MaxMin,
-                                TimeLen = var.Value.Device.TimeLen,
-                                SumTimeLen = var.Value.Device.SumTimeLen,
-                                Sim = var.Value.Device.Sim,
-                                Rssi = var.Value.Device.Rssi,
-                                SipAccount = var.Value.Device.SipAccount,
-                                IsRegstered = var.Value.Device.IsRegstered,
-                                Status = var.Value.Device.Status,
-                                Sip403Count = var.Value.Device.Sip403Count,
-                                SipTimeoutCount = var.Value.Device.SipTimeoutCount,
-                                IsInstallDriver = var.Value.Device.IsInstallDriver,
-                                UsedClientAudioLen = var.Value.Device.UsedClientAudioLen,
-                                IsGetLocalIp = var.Value.Device.IsGetLocalIp,
-                                Lat = var.Value.Device.Lat,
-                                Lng = var.Value.Device.Lng,
-                                TodayMin = var.Value.Device.TodayMin,
-                                YesterdayMin = var.Value.Device.YesterdayMin
+                                UsedMin = kv.Value.Device.UsedMin,
+                                MaxMin = kv.Value.Device.MaxMin,
+                                TimeLen = kv.Value.Device.TimeLen,
+                                SumTimeLen = kv.Value.Device.SumTimeLen,
+                                Sim = kv.Value.Device.Sim,
+                                Rssi = kv.Value.Device.Rssi,
+                                SipAccount = kv.Value.Device.SipAccount,
+                                IsRegstered = kv.Value.Device.IsRegstered,
+                                Status = kv.Value.Device.Status,
+                                Sip403Count = kv.Value.Device.Sip403Count,
+                                SipTimeoutCount = kv.Value.Device.SipTimeoutCount,
+                                IsInstallDriver = kv.Value.Device.IsInstallDriver,
+                                UsedClientAudioLen = kv.Value.Device.UsedClientAudioLen,
+                                IsGetLocalIp = kv.Value.Device.IsGetLocalIp,
+                                Lat = kv.Value.Device.Lat,
+                                Lng = kv.Value.Device.Lng,
+                                TodayMin = kv.Value.Device.TodayMin,
+                                YesterdayMin = kv.Value.Device.YesterdayMin
                             };
-                            ReportItem.Add(item);
+                            ReportItems.Add(item);
                         }
                         catch (Exception ex)
                         {
-                            Global.WriteLog($"设备上报[{var.Key}]", "获取上报数据失败：" + ex.Message, null);
+                            Global.WriteLog($"设备上报[{kv.Key}]", "获取上报数据失败：" + ex.Message, null);
                         }
                     }
-                    if (ReportItem.Count > 0)
+                    if (ReportItems.Count > 0)
                     {
-                        if (!SendCommand(CmdDataType.DeviceInfo, await CompressClass.CompressAsync(JsonConvert.SerializeObject(ReportItem))))
+                        if (!SendCommand(CmdDataType.DeviceInfo, await CompressClass.CompressAsync(JsonConvert.SerializeObject(ReportItems))))
                         {
                             Global.WriteLog("设备上报", "上报数据失败", null);
                             await Task.Delay(1000 * 5);
@@ -246,9 +246,9 @@ public partial class MainWindow : HandyControl.Controls.Window
                             case CmdDataType.DeviceManageCommand:
                                 try
                                 {
-                                    var JObject = Newtonsoft.Json.Linq.JObject.Parse(Data.ToString());
-                                    DeviceManageCmdType dmct = JObject["Cmd"].ToObject<DeviceManageCmdType>();
-                                    string CmdData = JObject["Data"]?.ToString();
+                                    var json = Newtonsoft.Json.Linq.JObject.Parse(Data.ToString());
+                                    DeviceManageCmdType dmct = json["Cmd"].ToObject<DeviceManageCmdType>();
+                                    string CmdData = json["Data"]?.ToString();
                                     ProcessCloudCmd(dmct, CmdData);
                                 }
                                 catch (Exception er)
@@ -466,25 +466,25 @@ public partial class MainWindow : HandyControl.Controls.Window
                 }
                 try
                 {
-                    List<ZalneRiaComm.Entitys.MsgInBox> InQueen = new List<ZalneRiaComm.Entitys.MsgInBox>();
-                    List<ZalneRiaComm.Entitys.MsgOutBox> OutQueen = new List<ZalneRiaComm.Entitys.MsgOutBox>();
+                    List<ZalneRiaComm.Entitys.MsgInBox> InQueue = new List<ZalneRiaComm.Entitys.MsgInBox>();
+                    List<ZalneRiaComm.Entitys.MsgOutBox> OutQueue = new List<ZalneRiaComm.Entitys.MsgOutBox>();
                     List<CDR> CdrList = new List<CDR>();
                     int Count = 0;
                     while (true)
                     {
-                        if (Count++ >= 100 || !MainWindow.MsgInQueen.TryDequeue(out ZalneRiaComm.Entitys.MsgInBox var))
+                        if (Count++ >= 100 || !MainWindow.MsgInQueue.TryDequeue(out ZalneRiaComm.Entitys.MsgInBox msg))
                         {
                             break;
                         }
-                        InQueen.Add(var);
+                        InQueue.Add(msg);
                     }
-                    if (InQueen.Count > 0)
+                    if (InQueue.Count > 0)
                     {
-                        if (!SendCommand(CmdDataType.MsgIn, CommTools.CompressClass.Compress(JsonConvert.SerializeObject(InQueen))))
+                        if (!SendCommand(CmdDataType.MsgIn, CommTools.CompressClass.Compress(JsonConvert.SerializeObject(InQueue))))
                         {
-                            foreach (ZalneRiaComm.Entitys.MsgInBox DataItem in InQueen)
+                            foreach (ZalneRiaComm.Entitys.MsgInBox DataItem in InQueue)
                             {
-                                MainWindow.MsgInQueen.Enqueue(DataItem);
+                                MainWindow.MsgInQueue.Enqueue(DataItem);
                             }
                         }
                     }
@@ -492,19 +492,19 @@ public partial class MainWindow : HandyControl.Controls.Window
                     Count = 0;
                     while (true)
                     {
-                        if (Count++ >= 100 || !MainWindow.MsgOutQueen.TryDequeue(out ZalneRiaComm.Entitys.MsgOutBox var))
+                        if (Count++ >= 100 || !MainWindow.MsgOutQueue.TryDequeue(out ZalneRiaComm.Entitys.MsgOutBox msg))
                         {
                             break;
                         }
-                        OutQueen.Add(var);
+                        OutQueue.Add(msg);
                     }
-                    if (OutQueen.Count > 0)
+                    if (OutQueue.Count > 0)
                     {
-                        if (!SendCommand(CmdDataType.MsgOut, CommTools.CompressClass.Compress(JsonConvert.SerializeObject(OutQueen))))
+                        if (!SendCommand(CmdDataType.MsgOut, CommTools.CompressClass.Compress(JsonConvert.SerializeObject(OutQueue))))
                         {
-                            foreach (ZalneRiaComm.Entitys.MsgOutBox DataItem in OutQueen)
+                            foreach (ZalneRiaComm.Entitys.MsgOutBox DataItem in OutQueue)
                             {
-                                MainWindow.MsgOutQueen.Enqueue(DataItem);
+                                MainWindow.MsgOutQueue.Enqueue(DataItem);
                             }
                         }
                     }
@@ -512,11 +512,11 @@ public partial class MainWindow : HandyControl.Controls.Window
                     Count = 0;
                     while (true)
                     {
-                        if (Count++ >= 100 || !CdrQueen.TryDequeue(out CDR var))
+                        if (Count++ >= 100 || !CdrQueue.TryDequeue(out CDR msg))
                         {
                             break;
                         }
-                        CdrList.Add(var);
+                        CdrList.Add(msg);
                     }
                     if (CdrList.Count > 0)
                     {
@@ -524,7 +524,7 @@ public partial class MainWindow : HandyControl.Controls.Window
                         {
                             foreach (CDR DataItem in CdrList)
                             {
-                                CdrQueen.Enqueue(DataItem);
+                                CdrQueue.Enqueue(DataItem);
                             }
                         }
                     }
@@ -553,8 +553,8 @@ public partial class MainWindow : HandyControl.Controls.Window
                     res = NeedSendSocketQueue.Take();
                     if (!string.IsNullOrWhiteSpace(res))
                     {
-                        ZalneRiaComm.WorkEntity.SocketData T = JsonConvert.DeserializeObject<ZalneRiaComm.WorkEntity.SocketData>(res);
-                        await Global.SocketHelper.SendBinary(CCVDCommander.PackCmd(T.Cmd, T.Data));
+                        ZalneRiaComm.WorkEntity.SocketData socketData = JsonConvert.DeserializeObject<ZalneRiaComm.WorkEntity.SocketData>(res);
+                        await Global.SocketHelper.SendBinary(CCVDCommander.PackCmd(socketData.Cmd, socketData.Data));
                     }
                 }
                 catch (Exception e)

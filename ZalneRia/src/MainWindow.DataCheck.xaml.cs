@@ -110,7 +110,7 @@ namespace ZalneRia
                                         J.Value.Device.Status = "设备超过35s无响应,重连中";
                                         Global.WriteLog("设备掉线 [" + J.Value.Device.IMEI + "]", "设备超过35s无响应，重试中。");
                                         DeleteDevice(J.Value);//从设备清单移除该设备
-                                        IsNeedCheckDevice++;//重新搜索USB设备
+                                        NeedCheckDeviceCount++;//重新搜索USB设备
                                         if (J.Value.SC != null && J.Value.SC.Account != null)//设备未就绪，清除之前的注册
                                         {
                                             if (Global.UIM.IsDebug)
@@ -132,10 +132,10 @@ namespace ZalneRia
                                 && J.Value.OutDevice != null && J.Value.OutDevice.State == DeviceState.Active)//声道已就绪：自检 && 注册
                             {
                                 //检查MIC/SPK编号是否重复
-                                var VS = (from K in CallDeviceDIC.Values
+                                var sameCardDevices = (from K in CallDeviceDIC.Values
                                           where J.Value != K && (K.Device?.MicDevice == J.Value.Device?.MicDevice || K.Device?.AudioDevice == J.Value.Device?.AudioDevice)
                                           select K).ToList();
-                                if (VS?.Count() > 0)//重复
+                                if (sameCardDevices?.Count() > 0)//重复
                                 {
                                     J.Value.Device.Status = $"声卡编号重复！";
                                     J.Value.Device.IsEnableAudio = false;
@@ -154,7 +154,7 @@ namespace ZalneRia
                                     DeleteDevice(J.Value);
                                     Global.WriteLog("DataCheck", $"Check[{J.Value.Device.IMEI}] 声卡编号重复,已重启并重新识别");
 
-                                    foreach (var vi in VS)
+                                    foreach (var vi in sameCardDevices)
                                     {//将相同的设备也重启
 
                                         vi.Device.Status = $"声卡编号重复！";
@@ -344,22 +344,22 @@ namespace ZalneRia
 
                         if (Global.UIM.IsDebug)
                         {
-                            var L1 = SIPSorceryMedia.Windows.WindowsAudioEndPoint.WcDIC.Select(J => $"{J.Key},{J.Value.Count}").ToList();
-                            Global.WriteLog("DataCheck", $"MIC状态：{SIPSorceryMedia.Windows.WindowsAudioEndPoint.WcDIC.Count}{Environment.NewLine}{String.Join(Environment.NewLine, L1)}");
+                            var micStates = SIPSorceryMedia.Windows.WindowsAudioEndPoint.WcDIC.Select(J => $"{J.Key},{J.Value.Count}").ToList();
+                            Global.WriteLog("DataCheck", $"MIC状态：{SIPSorceryMedia.Windows.WindowsAudioEndPoint.WcDIC.Count}{Environment.NewLine}{String.Join(Environment.NewLine, micStates)}");
 
-                            var L2 = SIPSorceryMedia.Windows.WindowsAudioEndPoint.WoDIC.Select(J => $"{J.Key},{J.Value.Count}").ToList();
-                            Global.WriteLog("DataCheck", $"SPK状态：{SIPSorceryMedia.Windows.WindowsAudioEndPoint.WoDIC.Count}{Environment.NewLine}{String.Join(Environment.NewLine, L2)}");
+                            var speakerStates = SIPSorceryMedia.Windows.WindowsAudioEndPoint.WoDIC.Select(J => $"{J.Key},{J.Value.Count}").ToList();
+                            Global.WriteLog("DataCheck", $"SPK状态：{SIPSorceryMedia.Windows.WindowsAudioEndPoint.WoDIC.Count}{Environment.NewLine}{String.Join(Environment.NewLine, speakerStates)}");
                         }
 
                         //重扫描设备
-                        if (IsNeedCheckDevice > 0 && !IsCheckingAudioControlPort)
+                        if (NeedCheckDeviceCount > 0 && !IsCheckingAudioControlPort)
                         {
                             Global.WriteLog("MainT", "设备扫描");
                             CheckDevice();
                         }
                         else if (Global.UIM.IsDebug)
                         {
-                            Global.WriteLog("MainT", $"设备刷新次数：{IsNeedCheckDevice}, 是否可扫描：{!IsCheckingAudioControlPort}");
+                            Global.WriteLog("MainT", $"设备刷新次数：{NeedCheckDeviceCount}, 是否可扫描：{!IsCheckingAudioControlPort}");
                         }
 
                         if (Global.UIM.IsDebug)

@@ -35,8 +35,8 @@ namespace ZalneRia
         public static List<string> LocalIps = new List<string>();
         private static readonly ILog Logger = XTrace.Log;
         private static Dictionary<string, int> ICCID_RebootCount = new Dictionary<string, int>();
-        private static ConcurrentQueue<MsgInBox> MsgInQueen = new ConcurrentQueue<MsgInBox>();
-        private static ConcurrentQueue<MsgOutBox> MsgOutQueen = new ConcurrentQueue<MsgOutBox>();
+        private static ConcurrentQueue<MsgInBox> MsgInQueue = new ConcurrentQueue<MsgInBox>();
+        private static ConcurrentQueue<MsgOutBox> MsgOutQueue = new ConcurrentQueue<MsgOutBox>();
         private static BlockingCollection<string> NeedSendSocketQueue = new BlockingCollection<string>();
         /// <summary>
         /// 测试是否是/否/空号模式下查询到的详情缓存
@@ -140,9 +140,9 @@ namespace ZalneRia
                           TB_DebugLog.ScrollToEnd();
                       }
                   }
-                  catch (Exception ee)
+                  catch (Exception ex)
                   {
-                      TB_DebugLog.AppendText(ee.Message + Environment.NewLine + Environment.NewLine);
+                      TB_DebugLog.AppendText(ex.Message + Environment.NewLine + Environment.NewLine);
                       TB_DebugLog.ScrollToEnd();
                   }
               }
@@ -172,8 +172,8 @@ namespace ZalneRia
                         // the trimmed text is what gets sent.
                         var Result = await SendDataAndWaitResult(PortDIC[ITEM.Port].SP, type, TB_CMD.Text.Trim(), true);
                         // On success, Item2 holds a DeviceData JSON reply, and its Data is shown.
-                        if (Result.Item1)
-                            TB_DebugLog.AppendText($"{DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset):T} R -> {JsonConvert.DeserializeObject<ZalneRia.Entitys.DeviceData>(Result.Item2).Data.ToString()}{Environment.NewLine}{Environment.NewLine}");
+                        if (Result.Success)
+                            TB_DebugLog.AppendText($"{DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset):T} R -> {JsonConvert.DeserializeObject<ZalneRia.Entitys.DeviceData>(Result.Data).Data.ToString()}{Environment.NewLine}{Environment.NewLine}");
                         else
                             TB_DebugLog.AppendText($"{DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset):T} R -> 执行失败！{Environment.NewLine}");
                     }
@@ -190,22 +190,22 @@ namespace ZalneRia
             {
                 TB_DebugLog.AppendText($"{DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset):T} S -> 发送失败，Json格式有误！{Environment.NewLine}{Environment.NewLine}");
             }
-            catch (Exception eee)
+            catch (Exception ex)
             {
-                TB_DebugLog.AppendText($"{DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset):T} S -> 发送失败，{eee.Message}！{Environment.NewLine}{Environment.NewLine}");
+                TB_DebugLog.AppendText($"{DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset):T} S -> 发送失败，{ex.Message}！{Environment.NewLine}{Environment.NewLine}");
             }
         }
         /// <summary>
         /// 给AT设备发送AT指令
         /// </summary>
-        public void SendCmdToDevice(List<ZalneRiaDevice> Imeis, CommandType CT, string Cmd)
+        public void SendCmdToDevice(List<ZalneRiaDevice> Devices, CommandType CT, string Cmd)
         {
             try
             {
                 // Devices are sent to concurrently; each branch blocks on .Result, and an
                 // exception on any device is collected into an AggregateException that the catch
                 // below logs once for the whole list.
-                _ = Parallel.ForEach(Imeis, (item) =>
+                _ = Parallel.ForEach(Devices, (item) =>
                 {
                     // Devices with no port, or whose port is not open in PortDIC, are skipped
                     // silently with no log entry.
@@ -217,13 +217,13 @@ namespace ZalneRia
                     {
                         Global.WriteLog("Device:" + item.IMEI + " Run Script", "S -> " + JsonConvert.SerializeObject(new ZalneRia.Entitys.DeviceData() { Cmd = CT, IMEI = item.IMEI, Data = Cmd }) + Environment.NewLine, null);
                         var SendRes = SendDataAndWaitResult(PortDIC[item.Port].SP, CT, Cmd, true).Result;
-                        if (SendRes.Item1)
-                            Global.WriteLog("Device:" + item.IMEI + " Run Script", "R -> " + SendRes.Item2 + Environment.NewLine, null);
+                        if (SendRes.Success)
+                            Global.WriteLog("Device:" + item.IMEI + " Run Script", "R -> " + SendRes.Data + Environment.NewLine, null);
                         else
                             Global.WriteLog("Device:" + item.IMEI + " Run Script", "R -> 执行失败!" + Environment.NewLine, null);
                         // Runs even when the send failed; a failed send reports "执行失败" as its
                         // result instead of device data.
-                        SendCommand(ZalneRiaComm.Enums.CmdDataType.SendCommandResult, (ZalneRiaComm.Enums.DeviceManageCmdType.DeviceCMDResult, (item.IMEI, CT, Cmd, SendRes.Item1 ? JsonConvert.DeserializeObject<ZalneRia.Entitys.DeviceData>(SendRes.Item2).Data : "执行失败")));
+                        SendCommand(ZalneRiaComm.Enums.CmdDataType.SendCommandResult, (ZalneRiaComm.Enums.DeviceManageCmdType.DeviceCMDResult, (item.IMEI, CT, Cmd, SendRes.Success ? JsonConvert.DeserializeObject<ZalneRia.Entitys.DeviceData>(SendRes.Data).Data : "执行失败")));
                     }
                     else
                     {
@@ -234,9 +234,9 @@ namespace ZalneRia
                     }
                 });
             }
-            catch (Exception eee)
+            catch (Exception ex)
             {
-                Global.WriteLog("Device Run Script", $"给设备发送控制指令失败 CT:{CT} Cmd:{Cmd} {Environment.NewLine}" + string.Join(Environment.NewLine, Imeis.Select(J => J.IMEI)) + Environment.NewLine + eee.ToString(), null);
+                Global.WriteLog("Device Run Script", $"给设备发送控制指令失败 CT:{CT} Cmd:{Cmd} {Environment.NewLine}" + string.Join(Environment.NewLine, Devices.Select(J => J.IMEI)) + Environment.NewLine + ex.ToString(), null);
             }
         }
     }

@@ -35,7 +35,7 @@ public partial class MainWindow : HandyControl.Controls.Window
 {
 private async Task ReadCmdDataAsync(SerialPort sp, string CmdID, string CmdData)
 {
-string portNmae = sp.PortName;
+string portName = sp.PortName;
 #region READ DATA
 try
 {
@@ -61,24 +61,24 @@ this.OnReceiveMsg(dd);
 // for commands that are later rejected.
 LastPortDIC[dd.IMEI] = sp;
 // Any valid message from this port clears its reconnect retry count.
-if (DeviceRetryCount.ContainsKey(portNmae))
+if (DeviceRetryCount.ContainsKey(portName))
 {
-DeviceRetryCount.Remove(portNmae);
+DeviceRetryCount.Remove(portName);
 }
 // Only a placeholder entry is created for an unknown port. It is not placed in CallDeviceDIC until
 // a DeviceInfo reply arrives.
-if (!PortDIC.ContainsKey(portNmae))
+if (!PortDIC.ContainsKey(portName))
 {
 CallDevice device = new CallDevice()
 {
-Port = portNmae,
+Port = portName,
 SP = sp,
 Device = new ZalneRiaDevice()
 {
 IMEI = dd.IMEI
 }
 };
-PortDIC.AddOrUpdate(portNmae, device, (key, value) =>
+PortDIC.AddOrUpdate(portName, device, (key, value) =>
 {
 return device;
 });
@@ -93,23 +93,23 @@ switch (dd.Cmd)
 case CommandType.DeviceStatus:
 var status = JsonConvert.DeserializeObject<DeviceStatus>(EncryptTools.AESDecrypt(dd.Data.ToString()!, Global.USBKey, dd.IMEI!));
 SendRepData(sp, CmdID!, dd.IMEI!, CommandType.DeviceStatus);
-if (!string.IsNullOrEmpty(dd.IMEI) && PortDIC.ContainsKey(portNmae) && PortDIC[portNmae].Device != null)
+if (!string.IsNullOrEmpty(dd.IMEI) && PortDIC.ContainsKey(portName) && PortDIC[portName].Device != null)
 {
-PortDIC[portNmae].Device!.IsSimOK = status!.IsSimOK;
-PortDIC[portNmae].Device!.IsVolteOK = status.IsVolteOK;
-PortDIC[portNmae].Device!.Rssi = status.Rssi;
+PortDIC[portName].Device!.IsSimOK = status!.IsSimOK;
+PortDIC[portName].Device!.IsVolteOK = status.IsVolteOK;
+PortDIC[portName].Device!.Rssi = status.Rssi;
 // ICCID is only checked once both SIM and VoLTE report OK. Otherwise the status values are stored
 // and nothing is retried.
-if (PortDIC[portNmae].Device!.IsSimOK && PortDIC[portNmae].Device!.IsVolteOK)
+if (PortDIC[portName].Device!.IsSimOK && PortDIC[portName].Device!.IsVolteOK)
 {
-if (string.IsNullOrWhiteSpace(PortDIC[portNmae].Device!.ICCID))
+if (string.IsNullOrWhiteSpace(PortDIC[portName].Device!.ICCID))
 {
 // Two-level retry: more than 15 empty-ICCID reloads counts as one reboot attempt, and more than 5
 // such attempts per IMEI gives up. The reboot counter is keyed by IMEI, so it survives a port
 // change.
-if (PortDIC[portNmae].ICCIDReloadCount > 15)
+if (PortDIC[portName].ICCIDReloadCount > 15)
 {
-Global.WriteLog(dd.IMEI ?? "", " -> ICCID Is Empty , Reboot Device. " + portNmae);
+Global.WriteLog(dd.IMEI ?? "", " -> ICCID Is Empty , Reboot Device. " + portName);
 if (!ICCID_RebootCount.ContainsKey(dd.IMEI))
 {
 ICCID_RebootCount.Add(dd.IMEI, 0);
@@ -121,33 +121,33 @@ ICCID_RebootCount[dd.IMEI]++;//重启设备累加
 // from zero.
 if (ICCID_RebootCount[dd.IMEI] > 5)
 {
-PortDIC[portNmae].Device!.Status = "读ICCID失败,重启>5次,已放弃获取";
-PortDIC[portNmae].Device!.ICCID = "失败>5次，已放弃获取";
+PortDIC[portName].Device!.Status = "读ICCID失败,重启>5次,已放弃获取";
+PortDIC[portName].Device!.ICCID = "失败>5次，已放弃获取";
 ICCID_RebootCount.Remove(dd.IMEI);
 break;
 }
-PortDIC[portNmae].Device!.Status = $"读取ICCID失败，重试中[{PortDIC[portNmae].ICCIDReloadCount + 1}]";
+PortDIC[portName].Device!.Status = $"读取ICCID失败，重试中[{PortDIC[portName].ICCIDReloadCount + 1}]";
 Task.Run(() =>
 {
 SendDataAndNoResult(sp, dd.IMEI, CommandType.Reboot, null);
 });
 // Resetting the reload count here means another 16 reload rounds must pass before the next reboot
 // attempt is counted.
-PortDIC[portNmae].ICCIDReloadCount = 0;//重载次数置零
+PortDIC[portName].ICCIDReloadCount = 0;//重载次数置零
 break;
 }
-PortDIC[portNmae].Device!.Status = $"读取ICCID失败，重试中[{PortDIC[portNmae].ICCIDReloadCount + 1}]";
-Global.WriteLog(dd.IMEI ?? "", $" -> ICCID Is Empty , Reload. {PortDIC[portNmae].ICCIDReloadCount}" + portNmae);
+PortDIC[portName].Device!.Status = $"读取ICCID失败，重试中[{PortDIC[portName].ICCIDReloadCount + 1}]";
+Global.WriteLog(dd.IMEI ?? "", $" -> ICCID Is Empty , Reload. {PortDIC[portName].ICCIDReloadCount}" + portName);
 // The status query is resent after one second and ICCIDReloadCount then goes up by one, so the
 // device is asked again roughly once per status report until it exceeds 15 and the reboot branch
 // takes over.
 _ = Task.Delay(1000).ContinueWith(_ => SendDataAndWaitResult(sp, CommandType.DeviceStatus, null, NeedRetry: true));//延时1秒发送数据获取状态并核验发送
-PortDIC[portNmae].ICCIDReloadCount++;
+PortDIC[portName].ICCIDReloadCount++;
 break;
 }
 // A non-empty ICCID clears both counters, so earlier failures don't carry over to a later empty
 // read.
-PortDIC[portNmae].ICCIDReloadCount = 0;//重载次数置零
+PortDIC[portName].ICCIDReloadCount = 0;//重载次数置零
 ICCID_RebootCount.Remove(dd.IMEI);//ICCID正常，ICCID读取失败的重启计数归零
 }
 }
@@ -155,7 +155,7 @@ break;
 case CommandType.Call:
 // Call events need both the port entry and a CallDeviceDIC entry, which only DeviceInfo creates.
 // Otherwise the device is told the call failed.
-if (string.IsNullOrEmpty(dd.IMEI) || !CallDeviceDIC.ContainsKey(dd.IMEI) || !PortDIC.ContainsKey(portNmae))
+if (string.IsNullOrEmpty(dd.IMEI) || !CallDeviceDIC.ContainsKey(dd.IMEI) || !PortDIC.ContainsKey(portName))
 {
 await SendDataAndWaitResult(sp, CommandType.Call, new CallData() { CS = CallStatus.Error }, NeedRetry: true);
 return;
@@ -171,7 +171,7 @@ if (callData.DT == DirectionType.呼出)
 if (CheckICCIDPhoneDic.ContainsKey(dd.IMEI))
 {
 CheckICCIDPhoneDic[dd.IMEI] = (CheckICCIDPhoneDic[dd.IMEI].Item1, callData.Phone!);
-await SendDataAndWaitResult(PortDIC[portNmae].SP!, CommandType.Call, new CallData() { CS = CallStatus.Hangup }, NeedRetry: true);
+await SendDataAndWaitResult(PortDIC[portName].SP!, CommandType.Call, new CallData() { CS = CallStatus.Hangup }, NeedRetry: true);
 return;
 }
 // A new SIP call is started only when the session is idle (NONE or DISCONNECTED). A session
@@ -182,12 +182,12 @@ CallDeviceDIC[dd.IMEI].SC!.LastCallStatus == SipCallStatus.DISCONNECTED))
 {
 if (!await CallNumber(callData.Phone!, dd.IMEI))
 {
-await SendDataAndWaitResult(PortDIC[portNmae].SP!, CommandType.Call, new CallData() { CS = CallStatus.Error }, NeedRetry: true);
+await SendDataAndWaitResult(PortDIC[portName].SP!, CommandType.Call, new CallData() { CS = CallStatus.Error }, NeedRetry: true);
 }
 }
 else
 {
-await SendDataAndWaitResult(PortDIC[portNmae].SP!, CommandType.Call, new CallData() { CS = CallStatus.Error }, NeedRetry: true);
+await SendDataAndWaitResult(PortDIC[portName].SP!, CommandType.Call, new CallData() { CS = CallStatus.Error }, NeedRetry: true);
 }
 }
 break;
@@ -219,7 +219,7 @@ Global.WriteLog($"Device {dd.IMEI} ", $"[{CallDeviceDIC[dd.IMEI].Device!.Caller}
 }
 else
 {
-await SendDataAndWaitResult(PortDIC[portNmae].SP!, CommandType.Call, new CallData() { CS = CallStatus.Hangup }, NeedRetry: true);
+await SendDataAndWaitResult(PortDIC[portName].SP!, CommandType.Call, new CallData() { CS = CallStatus.Hangup }, NeedRetry: true);
 SendPoweron(sp, dd.IMEI!);
 }
 }
@@ -318,7 +318,7 @@ Sender = sms.Phone!,
 Msg = sms.Msg,
 ReceiveTime = sms.Time
 };
-MsgInQueen.Enqueue(msg);
+MsgInQueue.Enqueue(msg);
 Dispatcher.Invoke(() =>
 {
 Global.UIM.SL.Add(sms);
@@ -343,7 +343,7 @@ this.ReportMsg(sms, isInbox: true);
 
 break;
 case SmsCmd.状态:
-SMS sms1 = new SMS()
+SMS sentSms = new SMS()
 {
 Id = ObjectId.NewObjectId(),
 IMEI = dd.IMEI,
@@ -355,34 +355,34 @@ Time = smsData.Time,
 SmsType = SmsCmd.发送
 };
 
-MsgOutBox msg1 = new MsgOutBox()
+MsgOutBox outMsg = new MsgOutBox()
 {
-SendId = EncryptTools.GetMD5Code(sms1.IMEI + sms1.ICCID + sms1.Phone + sms1.Msg),
-IMEI = sms1.IMEI,
-ICCID = sms1.ICCID,
-Receiver = sms1.Phone!,
-Msg = sms1.Msg,
+SendId = EncryptTools.GetMD5Code(sentSms.IMEI + sentSms.ICCID + sentSms.Phone + sentSms.Msg),
+IMEI = sentSms.IMEI,
+ICCID = sentSms.ICCID,
+Receiver = sentSms.Phone!,
+Msg = sentSms.Msg,
 SendStatus = smsData.S == true,
-SendTime = sms1.Time
+SendTime = sentSms.Time
 };
-MsgOutQueen.Enqueue(msg1);
+MsgOutQueue.Enqueue(outMsg);
 Dispatcher.Invoke(() =>
 {
-Global.UIM.SL.Add(sms1);
+Global.UIM.SL.Add(sentSms);
 });
 try
 {
-DbHelper.SaveData(sms1);
+DbHelper.SaveData(sentSms);
 }
 catch (Exception e)
 {
 Global.WriteLog($"Device DataReceived {dd.IMEI}", "保存短信失败。" + e.Message, System.Windows.Media.Brushes.Red);
-Global.WriteLog($"Device Msg ", JsonConvert.SerializeObject(msg1), System.Windows.Media.Brushes.Red);
+Global.WriteLog($"Device Msg ", JsonConvert.SerializeObject(outMsg), System.Windows.Media.Brushes.Red);
 }
 if (Global.UIM.SC.IsReportMsg)
 {
 //上报短信
-this.ReportMsg(sms1, isInbox: false);
+this.ReportMsg(sentSms, isInbox: false);
 }
 break;
 case SmsCmd.发送:
@@ -394,7 +394,7 @@ case CommandType.DeviceControl:
 SendRepData(sp, CmdID!, dd.IMEI!, CommandType.DeviceControl);
 break;
 case CommandType.Setup:
-if (string.IsNullOrEmpty(dd.IMEI) || !PortDIC.ContainsKey(portNmae) || PortDIC[portNmae].Device == null)
+if (string.IsNullOrEmpty(dd.IMEI) || !PortDIC.ContainsKey(portName) || PortDIC[portName].Device == null)
 {
 break;
 }
@@ -403,20 +403,20 @@ SendRepData(sp, CmdID!, dd.IMEI!, CommandType.Setup);
 switch (setupData!.ST)
 {
 case SetupType.Select:
-if (setupData.Key == "DeviceConnectInfo" && setupData.Value != null)
+if (setupData.Key == nameof(DeviceSetupKeys.DeviceConnectInfo) && setupData.Value != null)
 {
 Setup_DeviceConnectInfo? info = JsonConvert.DeserializeObject<Setup_DeviceConnectInfo>(setupData.Value.ToString()!);
 // Audio is opened only when the stored port, speaker and microphone all match the current binding.
 // Any mismatch clears the audio IDs so they are detected again.
-if (info!.LastComPort == portNmae && info.LastAudioDevice == PortDIC[portNmae].Device!.AudioDeviceID && info.LastMicDevice == PortDIC[portNmae].Device!.MicDeviceID)
+if (info!.LastComPort == portName && info.LastAudioDevice == PortDIC[portName].Device!.AudioDeviceID && info.LastMicDevice == PortDIC[portName].Device!.MicDeviceID)
 {
 await SendDataAndWaitResult(sp, CommandType.DeviceControl, new ControlData() { DT = DeviceType.Audio, CT = ControlType.Open }, NeedRetry: true);
 }
 else
 {
-PortDIC[portNmae].Device!.AudioDeviceID = null;
-PortDIC[portNmae].Device!.MicDeviceID = null;
-PortDIC[portNmae].Device!.Status = "绑定不匹配，重新识别中";
+PortDIC[portName].Device!.AudioDeviceID = null;
+PortDIC[portName].Device!.MicDeviceID = null;
+PortDIC[portName].Device!.Status = "绑定不匹配，重新识别中";
 }
 }
 break;
@@ -426,20 +426,20 @@ break;
 Global.WriteLog($"Device DataReceived", JsonConvert.SerializeObject(setupData), System.Windows.Media.Brushes.Blue);
 break;
 case CommandType.PowerOn:
-if (!string.IsNullOrEmpty(dd.IMEI) && PortDIC.ContainsKey(portNmae) && PortDIC[portNmae].Device != null)
+if (!string.IsNullOrEmpty(dd.IMEI) && PortDIC.ContainsKey(portName) && PortDIC[portName].Device != null)
 {
-PortDIC[portNmae].Device!.IsEnableAudio = false;
-PortDIC[portNmae].Device!.Status = "设备开机";
-Global.WriteLog($"设备开机[{dd.IMEI}]", $"Port[{portNmae}]", System.Windows.Media.Brushes.Green);
+PortDIC[portName].Device!.IsEnableAudio = false;
+PortDIC[portName].Device!.Status = "设备开机";
+Global.WriteLog($"设备开机[{dd.IMEI}]", $"Port[{portName}]", System.Windows.Media.Brushes.Green);
 }
 SendRepData(sp, CmdID!, dd.IMEI!, CommandType.PowerOn);
 break;
 case CommandType.Reboot:
 SendRepData(sp, CmdID!, dd.IMEI!, CommandType.Reboot);
-if (PortDIC.ContainsKey(portNmae) && PortDIC[portNmae].Device != null)
+if (PortDIC.ContainsKey(portName) && PortDIC[portName].Device != null)
 {
-PortDIC[portNmae].Device!.Status = "设备握手异常，重连中";
-Global.WriteLog($"设备握手异常，重连中[{dd.IMEI}]", $"Port[{portNmae}]", System.Windows.Media.Brushes.Orange);
+PortDIC[portName].Device!.Status = "设备握手异常，重连中";
+Global.WriteLog($"设备握手异常，重连中[{dd.IMEI}]", $"Port[{portName}]", System.Windows.Media.Brushes.Orange);
 // If power-on fails, the device is rebooted instead, then removed from PortDIC and deleted.
 // CheckDevice runs in both cases.
 try
@@ -448,20 +448,20 @@ SendPoweron(sp, dd.IMEI!);
 }
 catch (Exception e)
 {
-PortDIC[portNmae].Device!.Status = "设备握手异常，重启中";
-Global.WriteLog($"设备握手异常，重启中[{dd.IMEI}]", $"Port[{portNmae}]" + e.ToString(), System.Windows.Media.Brushes.Orange);
+PortDIC[portName].Device!.Status = "设备握手异常，重启中";
+Global.WriteLog($"设备握手异常，重启中[{dd.IMEI}]", $"Port[{portName}]" + e.ToString(), System.Windows.Media.Brushes.Orange);
 try
 {
-SendDataAndNoResult(PortDIC[portNmae].SP!, dd.IMEI, CommandType.Reboot, null);
+SendDataAndNoResult(PortDIC[portName].SP!, dd.IMEI, CommandType.Reboot, null);
 // This blocks the reading thread for one second after the reboot command, before the port entry is
 // removed.
 System.Threading.Thread.Sleep(1000);
 }
 catch (Exception e2)
 {
-Global.WriteLog($"设备握手异常，重启失败[{dd.IMEI}]", $"Port[{portNmae}]" + e2.ToString(), System.Windows.Media.Brushes.Orange);
+Global.WriteLog($"设备握手异常，重启失败[{dd.IMEI}]", $"Port[{portName}]" + e2.ToString(), System.Windows.Media.Brushes.Orange);
 }
-if (PortDIC.TryRemove(portNmae, out var removedDevice))
+if (PortDIC.TryRemove(portName, out var removedDevice))
 {
 DeleteDevice(removedDevice);
 }
@@ -481,30 +481,30 @@ case CommandType.DeviceInfo:
 //留存设备信息
 DeviceInfo? deviceInfo = JsonConvert.DeserializeObject<DeviceInfo>(EncryptTools.AESDecrypt(dd.Data.ToString()!, Global.USBKey, dd.IMEI!));
 SendRepData(sp, CmdID!, dd.IMEI!, CommandType.DeviceInfo);
-if (!string.IsNullOrEmpty(deviceInfo!.IMEI) && PortDIC.ContainsKey(portNmae))
+if (!string.IsNullOrEmpty(deviceInfo!.IMEI) && PortDIC.ContainsKey(portName))
 {
 // A known IMEI on a new port reuses its existing CallDevice, including its SIP session and CDR,
 // and rebinds that object to this port and serial handle.
 if (CallDeviceDIC.ContainsKey(deviceInfo.IMEI))
 {
-CallDeviceDIC[deviceInfo.IMEI].Port = PortDIC[portNmae].Port;
-CallDeviceDIC[deviceInfo.IMEI].SP = PortDIC[portNmae].SP;
-PortDIC[portNmae] = CallDeviceDIC[deviceInfo.IMEI];
+CallDeviceDIC[deviceInfo.IMEI].Port = PortDIC[portName].Port;
+CallDeviceDIC[deviceInfo.IMEI].SP = PortDIC[portName].SP;
+PortDIC[portName] = CallDeviceDIC[deviceInfo.IMEI];
 }
 else
 {
 //定义设备信息
-PortDIC[portNmae].Device = new ZalneRiaDevice()
+PortDIC[portName].Device = new ZalneRiaDevice()
 {
 IMEI = dd.IMEI,
 LocalPort = GetPort(dd.IMEI!)
 };
 // This is the first time this IMEI is seen: the port entry becomes its CallDeviceDIC entry, the
 // device joins the device list, and its stored CDRs are loaded into the UI list.
-CallDeviceDIC.AddOrUpdate(dd.IMEI, PortDIC[portNmae],
+CallDeviceDIC.AddOrUpdate(dd.IMEI, PortDIC[portName],
 (key, value) =>
 {
-return this.PortDIC[portNmae];
+return this.PortDIC[portName];
 });
 await Dispatcher.InvokeAsync(() =>
 {
@@ -515,20 +515,20 @@ newCdrs.ForEach(d => this.cdrSource.Add(d));
 });
 }
 //配置状态
-PortDIC[portNmae].Device!.IMEI = deviceInfo.IMEI;
-PortDIC[portNmae].Device!.Port = portNmae;
-PortDIC[portNmae].Device!.IsInserted = true;
-PortDIC[portNmae].Device!.ICCID = deviceInfo.ICCID;
-PortDIC[portNmae].Device!.DeviceModel = deviceInfo.Model;
-PortDIC[portNmae].Device!.FirmwareVersion = deviceInfo.FirmwareVersion;
-PortDIC[portNmae].Device!.SN = deviceInfo.SN;
-PortDIC[portNmae].Device!.IMSI = deviceInfo.IMSI;
-PortDIC[portNmae].Device!.Model = deviceInfo.Model;
-PortDIC[portNmae].Device!.CoreModel = deviceInfo.CoreModel;
-PortDIC[portNmae].Device!.CoreVersion = deviceInfo.CoreVersion;
-PortDIC[portNmae].Device!.IsEnableAudio = false;
-PortDIC[portNmae].Device!.IsEnableUsb = false;
-PortDIC[portNmae].Device!.UpdateTime = DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset);
+PortDIC[portName].Device!.IMEI = deviceInfo.IMEI;
+PortDIC[portName].Device!.Port = portName;
+PortDIC[portName].Device!.IsInserted = true;
+PortDIC[portName].Device!.ICCID = deviceInfo.ICCID;
+PortDIC[portName].Device!.DeviceModel = deviceInfo.Model;
+PortDIC[portName].Device!.FirmwareVersion = deviceInfo.FirmwareVersion;
+PortDIC[portName].Device!.SN = deviceInfo.SN;
+PortDIC[portName].Device!.IMSI = deviceInfo.IMSI;
+PortDIC[portName].Device!.Model = deviceInfo.Model;
+PortDIC[portName].Device!.CoreModel = deviceInfo.CoreModel;
+PortDIC[portName].Device!.CoreVersion = deviceInfo.CoreVersion;
+PortDIC[portName].Device!.IsEnableAudio = false;
+PortDIC[portName].Device!.IsEnableUsb = false;
+PortDIC[portName].Device!.UpdateTime = DateTimeOffset.UtcNow.AddSeconds(Global.DateTimeZoneOffset);
 DeviceIsReCheck.Remove(deviceInfo.IMEI);
 Global.WriteLog("Device", $"IMEI {deviceInfo.IMEI} ● IMSI {deviceInfo.IMSI}");
 //判定运营商
@@ -536,32 +536,32 @@ if (!string.IsNullOrWhiteSpace(deviceInfo.IMSI))
 {
 if (deviceInfo.IMSI.StartsWith("46000") || deviceInfo.IMSI.StartsWith("46002") || deviceInfo.IMSI.StartsWith("46004") || deviceInfo.IMSI.StartsWith("46007"))
 {
-PortDIC[portNmae].Device!.Operator = "中国移动";
+PortDIC[portName].Device!.Operator = "中国移动";
 }
 else if (deviceInfo.IMSI.StartsWith("46001") || deviceInfo.IMSI.StartsWith("46006") || deviceInfo.IMSI.StartsWith("46009"))
 {
-PortDIC[portNmae].Device!.Operator = "中国联通";
+PortDIC[portName].Device!.Operator = "中国联通";
 }
 else if (deviceInfo.IMSI.StartsWith("46003") || deviceInfo.IMSI.StartsWith("46005") || deviceInfo.IMSI.StartsWith("46011") || deviceInfo.IMSI.StartsWith("46012"))
 {
-PortDIC[portNmae].Device!.Operator = "中国电信";
+PortDIC[portName].Device!.Operator = "中国电信";
 }
 else if (deviceInfo.IMSI.StartsWith("46020"))
 {
-PortDIC[portNmae].Device!.Operator = "中国铁通";
+PortDIC[portName].Device!.Operator = "中国铁通";
 }
 else if (deviceInfo.IMSI.StartsWith("46015"))
 {
-PortDIC[portNmae].Device!.Operator = "中国广电";
+PortDIC[portName].Device!.Operator = "中国广电";
 }
 else
 {
-PortDIC[portNmae].Device!.Operator = "其他运营商";
+PortDIC[portName].Device!.Operator = "其他运营商";
 }
 }
 // The port is no longer treated as being checked once DeviceInfo has been accepted.
-CheckingDeviceDIC.Remove(portNmae);
-Global.WriteLog("Device Check Removed For Connected", portNmae);
+CheckingDeviceDIC.Remove(portName);
+Global.WriteLog("Device Check Removed For Connected", portName);
 
 //保存设备至数据库
 try
@@ -570,7 +570,7 @@ try
 // here.
 if (!DbHelper.IsExistData<ZalneRiaDevice>(BsonExpression.Create("IMEI=@0", deviceInfo.IMEI), out var cardDevice))
 {
-DbHelper.SaveData(PortDIC[portNmae].Device!);
+DbHelper.SaveData(PortDIC[portName].Device!);
 }
 }
 catch (Exception e)
@@ -594,18 +594,18 @@ _ = Dispatcher.InvokeAsync(() =>
 HandyControl.Controls.MessageBox.Error("电脑内存不足！！无法创建新呼叫！", "数据传输失败");
 });
 Global.UIM.DeviceDT.Tips = "电脑内存不足！！无法创建新呼叫！";
-string? imei = PortDIC.ContainsKey(portNmae) ? PortDIC[portNmae].Device?.IMEI : null;
+string? imei = PortDIC.ContainsKey(portName) ? PortDIC[portName].Device?.IMEI : null;
 Global.WriteLog($"[{imei}] Device Error For Explain Data:内存不足！", ex.ToString(), System.Windows.Media.Brushes.Red);
 }
 catch (FormatException ex)
 {
-string? imei = PortDIC.ContainsKey(portNmae) ? PortDIC[portNmae].Device?.IMEI : null;
+string? imei = PortDIC.ContainsKey(portName) ? PortDIC[portName].Device?.IMEI : null;
 Global.WriteLog($"[{imei}] Device Error For Explain Data", ex.ToString(), System.Windows.Media.Brushes.Red);
 Global.WriteLog($"[{imei}] Device Error For Explain Data:", $"Data:{CmdData} CmdID:{CmdID}", System.Windows.Media.Brushes.Red);
 }
 catch (Exception ex)
 {
-string? imei = PortDIC.ContainsKey(portNmae) ? PortDIC[portNmae].Device?.IMEI : null;
+string? imei = PortDIC.ContainsKey(portName) ? PortDIC[portName].Device?.IMEI : null;
 // Only unexpected errors clear the port buffers, which drops partial frames that could break the
 // next parse. Format and out-of-memory errors keep the buffers.
 if (sp.IsOpen)

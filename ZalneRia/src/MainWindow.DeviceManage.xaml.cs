@@ -166,7 +166,7 @@ namespace ZalneRia
                 {
                     SendDataAndNoResult(cd.SP, device.IMEI, CommandType.Reboot, null);
                     device.Status = "设备重启中";
-                    IsNeedCheckDevice++;
+                    NeedCheckDeviceCount++;
                 }
             }
         }

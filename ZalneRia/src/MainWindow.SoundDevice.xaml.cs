@@ -82,7 +82,7 @@ namespace ZalneRia
                                         // first attempt shows no number.
                                         item.Device.Status = $"读取语音通道中 {(CheckingAudioCommPortNameDIC.ContainsKey(item.Port) && CheckingAudioCommPortNameDIC[item.Port] > 0 ? (object)CheckingAudioCommPortNameDIC[item.Port] : "")}";
                                         Global.WriteLog("CheckSoundDevice", $"Read " + item.Device.IMEI + " Sounds Device", Brushes.Gray);
-                                        SendDataAndNoResult(item.SP, item.Device.IMEI, CommandType.Setup, new SetupData() { ST = SetupType.Select, Key = "DeviceConnectInfo" });
+                                        SendDataAndNoResult(item.SP, item.Device.IMEI, CommandType.Setup, new SetupData() { ST = SetupType.Select, Key = nameof(DeviceSetupKeys.DeviceConnectInfo) });
                                         //快速检索失败记录
                                         if (CheckingAudioCommPortNameDIC.ContainsKey(item.Port))
                                         {
@@ -105,29 +105,29 @@ namespace ZalneRia
                                             {
                                                 Thread.Sleep(1000);
                                                 //遍历目前声卡
-                                                foreach (var _item in Global.AudioCardEnumerator.EnumerateAudioEndPoints(NAudio.CoreAudioApi.DataFlow.All, NAudio.CoreAudioApi.DeviceState.Active))
+                                                foreach (var endpoint in Global.AudioCardEnumerator.EnumerateAudioEndPoints(NAudio.CoreAudioApi.DataFlow.All, NAudio.CoreAudioApi.DeviceState.Active))
                                                 {
-                                                    string DeviceName = _item.FriendlyName;
-                                                    if (item.Device.MicDeviceID == _item.ID && _item.DataFlow == NAudio.CoreAudioApi.DataFlow.Capture)
+                                                    string DeviceName = endpoint.FriendlyName;
+                                                    if (item.Device.MicDeviceID == endpoint.ID && endpoint.DataFlow == NAudio.CoreAudioApi.DataFlow.Capture)
                                                     {
                                                         // On Windows 7 the microphone level comes from
                                                         // settings. Otherwise it is fixed at 0.15 here,
                                                         // while the normal path uses 0.35.
-                                                        _item.AudioEndpointVolume.MasterVolumeLevelScalar = Global.IsWindows7 ? Global.UIM.SC.Windows7MicVolume : 0.15F;
+                                                        endpoint.AudioEndpointVolume.MasterVolumeLevelScalar = Global.IsWindows7 ? Global.UIM.SC.Windows7MicVolume : 0.15F;
                                                         item.Device.MicDevice = DeviceName;
-                                                        item.InDevice = _item;
-                                                        Global.WriteLog("CheckSoundDevice " + item.Device.IMEI, $"Sounds Device {_item.ID} {DeviceName} Is Matched", Brushes.Gray);
+                                                        item.InDevice = endpoint;
+                                                        Global.WriteLog("CheckSoundDevice " + item.Device.IMEI, $"Sounds Device {endpoint.ID} {DeviceName} Is Matched", Brushes.Gray);
                                                     }
-                                                    else if (item.Device.AudioDeviceID == _item.ID && _item.DataFlow == NAudio.CoreAudioApi.DataFlow.Render)
+                                                    else if (item.Device.AudioDeviceID == endpoint.ID && endpoint.DataFlow == NAudio.CoreAudioApi.DataFlow.Render)
                                                     {
-                                                        _item.AudioEndpointVolume.MasterVolumeLevelScalar = Global.IsWindows7 ? 0.25F : 0.65F;
+                                                        endpoint.AudioEndpointVolume.MasterVolumeLevelScalar = Global.IsWindows7 ? 0.25F : 0.65F;
                                                         item.Device.AudioDevice = DeviceName;
-                                                        item.OutDevice = _item;
-                                                        Global.WriteLog("CheckSoundDevice " + item.Device.IMEI, $"Sounds Device {_item.ID} {DeviceName} Is Matched", Brushes.Gray);
+                                                        item.OutDevice = endpoint;
+                                                        Global.WriteLog("CheckSoundDevice " + item.Device.IMEI, $"Sounds Device {endpoint.ID} {DeviceName} Is Matched", Brushes.Gray);
                                                     }
                                                     else
                                                     {
-                                                        Global.WriteLog("CheckSoundDevice " + item.Device.IMEI, $"Sounds Device {_item.ID} {DeviceName} Is Skiped", Brushes.Gray);
+                                                        Global.WriteLog("CheckSoundDevice " + item.Device.IMEI, $"Sounds Device {endpoint.ID} {DeviceName} Is Skiped", Brushes.Gray);
                                                     }
                                                 }
                                                 Global.WriteLog("CheckSoundDevice Read " + item.Device.IMEI, "Speaker " + item.Device.AudioDevice, Brushes.Gray);
@@ -205,7 +205,7 @@ namespace ZalneRia
                                         //延迟3秒模块和系统响应
                                         Thread.Sleep(SendBaseTimeout + CheckingAudioCommPortNameDIC[item.Port] * 2000);
                                         item.Device.Status = $"语音通道识别中[1]";
-                                        var MMDeviceCollection = Global.AudioCardEnumerator.EnumerateAudioEndPoints(NAudio.CoreAudioApi.DataFlow.All, NAudio.CoreAudioApi.DeviceState.Active);
+                                        var activeEndpoints = Global.AudioCardEnumerator.EnumerateAudioEndPoints(NAudio.CoreAudioApi.DataFlow.All, NAudio.CoreAudioApi.DeviceState.Active);
                                         Global.WriteLog("CheckSoundDevice Check " + item.Device.IMEI, $" check {1}", Brushes.Gray);
                                         // This gives at most three extra checks. The waits are
                                         // 3000, 4500 and 6000 ms, on top of the first wait after
@@ -216,14 +216,14 @@ namespace ZalneRia
                                             // exactly two active endpoints, one speaker and one
                                             // microphone. Once the count grows by two, the wait
                                             // loop can stop early.
-                                            if (OldMMDeviceIDList.Count + 2 == MMDeviceCollection.Count)
+                                            if (OldMMDeviceIDList.Count + 2 == activeEndpoints.Count)
                                             {
                                                 break;
                                             }
                                             else
                                             {
                                                 Thread.Sleep(SendBaseTimeout + i * 1500);
-                                                MMDeviceCollection = Global.AudioCardEnumerator.EnumerateAudioEndPoints(NAudio.CoreAudioApi.DataFlow.All, NAudio.CoreAudioApi.DeviceState.Active);
+                                                activeEndpoints = Global.AudioCardEnumerator.EnumerateAudioEndPoints(NAudio.CoreAudioApi.DataFlow.All, NAudio.CoreAudioApi.DeviceState.Active);
                                                 item.Device.Status = $"语音通道识别中[{i + 2}]";
                                                 Global.WriteLog("CheckSoundDevice Check " + item.Device.IMEI, $" check {(i + 2)}", Brushes.Gray);
                                                 // After the third re-enumeration, stop even if the
@@ -244,12 +244,12 @@ namespace ZalneRia
                                             }
                                         }
                                         IsCheckingAudioControlPort = false;
-                                        if (MMDeviceCollection != null && MMDeviceCollection.Count() > 0)
+                                        if (activeEndpoints != null && activeEndpoints.Count() > 0)
                                         {
-                                            foreach (var _item in MMDeviceCollection)
+                                            foreach (var endpoint in activeEndpoints)
                                             {
-                                                string DeviceName = _item.FriendlyName;
-                                                if (!OldMMDeviceIDList.Contains(_item.ID))
+                                                string DeviceName = endpoint.FriendlyName;
+                                                if (!OldMMDeviceIDList.Contains(endpoint.ID))
                                                 {
                                                     //检查声卡编号是否有重复
                                                     var SameDevice = CallDeviceDIC.Values.Where(J => J.Device.MicDevice == DeviceName || J.Device.AudioDevice == DeviceName).ToList();
@@ -266,47 +266,47 @@ namespace ZalneRia
                                                         CheckingAudioCommPortNameDIC.Remove(item.Port);
                                                         SendDataAndNoResult(item.SP, item.Device.IMEI, CommandType.Reboot, null);
                                                         DeleteDevice(item);
-                                                        foreach (CallDevice? hitem in SameDevice)
+                                                        foreach (CallDevice? sameItem in SameDevice)
                                                         {
-                                                            hitem.Device.IsEnableAudio = false;
-                                                            hitem.Device.MicDevice = null;
-                                                            hitem.Device.AudioDevice = null;
-                                                            hitem.Device.MicDeviceID = null;
-                                                            hitem.Device.AudioDeviceID = null;
-                                                            hitem.InDevice = null;
-                                                            hitem.OutDevice = null;
-                                                            hitem.Device.Status = $"声卡编号重复！";
-                                                            CheckingAudioCommPortNameDIC.Remove(hitem.Port);
-                                                            SendDataAndNoResult(hitem.SP, hitem.Device.IMEI, CommandType.Reboot, null);
-                                                            DeleteDevice(hitem);
+                                                            sameItem.Device.IsEnableAudio = false;
+                                                            sameItem.Device.MicDevice = null;
+                                                            sameItem.Device.AudioDevice = null;
+                                                            sameItem.Device.MicDeviceID = null;
+                                                            sameItem.Device.AudioDeviceID = null;
+                                                            sameItem.InDevice = null;
+                                                            sameItem.OutDevice = null;
+                                                            sameItem.Device.Status = $"声卡编号重复！";
+                                                            CheckingAudioCommPortNameDIC.Remove(sameItem.Port);
+                                                            SendDataAndNoResult(sameItem.SP, sameItem.Device.IMEI, CommandType.Reboot, null);
+                                                            DeleteDevice(sameItem);
                                                         }
                                                         // This leaves the endpoint loop. The counter of this
                                                         // port is gone, so the run is not counted as a
                                                         // failed attempt; the defaults are still restored.
                                                         break;
                                                     }
-                                                    else if (_item.DataFlow == NAudio.CoreAudioApi.DataFlow.Capture)
+                                                    else if (endpoint.DataFlow == NAudio.CoreAudioApi.DataFlow.Capture)
                                                     {
-                                                        _item.AudioEndpointVolume.MasterVolumeLevelScalar = Global.IsWindows7 ? Global.UIM.SC.Windows7MicVolume : 0.35F;
+                                                        endpoint.AudioEndpointVolume.MasterVolumeLevelScalar = Global.IsWindows7 ? Global.UIM.SC.Windows7MicVolume : 0.35F;
                                                         item.Device.MicDevice = DeviceName;
-                                                        item.InDevice = _item;
-                                                        Global.WriteLog("CheckSoundDevice " + item.Device.IMEI, $"New Sounds Device {_item.ID} {DeviceName} Is Matched", Brushes.Gray);
+                                                        item.InDevice = endpoint;
+                                                        Global.WriteLog("CheckSoundDevice " + item.Device.IMEI, $"New Sounds Device {endpoint.ID} {DeviceName} Is Matched", Brushes.Gray);
                                                     }
-                                                    else if (_item.DataFlow == NAudio.CoreAudioApi.DataFlow.Render)
+                                                    else if (endpoint.DataFlow == NAudio.CoreAudioApi.DataFlow.Render)
                                                     {
-                                                        _item.AudioEndpointVolume.MasterVolumeLevelScalar = Global.IsWindows7 ? 0.25F : 0.65F;
+                                                        endpoint.AudioEndpointVolume.MasterVolumeLevelScalar = Global.IsWindows7 ? 0.25F : 0.65F;
                                                         item.Device.AudioDevice = DeviceName;
-                                                        item.OutDevice = _item;
-                                                        Global.WriteLog("CheckSoundDevice " + item.Device.IMEI, $"New Sounds Device {_item.ID} {DeviceName} Is Matched", Brushes.Gray);
+                                                        item.OutDevice = endpoint;
+                                                        Global.WriteLog("CheckSoundDevice " + item.Device.IMEI, $"New Sounds Device {endpoint.ID} {DeviceName} Is Matched", Brushes.Gray);
                                                     }
                                                     else
                                                     {
-                                                        Global.WriteLog("CheckSoundDevice " + item.Device.IMEI, $"New Sounds Device {_item.ID} {DeviceName} Is Not Match", Brushes.Gray);
+                                                        Global.WriteLog("CheckSoundDevice " + item.Device.IMEI, $"New Sounds Device {endpoint.ID} {DeviceName} Is Not Match", Brushes.Gray);
                                                     }
                                                 }
                                                 else
                                                 {
-                                                    Global.WriteLog("CheckSoundDevice " + item.Device.IMEI, $"Old Sounds Device " + _item.ID + " " + DeviceName, Brushes.Gray);
+                                                    Global.WriteLog("CheckSoundDevice " + item.Device.IMEI, $"Old Sounds Device " + endpoint.ID + " " + DeviceName, Brushes.Gray);
                                                 }
                                             }
 
@@ -326,7 +326,7 @@ namespace ZalneRia
                                                 // The module stores the port and endpoint IDs it was
                                                 // last bound to. These come back through the
                                                 // DeviceConnectInfo query on the quick path.
-                                                SendDataAndWaitResult(item.SP, CommandType.Setup, new SetupData { ST = SetupType.Update, Key = "DeviceConnectInfo", Value = new Setup_DeviceConnectInfo { LastComPort = item.Port, LastMicDevice = item.InDevice.ID, LastAudioDevice = item.OutDevice.ID } }, true);
+                                                SendDataAndWaitResult(item.SP, CommandType.Setup, new SetupData { ST = SetupType.Update, Key = nameof(DeviceSetupKeys.DeviceConnectInfo), Value = new Setup_DeviceConnectInfo { LastComPort = item.Port, LastMicDevice = item.InDevice.ID, LastAudioDevice = item.OutDevice.ID } }, true);
                                             }
                                             else if (CheckingAudioCommPortNameDIC.ContainsKey(item.Port))
                                             {
@@ -440,19 +440,18 @@ namespace ZalneRia
                     if (deviceInfos.Count > 0)
                     {
                         var timestamp = StringHelper.GetUnixTimestamp();
-                        string stradd = timestamp.ToString();
-                        string strbody = JsonConvert.SerializeObject(deviceInfos);
-                        var httpcontent = new StringContent(strbody);
+                        string timestampText = timestamp.ToString();
+                        string body = JsonConvert.SerializeObject(deviceInfos);
+                        var httpcontent = new StringContent(body);
                         httpcontent.Headers.Add("AuthKey", Global.AuthKey);
-                        httpcontent.Headers.Add("Timestamp", stradd);
+                        httpcontent.Headers.Add("Timestamp", timestampText);
                         // The HMAC-SHA1 signature covers the auth key, timestamp text and exact
                         // JSON body, keyed with the SC value. Any change to the body after
                         // signing, or to its serialization, breaks the signature.
-                        string sign = EncryptTools.GetHMACSHA1Code(Global.AuthKey + stradd + strbody, Global.AI.SC);
+                        string sign = EncryptTools.GetHMACSHA1Code(Global.AuthKey + timestampText + body, Global.AI.SC);
                         httpcontent.Headers.Add("Sign", sign);
                         httpcontent.Headers.Add("SC", Global.AI.SC);
-                        var task = Global.HC.PostAsync(Global.AuthHost + "v1/Device/ActiveDevice", httpcontent);
-                        var response = await task;
+                        var response = await Global.HC.PostAsync(Global.AuthHost + "v1/Device/ActiveDevice", httpcontent);
                         if (response.StatusCode == System.Net.HttpStatusCode.OK)
                         {
                             // This blocks on .Result inside the async method. A null result or

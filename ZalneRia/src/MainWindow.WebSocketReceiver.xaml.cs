@@ -347,7 +347,7 @@ namespace ZalneRia
                                                                     SendStatus = false,
                                                                     SendTime = DateTime.Now
                                                                 };
-                                                                MsgOutQueen.Enqueue(m);
+                                                                MsgOutQueue.Enqueue(m);
                                                             }
                                                         }
                                                         else
@@ -366,7 +366,7 @@ namespace ZalneRia
                                                                 SendStatus = false,
                                                                 SendTime = DateTime.Now
                                                             };
-                                                            MsgOutQueen.Enqueue(m);
+                                                            MsgOutQueue.Enqueue(m);
                                                         }
                                                     }
                                                     break;

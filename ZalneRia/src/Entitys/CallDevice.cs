@@ -19,7 +19,7 @@ namespace ZalneRia.Entitys
         private SerialPort sp;
 
         private bool isUseable;
-        private bool neetUpdateAccount = false;
+        private bool needUpdateAccount = false;
         private MMDevice inDevice;
         private MMDevice outDevice;
         private ZalneRiaDevice device;
@@ -44,7 +44,7 @@ namespace ZalneRia.Entitys
         public string Port { get => port; set { port = value; OnPropertyChanged("Port"); } }
         public SerialPort SP { get => sp; set { sp = value; OnPropertyChanged("SP"); } }
         public bool IsUseable { get => isUseable; set { isUseable = value; OnPropertyChanged("IsUseable"); } }
-        public bool NeedUpdateAccount { get => neetUpdateAccount; set { neetUpdateAccount = value; OnPropertyChanged("NeedUpdateAccount"); } }
+        public bool NeedUpdateAccount { get => needUpdateAccount; set { needUpdateAccount = value; OnPropertyChanged("NeedUpdateAccount"); } }
         public MMDevice InDevice { get => inDevice; set { inDevice = value; OnPropertyChanged("InDevice"); } }
         public MMDevice OutDevice { get => outDevice; set { outDevice = value; OnPropertyChanged("OutDevice"); } }
         public ZalneRiaDevice Device { get => device; set { device = value; OnPropertyChanged("Device"); } }

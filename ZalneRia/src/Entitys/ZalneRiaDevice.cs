@@ -266,25 +266,25 @@ namespace ZalneRia.Entitys
         public bool IsEnableAudio { get => isEnableAudio; 
             set { isEnableAudio = value; OnPropertyChanged(nameof(IsEnableAudio)); } }
 
-        private string voiceDevice;
+        private string audioDevice;
         [ExcelIgnore] [BsonIgnore]
-        public string AudioDevice { get => voiceDevice; 
-            set { voiceDevice = value; OnPropertyChanged(nameof(AudioDevice)); } }
+        public string AudioDevice { get => audioDevice; 
+            set { audioDevice = value; OnPropertyChanged(nameof(AudioDevice)); } }
 
-        private string voiceDeviceID;
+        private string audioDeviceID;
         [ExcelIgnore]
-        public string AudioDeviceID { get => voiceDeviceID; 
-            set { voiceDeviceID = value; OnPropertyChanged(nameof(AudioDeviceID)); } }
+        public string AudioDeviceID { get => audioDeviceID; 
+            set { audioDeviceID = value; OnPropertyChanged(nameof(AudioDeviceID)); } }
 
-        private string micDivece;
+        private string micDevice;
         [ExcelIgnore] [BsonIgnore]
-        public string MicDevice { get => micDivece; 
-            set { micDivece = value; OnPropertyChanged(nameof(MicDevice)); } }
+        public string MicDevice { get => micDevice; 
+            set { micDevice = value; OnPropertyChanged(nameof(MicDevice)); } }
 
-        private string micDiveceID;
+        private string micDeviceID;
         [ExcelIgnore]
-        public string MicDeviceID { get => micDiveceID; 
-            set { micDiveceID = value; OnPropertyChanged(nameof(MicDeviceID)); } }
+        public string MicDeviceID { get => micDeviceID; 
+            set { micDeviceID = value; OnPropertyChanged(nameof(MicDeviceID)); } }
 
         private string port;
         [ExcelIgnore] [BsonIgnore]

@@ -88,13 +88,13 @@ namespace ZalneRia.SIP
 
                             foreach (var item in PortDeviceDIC)
                             {
-                                int i = item.Value.Where(J => J.IsTimeOut).Count();
+                                int timedOutCount = item.Value.Where(J => J.IsTimeOut).Count();
                                 try
                                 {
                                     // A port is re-initialised when at least half its devices
                                     // timed out, rounding down: 3 of 6 triggers, 2 of 5 also
                                     // triggers because 5 / 2 is 2.
-                                    if (i > 0 && i >= item.Value.Count / 2)
+                                    if (timedOutCount > 0 && timedOutCount >= item.Value.Count / 2)
                                     {
                                         // No re-initialisation within 40 seconds of startup, so
                                         // registrations still in progress are not counted as
@@ -119,12 +119,12 @@ namespace ZalneRia.SIP
                                             System.Threading.Thread.Sleep(1000);
                                             Global.WriteLog($"Port[{item.Key}]开始初始化");
                                             //初始化一个注册代理及传输代理
-                                            SIPTransportManager s = GetManager(item.Key);
+                                            SIPTransportManager manager = GetManager(item.Key);
                                             Global.WriteLog($"Port[{item.Key}]初始化传输代理{item.Key}=>{item.Key}");
                                             // If the new manager ended up on a different port, the
                                             // old group is dropped; its devices are added again
                                             // under the new port when their accounts are re-added.
-                                            if (s.Port != item.Key)
+                                            if (manager.Port != item.Key)
                                             {
                                                 PortDeviceDIC.Remove(item.Key);
                                             }
@@ -156,14 +156,14 @@ namespace ZalneRia.SIP
                     });
                     taskThread.Name = "超时检测";
                     taskThread.Start();
-                    int s = 0;
+                    int polls = 0;
                     // Polls every 10 seconds and gives up after four polls; Interrupt only affects
                     // the thread while it sleeps or waits.
                     while (taskThread.IsAlive)
                     {
                         System.Threading.Thread.Sleep(10000);
-                        s++;
-                        if (s >= 4)
+                        polls++;
+                        if (polls >= 4)
                             break;
                     }
                     if (taskThread.IsAlive)
@@ -324,13 +324,13 @@ namespace ZalneRia.SIP
             // account used for registration.
             if (_sipClients.ContainsKey(sipFromHeader.FromURI.User))
             {
-                var u = _sipClients[sipFromHeader.FromURI.User].ServerUri;
+                var serverUri = _sipClients[sipFromHeader.FromURI.User].ServerUri;
 
-                var ip = SIPSorcery.SIP.SIPDns.ResolveFromCache(u, false);
+                var ip = SIPSorcery.SIP.SIPDns.ResolveFromCache(serverUri, false);
                 if (ip == null)
                 {
                     // On a cache miss this blocks the incoming-request handler until DNS answers.
-                    ip = SIPSorcery.SIP.SIPDns.ResolveAsync(u, false, default).Result;
+                    ip = SIPSorcery.SIP.SIPDns.ResolveAsync(serverUri, false, default).Result;
                 }
                 var remoteAddress = sipRequest.RemoteSIPEndPoint?.Address;
                 // Both addresses are reduced to plain IPv4 so a mapped IPv6 form of the same
@@ -353,8 +353,7 @@ namespace ZalneRia.SIP
                 }
                 else
                 {
-                    string kg = "---------------->";
-                    Global.WriteLog(kg, $"新呼叫：From[{sipFromHeader}] To[{sipToHeader}] Ip[{sipFromHeader.FromURI?.HostAddress}] <----------------");
+                    Global.WriteLog("---------------->", $"新呼叫：From[{sipFromHeader}] To[{sipToHeader}] Ip[{sipFromHeader.FromURI?.HostAddress}] <----------------");
                     _sipClients[sipFromHeader.FromURI.User].Active(sipRequest);
                     Global.WriteLog($"新请求：From[{sipFromHeader}] To[{sipToHeader}] {sipRequest.StatusLine} ----->Trying,IsRegistered:{_sipClients[sipFromHeader.FromURI.User].Account?.IsRegistered}");
                     return true;
@@ -362,8 +361,8 @@ namespace ZalneRia.SIP
             }
             // Unknown callers are rejected, and every account with its registration state is
             // logged.
-            var pmg = _sipClients.Select(J => $"{J.Key}:{J.Value.Account?.IsRegistered}");
-            Global.WriteLog($"新请求：From[{sipFromHeader}] To[{sipToHeader}] {sipRequest.StatusLine} ----->{pmg.Join(",")}");
+            var accountStates = _sipClients.Select(J => $"{J.Key}:{J.Value.Account?.IsRegistered}");
+            Global.WriteLog($"新请求：From[{sipFromHeader}] To[{sipToHeader}] {sipRequest.StatusLine} ----->{accountStates.Join(",")}");
             return false;
 
 

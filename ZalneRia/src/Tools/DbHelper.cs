@@ -28,10 +28,10 @@ namespace ZalneRia.Tools
             {
                 using (var _database = new LiteDatabase(AppDBConnectString))
                 {
-                    var Table2 = _database.GetCollection<T>(Table);
-                    if (Table2.Exists(Where))
+                    var Collection = _database.GetCollection<T>(Table);
+                    if (Collection.Exists(Where))
                     {
-                        Data = Table2.Find(Where).FirstOrDefault();
+                        Data = Collection.Find(Where).FirstOrDefault();
                     }
                     else
                     {

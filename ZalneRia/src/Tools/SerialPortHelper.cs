@@ -17,9 +17,9 @@ namespace ZalneRia.Tools
         /// <summary>
         /// 刷新com口列表
         /// </summary>
-        public static List<string> RefreshPortList(string PortName = "CH340")
+        public static List<string> RefreshPortList(string DriverName = "CH340")
         {
-            List<string> PortList = new List<string>();
+            List<string> CaptionList = new List<string>();
 
             // The WMI query is retried every 500 ms until it succeeds; if WMI keeps failing this
             // never returns.
@@ -35,10 +35,10 @@ namespace ZalneRia.Tools
                     {
                         // Only captions naming a COM port, such as "USB-SERIAL CH340 (COM3)", are
                         // kept.
-                        if (s["Caption"] != null && regex.IsMatch(s["Caption"].ToString()) && s["Caption"].ToString().Contains(PortName))
+                        if (s["Caption"] != null && regex.IsMatch(s["Caption"].ToString()) && s["Caption"].ToString().Contains(DriverName))
                         {
 
-                            PortList.Add(s["Caption"].ToString());
+                            CaptionList.Add(s["Caption"].ToString());
                         }
                     }
                 }
@@ -63,7 +63,7 @@ namespace ZalneRia.Tools
                     {
                         port = str.Substring(0, str.IndexOf('\0'));
                     }
-                    foreach (var item in PortList)
+                    foreach (var item in CaptionList)
                     {                        
                         // Matching on "(COM3)" with brackets keeps COM1 from matching "(COM12)".
                         if (item.Contains($"({port})"))
