@@ -55,10 +55,10 @@ namespace ZalneRia
                 List<string> Imeis = new List<string>();
                 foreach (var item in this.DG_Root.SelectedCells)
                 {
-                    // Every selected cell must belong to a ZalneRiaDevice row; otherwise kitem is
+                    // Every selected cell must belong to a ZalneRiaDevice row; otherwise device is
                     // null and the next line throws.
-                    ZalneRiaDevice kitem = item.Item as ZalneRiaDevice;
-                    Imeis.Add(kitem.IMEI);
+                    ZalneRiaDevice device = item.Item as ZalneRiaDevice;
+                    Imeis.Add(device.IMEI);
                 }
                 // Several selected cells in the same row map to one device, so duplicates are
                 // removed; for example, three cells from one row give one IMEI.
