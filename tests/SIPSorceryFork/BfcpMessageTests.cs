@@ -12,7 +12,7 @@ public class BfcpMessageTests
 
     private static byte[] Encode(BfcpMessage message)
     {
-        var buffer = new byte[message.Lenght];
+        var buffer = new byte[message.Length];
         BfcpConvertor.GetBytes(message, buffer);
         return buffer;
     }

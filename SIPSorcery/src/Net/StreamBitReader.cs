@@ -25,7 +25,7 @@ internal class StreamBitReader
     public int Get(int bitsCount)
     {
         // A bit field may not cross a byte boundary.
-        if (BitPositionInsideByte + bitsCount > 8)
+        if (BitPositionInsideByte + bitsCount > BitsInByte)
         {
             throw new ArgumentException();
         }

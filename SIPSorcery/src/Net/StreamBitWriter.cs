@@ -30,7 +30,7 @@ internal class StreamBitWriter
     public void Write(int value, int bitsCount)
     {
         // A bit field may not cross a byte boundary.
-        if (bitsCount + BitPositionInsideByte > 8)
+        if (bitsCount + BitPositionInsideByte > BitsInByte)
         {
             throw new ArgumentException();
         }
@@ -101,8 +101,7 @@ internal class StreamBitWriter
 
     public void Write(bool value)
     {
-        var intVal = value ? 1 : 0;
-        WriteBit(intVal);
+        WriteBit(value ? 1 : 0);
     }
 
     /// <summary>

@@ -45,8 +45,7 @@ namespace SIPSorcery.SIP
         public override string ToString()
         {
             // Sorted ascending with duplicates kept, so "5,2,5" formats as "2,5,5".
-            var studioListHeader = string.Join(",", m_studios.OrderBy(s => s));
-            return $"{studioListHeader}";
+            return string.Join(",", m_studios.OrderBy(s => s));
         }
     }
 }

@@ -47,8 +47,7 @@ namespace SIPSorcery.SIP
         {
             // Output is sorted ascending whatever the parse order, so "3,1,2" formats as "1,2,3".
             // Duplicates are kept.
-            var studioListHeader = string.Join(",", m_studios.OrderBy(s => s));
-            return $"{studioListHeader}";
+            return string.Join(",", m_studios.OrderBy(s => s));
         }
     }
 }

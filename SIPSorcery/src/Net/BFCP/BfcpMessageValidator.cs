@@ -13,7 +13,7 @@ public class BfcpMessageValidator
     public static BfcpMessage? ValidateRequest(BfcpMessage requestMessage,
         IEnumerable<BfcpPrimitive> supportedPrimitives)
     {
-        var errorMessage = CheckPayloadLenght(requestMessage);
+        var errorMessage = CheckPayloadLength(requestMessage);
         if (errorMessage != null) return errorMessage;
 
         errorMessage = CheckPrimitive(requestMessage, supportedPrimitives);
@@ -33,14 +33,14 @@ public class BfcpMessageValidator
         return BfcpMessageFactory.CreateErrorResponse(requestMessage, BfcpErrorCode.UnknownPrimitive);
     }
 
-    private static BfcpMessage? CheckPayloadLenght(BfcpMessage responseMessage)
+    private static BfcpMessage? CheckPayloadLength(BfcpMessage requestMessage)
     {
         // PayloadLength counts 4-byte words, so a 12-byte payload must declare 3. Integer division
         // means a 13-byte payload also passes as 3.
-        if (responseMessage.Header.PayloadLength == responseMessage.Payload.Length / 4)
+        if (requestMessage.Header.PayloadLength == requestMessage.Payload.Length / 4)
         {
             return null;
         }
-        return BfcpMessageFactory.CreateErrorResponse(responseMessage, BfcpErrorCode.IncorrectMessageLength);
+        return BfcpMessageFactory.CreateErrorResponse(requestMessage, BfcpErrorCode.IncorrectMessageLength);
     }
 }

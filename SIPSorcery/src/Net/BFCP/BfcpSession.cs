@@ -104,7 +104,7 @@ public class BfcpSession : IDisposable
 
         // A server-only offer makes this side the client. Any other value, including a missing
         // one, makes it the server.
-        if (_offerBfcpMediaAnnouncement.BfcpMediaFormat.FloorControl == "s-only")
+        if (_offerBfcpMediaAnnouncement.BfcpMediaFormat.FloorControl == FloorControlTypes.ServerOnly)
         {
             // Once created, the mode is kept even if a later offer changes the floor control
             // value.

@@ -17,7 +17,7 @@ internal class ClientModeCommunication : BfcpCommunication
         BfcpMediaFormat = new SDPBfcpMediaFormat
         {
             Version = version,
-            FloorControl = "c-only",
+            FloorControl = FloorControlTypes.ClientOnly,
             FloorId = conference.FloorId,
             StreamLabel = streamLabel
         };

@@ -198,8 +198,7 @@ public class MediaSession : IMediaSession
             return;
         }
 
-        var remoteProxy = _destinationAddress.ToString();
-        logger.LogDebug($"All media streams address changes from {remoteProxy} to {remoteAddress}");
+        logger.LogDebug($"All media streams address changes from {_destinationAddress} to {remoteAddress}");
         _destinationAddress = remoteAddress;
         foreach (var audioStream in RtpSession.AudioStreamList)
         {

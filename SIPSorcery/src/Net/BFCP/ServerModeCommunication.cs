@@ -18,7 +18,7 @@ class ServerModeCommunication : BfcpCommunication
         BfcpMediaFormat = new SDPBfcpMediaFormat
         {
             Version = version,
-            FloorControl = "s-only",
+            FloorControl = FloorControlTypes.ServerOnly,
             FloorId = conference.FloorId,
             ConferenceId = conference.Id,
             UserId = conference.UserId,

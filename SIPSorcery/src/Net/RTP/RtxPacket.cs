@@ -41,9 +41,9 @@ public class RtxRtpPacket : RTPPacket
     /// The payload type passed here replaces the RTX one on the parsed header, so the packet reads
     /// as the original stream. A buffer that does not parse as an RTX packet throws.
     /// </summary>
-    public RtxRtpPacket(byte[] packet, int originalPayloadTypeType)
+    public RtxRtpPacket(byte[] packet, int originalPayloadType)
     {
-        _originalPayloadType = originalPayloadTypeType;
+        _originalPayloadType = originalPayloadType;
         if (!TryParse(packet, this, out _))
         {
             throw new ArgumentException("The buffer is not a valid RTX packet.", nameof(packet));

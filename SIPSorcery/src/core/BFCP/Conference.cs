@@ -26,7 +26,6 @@ public class Conference
             status = BfcpRequestStatus.Granted;
         }
         // The counter is truncated to ushort, so ids repeat after 65535 requests.
-        var floorRequest = new FloorRequest((ushort)id, status);
-        return floorRequest;
+        return new FloorRequest((ushort)id, status);
     }
 }

@@ -7,7 +7,7 @@ namespace SIPSorcery.net.BFCP.Packetization;
 /// </summary>
 public abstract class BfcpAttribute
 {
-    private const int AttributeCommonHeaderLenght = 2;
+    private const int AttributeCommonHeaderLength = 2;
     private const int AttributeLengthMultiplier = 4;
 
     protected BfcpAttribute(bool mandatory, byte length)
@@ -33,7 +33,7 @@ public abstract class BfcpAttribute
                 return _length;
             }
 
-            _length = (byte)(ContentLength + AttributeCommonHeaderLenght);
+            _length = (byte)(ContentLength + AttributeCommonHeaderLength);
             return _length;
         }
         init => _length = value;
@@ -48,8 +48,8 @@ public abstract class BfcpAttribute
         {
             // For example, a 2-byte content gives (2+2)%4 = 0, so no padding is needed, while a
             // 5-byte content gives 7%4 = 3 and so 1 byte of padding.
-            var reminder = (ContentLength + AttributeCommonHeaderLenght) % AttributeLengthMultiplier;
-            return reminder == 0 ? 0 : (AttributeLengthMultiplier - reminder);
+            var remainder = (ContentLength + AttributeCommonHeaderLength) % AttributeLengthMultiplier;
+            return remainder == 0 ? 0 : (AttributeLengthMultiplier - remainder);
         }
     }
 }

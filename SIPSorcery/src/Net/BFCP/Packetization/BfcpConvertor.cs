@@ -6,11 +6,6 @@ using System.Linq;
 using System.Text;
 using SIPSorcery.Net;
 
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Text;
-
 internal static class BfcpConvertor
 {
     #region Public methods
@@ -34,7 +29,7 @@ internal static class BfcpConvertor
 
     #region Private methods
 
-    #region From binare
+    #region From binary
 
     private static BfcpMessageHeader ReadHeader(ArraySegment<byte> buffer)
     {
@@ -99,16 +94,13 @@ internal static class BfcpConvertor
             #region Floor Control only
 
             case BfcpAttributeType.BeneficiaryId:
-                BeneficiaryIdAttribute beneficiaryIdAttribute = new BeneficiaryIdAttribute(mandatory, length) { BeneficiaryId = reader.GetUInt16() };
-                return beneficiaryIdAttribute;
+                return new BeneficiaryIdAttribute(mandatory, length) { BeneficiaryId = reader.GetUInt16() };
 
             case BfcpAttributeType.FloorId:
-                FloorIdAttribute floorIdAttribute = new FloorIdAttribute(mandatory, length) { FloorId = reader.GetUInt16() };
-                return floorIdAttribute;
+                return new FloorIdAttribute(mandatory, length) { FloorId = reader.GetUInt16() };
 
             case BfcpAttributeType.FloorRequestId:
-                FloorRequestIdAttribute floorRequestId = new FloorRequestIdAttribute(mandatory, length) { FloorRequestId = reader.GetUInt16() };
-                return floorRequestId;
+                return new FloorRequestIdAttribute(mandatory, length) { FloorRequestId = reader.GetUInt16() };
 
             case BfcpAttributeType.Priority:
                 PriorityAttribute priorityAttribute = new PriorityAttribute(mandatory, length) { Priority = (BfcpPriority)reader.Get(3) };
@@ -116,36 +108,30 @@ internal static class BfcpConvertor
                 return priorityAttribute;
 
             case BfcpAttributeType.RequestStatus:
-                RequestStatusAttribute requestStatus = new RequestStatusAttribute(mandatory, length) { RequestStatus = (BfcpRequestStatus)reader.GetByte(), QueuePosition = reader.GetByte() };
-                return requestStatus;
+                return new RequestStatusAttribute(mandatory, length) { RequestStatus = (BfcpRequestStatus)reader.GetByte(), QueuePosition = reader.GetByte() };
 
             case BfcpAttributeType.ErrorCode:
                 EnsureAttributeLength(attributeType, length, 2 + 1);
-                ErrorCodeAttribute errorCode = new ErrorCodeAttribute(mandatory, length) { ErrorCode = (BfcpErrorCode)reader.GetByte(), ErrorSpecificDetails = reader.GetBytes(length - 2 - 1) };
-                return errorCode;
+                return new ErrorCodeAttribute(mandatory, length) { ErrorCode = (BfcpErrorCode)reader.GetByte(), ErrorSpecificDetails = reader.GetBytes(length - 2 - 1) };
 
             case BfcpAttributeType.ErrorInfo:
-                ErrorInfoAttribute errorInfo = new ErrorInfoAttribute(mandatory, length) { Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2)) };
-                return errorInfo;
+                return new ErrorInfoAttribute(mandatory, length) { Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2)) };
 
             case BfcpAttributeType.ParticipantProviderInfo:
-                ParticipantProviderInfoAttribute participantProviderInfo = new ParticipantProviderInfoAttribute(mandatory, length) { Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2)) };
-                return participantProviderInfo;
+                return new ParticipantProviderInfoAttribute(mandatory, length) { Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2)) };
 
             case BfcpAttributeType.StatusInfo:
-                StatusInfoAttribute statusInfo = new StatusInfoAttribute(mandatory, length) { Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2)) };
-                return statusInfo;
+                return new StatusInfoAttribute(mandatory, length) { Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2)) };
 
             case BfcpAttributeType.SupportedAttributes:
                 BfcpAttributeType[] supportedAttributes = new BfcpAttributeType[length - 2];
                 for (int i = 0; i < supportedAttributes.Length; i++)
                 {
-                    BfcpAttributeType attributeType1 = (BfcpAttributeType)reader.Get(7);
+                    BfcpAttributeType supportedType = (BfcpAttributeType)reader.Get(7);
                     reader.Get(1);
-                    supportedAttributes[i] = attributeType1;
+                    supportedAttributes[i] = supportedType;
                 }
-                SupportedAttributesAttribute supportedAttributesAttribute = new SupportedAttributesAttribute(mandatory, length) { SupportedAttributes = supportedAttributes };
-                return supportedAttributesAttribute;
+                return new SupportedAttributesAttribute(mandatory, length) { SupportedAttributes = supportedAttributes };
 
             case BfcpAttributeType.SupportedPrimitives:
                 BfcpPrimitive[] supportedPrimitives = new BfcpPrimitive[length - 2];
@@ -153,16 +139,13 @@ internal static class BfcpConvertor
                 {
                     supportedPrimitives[j] = (BfcpPrimitive)reader.GetByte();
                 }
-                SupportedPrimitivesAttribute supportedPrimitivesAttribute = new SupportedPrimitivesAttribute(mandatory, length) { SupportedPrimitives = supportedPrimitives };
-                return supportedPrimitivesAttribute;
+                return new SupportedPrimitivesAttribute(mandatory, length) { SupportedPrimitives = supportedPrimitives };
 
             case BfcpAttributeType.UserDisplayName:
-                UserDisplayNameAttribute userDisplayName = new UserDisplayNameAttribute(mandatory, length) { Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2)) };
-                return userDisplayName;
+                return new UserDisplayNameAttribute(mandatory, length) { Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2)) };
 
             case BfcpAttributeType.UserUri:
-                UserUriAttribute userUri = new UserUriAttribute(mandatory, length) { Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2)) };
-                return userUri;
+                return new UserUriAttribute(mandatory, length) { Text = Encoding.UTF8.GetString(reader.GetBytes(length - 2)) };
 
             case BfcpAttributeType.BeneficiaryInformation:
                 EnsureAttributeLength(attributeType, length, 2 + 2);
@@ -256,7 +239,7 @@ internal static class BfcpConvertor
 
     #endregion
 
-    #region To binare
+    #region To binary
 
     private static void WriteHeader(StreamBitWriter writer, BfcpMessageHeader header)
     {

@@ -8,7 +8,7 @@ public class BfcpMessage
 
     public BfcpMessagePayload Payload { get; }
 
-    public int Lenght 
+    public int Length
     {
         get
         {

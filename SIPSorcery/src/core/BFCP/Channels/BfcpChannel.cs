@@ -64,10 +64,10 @@ public abstract class BfcpChannel : IBfcpChannel, IDisposable
     {
         // Rented buffers may be larger and dirty, so they are cleared and only the message length
         // is sent.
-        var buffer = _arrayPool.Rent(message.Lenght);
+        var buffer = _arrayPool.Rent(message.Length);
         Array.Clear(buffer);
         BfcpConvertor.GetBytes(message, buffer);
-        var bufferMemory = new ReadOnlyMemory<byte>(buffer, 0, message.Lenght);
+        var bufferMemory = new ReadOnlyMemory<byte>(buffer, 0, message.Length);
         Logger.LogDebug("Send Bfcp message {primitive}, {transactionId}", message.Header.Primitive, message.Header.TransactionId);
         await Socket.SendToAsync(bufferMemory, SocketFlags.None, DestinationEndPoint, cancellationToken);
         // If the send throws, the buffer is never returned to the pool.

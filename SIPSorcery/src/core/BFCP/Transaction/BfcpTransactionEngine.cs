@@ -20,7 +20,7 @@ internal class BfcpTransactionEngine : IDisposable
     private readonly ILogger _logger;
     private readonly ConcurrentDictionary<(int Id, bool IsRequest), BfcpTransaction> _transactions = new();
     private readonly CancellationTokenSource _cts = new();
-    private readonly AutoResetEvent _transactionCome = new(false);
+    private readonly AutoResetEvent _transactionAdded = new(false);
 
     private volatile int _disposed;
     private int _transactionCounter;
@@ -42,7 +42,7 @@ internal class BfcpTransactionEngine : IDisposable
         // A duplicate is ignored; the first transaction with that id and kind stays.
         _transactions.TryAdd((transaction.Id, transaction.IsRequestTransaction), transaction);
         
-        _transactionCome.Set();
+        _transactionAdded.Set();
     }
 
     public bool TryGetTransaction(int transactionId, bool isRequestTransaction, out BfcpTransaction transaction)
@@ -81,7 +81,7 @@ internal class BfcpTransactionEngine : IDisposable
                 if (_transactions.IsEmpty)
                 {
                     // Sleeps until a transaction is added, the timeout passes, or shutdown begins.
-                    await _transactionCome.WaitOneAsync(MaxTransactionCheckIntervalMs, _cts.Token);
+                    await _transactionAdded.WaitOneAsync(MaxTransactionCheckIntervalMs, _cts.Token);
                 }
 
                 // Transactions run one after another, so a slow send delays the rest of the pass.

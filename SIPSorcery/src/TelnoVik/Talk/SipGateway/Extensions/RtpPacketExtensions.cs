@@ -45,8 +45,6 @@ public static class RtpPacketExtensions
         // though CSRC entries are never written here.
         length = rtpHeader.Length;
 
-        var localBuffer = buffer;
-
         // The fields are stored in host order, so on little-endian machines they are swapped
         // before the raw copies below to land big-endian on the wire.
         if (BitConverter.IsLittleEndian)
@@ -72,10 +70,10 @@ public static class RtpPacketExtensions
                 // CSRC.
                 if (rtpHeader.HeaderExtensionFlag == 1)
                 {
-                    Buffer.BlockCopy(BitConverter.GetBytes(extensionProfile), 0, localBuffer,
+                    Buffer.BlockCopy(BitConverter.GetBytes(extensionProfile), 0, buffer,
                         12 + 4 * rtpHeader.CSRCCount,
                         2);
-                    Buffer.BlockCopy(BitConverter.GetBytes(extensionLength), 0, localBuffer,
+                    Buffer.BlockCopy(BitConverter.GetBytes(extensionLength), 0, buffer,
                         14 + 4 * rtpHeader.CSRCCount,
                         2);
                 }
@@ -86,7 +84,7 @@ public static class RtpPacketExtensions
                     Buffer.BlockCopy(
                         rtpHeader.ExtensionPayload,
                         0,
-                        localBuffer,
+                        buffer,
                         16 + 4 * rtpHeader.CSRCCount,
                         rtpHeader.ExtensionLength * 4);
                 }
