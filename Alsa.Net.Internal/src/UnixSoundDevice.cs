@@ -259,8 +259,8 @@ public partial class UnixSoundDevice : ISoundDevice, IDisposable
 
         // Cancels the capture after the given number of seconds. The source is disposed only after
         // Record returns.
-        using var s = new CancellationTokenSource(TimeSpan.FromSeconds(second));
-        Record(saveStream, s.Token);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(second));
+        Record(saveStream, timeout.Token);
     }
 
     public void Record(Stream saveStream, CancellationToken token)
@@ -415,7 +415,7 @@ public partial class UnixSoundDevice : ISoundDevice, IDisposable
 
     private unsafe long GetRecordingVolume()
     {
-        long lValue = 0L;
+        long volume = 0L;
 
         try
         {
@@ -423,12 +423,12 @@ public partial class UnixSoundDevice : ISoundDevice, IDisposable
             OpenMixer();
 
             CheckAlsaResult(
-                AlsaNative.snd_mixer_selem_get_capture_volume(_element, default, &lValue),
+                AlsaNative.snd_mixer_selem_get_capture_volume(_element, default, &volume),
                 "Failed to get recording volume.");
 
             CloseAllMixer();
 
-            return lValue;
+            return volume;
         }
         catch (Exception)
         {
@@ -439,13 +439,13 @@ public partial class UnixSoundDevice : ISoundDevice, IDisposable
             }
 
             // .Result blocks this getter until the command finishes.
-            var (flg, volume) = AlsaDeviceHelper
+            var (success, output) = AlsaDeviceHelper
                 .RunCommand($"amixer get {Settings.MixerDeviceName}")
                 .Result;
 
-            if (flg)
+            if (success)
             {
-                var lines = volume.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+                var lines = output.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var line in lines)
                 {
                     // Takes the first numeric token after "Mono:" (a capture line reads
@@ -456,16 +456,16 @@ public partial class UnixSoundDevice : ISoundDevice, IDisposable
                             line.Trim()
                             .Replace("Mono:", "")
                             .Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(t => long.TryParse(t, out _))
-                            , out lValue);
+                            , out volume);
                         break;
                     }
                 }
                 // Yields 0 when no line starts with "Mono:".
-                return lValue;
+                return volume;
             }
             else
             {
-                log.Error(uuid + ": " + volume);
+                log.Error(uuid + ": " + output);
                 return 0;
             }
         }
