@@ -24,8 +24,7 @@ namespace DapperHelper
         {
             try
             {
-                var result = ic.Query<T>(sql, param, transaction, buffered, commandTimeout, commandType);
-                return result;
+                return ic.Query<T>(sql, param, transaction, buffered, commandTimeout, commandType);
             }
             catch (Exception ex)
             {
@@ -94,8 +93,7 @@ namespace DapperHelper
                     InsertKey = InsertKey.TrimEnd(',') ?? "";
                     InsertValue = InsertValue.TrimEnd(',') ?? "";
                     var sql = $"INSERT INTO {data.GetType().Name} ({InsertKey}) VALUES({InsertValue})";
-                    var result = ic.Execute(sql, data, transaction, commandTimeout, commandType);
-                    return result;
+                    return ic.Execute(sql, data, transaction, commandTimeout, commandType);
                 }
             }
             catch (Exception ex)
@@ -139,8 +137,7 @@ namespace DapperHelper
                     InsertKey = InsertKey.TrimEnd(',') ?? "";
                     InsertValue = InsertValue.TrimEnd(',') ?? "";
                     var sql = $"INSERT INTO {table} ({InsertKey}) VALUES({InsertValue})";
-                    var result = ic.Execute(sql, data, transaction, commandTimeout, commandType);
-                    return result;
+                    return ic.Execute(sql, data, transaction, commandTimeout, commandType);
                 }
             }
             catch (Exception ex)
@@ -184,8 +181,7 @@ namespace DapperHelper
                     InsertKey = InsertKey.TrimEnd(',') ?? "";
                     InsertValue = InsertValue.TrimEnd(',') ?? "";
                     var sql = $"INSERT {(ignore ? "IGNORE" : null)} INTO {data[0].GetType().Name} ({InsertKey}) VALUES({InsertValue})";
-                    var result = ic.Execute(sql, data, transaction, commandTimeout, commandType);
-                    return result;
+                    return ic.Execute(sql, data, transaction, commandTimeout, commandType);
                 }
             }
             catch (Exception ex)
@@ -230,8 +226,7 @@ namespace DapperHelper
                     InsertKey = InsertKey.TrimEnd(',') ?? "";
                     InsertValue = InsertValue.TrimEnd(',') ?? "";
                     var sql = $"INSERT {(ignore ? "IGNORE" : null)} INTO {table} ({InsertKey}) VALUES({InsertValue})";
-                    var result = ic.Execute(sql, data, transaction, commandTimeout, commandType);
-                    return result;
+                    return ic.Execute(sql, data, transaction, commandTimeout, commandType);
                 }
             }
             catch (Exception ex)
@@ -269,8 +264,7 @@ namespace DapperHelper
                 }
                 updateSql.AppendLine(string.Join(",", setList));
                 updateSql.AppendLine($" {where}");
-                var result = ic.Execute(updateSql.ToString(), data, transaction, commandTimeout, commandType);
-                return result;
+                return ic.Execute(updateSql.ToString(), data, transaction, commandTimeout, commandType);
             }
             catch (Exception ex)
             {
@@ -307,8 +301,7 @@ namespace DapperHelper
                 }
                 updateSql.AppendLine(string.Join(",", setList));
                 updateSql.AppendLine($" {where}");
-                var result = ic.Execute(updateSql.ToString(), data, transaction, commandTimeout, commandType);
-                return result;
+                return ic.Execute(updateSql.ToString(), data, transaction, commandTimeout, commandType);
             }
             catch (Exception ex)
             {
@@ -352,8 +345,7 @@ namespace DapperHelper
                     }
                     updateSql.AppendLine(string.Join(",", setList));
                     updateSql.AppendLine($" {where}");
-                    var result = ic.Execute(updateSql.ToString(), data, transaction, commandTimeout, commandType);
-                    return result;
+                    return ic.Execute(updateSql.ToString(), data, transaction, commandTimeout, commandType);
                 }
             }
             catch (Exception ex)
@@ -377,8 +369,7 @@ namespace DapperHelper
         {
             try
             {
-                var result = SqlMapper.Execute(ic, sql, param, transaction, commandTimeout, commandType);
-                return result;
+                return SqlMapper.Execute(ic, sql, param, transaction, commandTimeout, commandType);
             }
             catch (Exception ex)
             {
@@ -399,10 +390,10 @@ namespace DapperHelper
                 {
                     return "";
                 }
-                string[] strsql = sql.ToUpper().Split(new char[] { ' ', '=', '(', ')', '!', '.', '\'', '\t', '\r', '\n', ';', '/', '*', '-', '#' });
-                if (strsql.Length > 1)
+                string[] words = sql.ToUpper().Split(new char[] { ' ', '=', '(', ')', '!', '.', '\'', '\t', '\r', '\n', ';', '/', '*', '-', '#' });
+                if (words.Length > 1)
                 {
-                    if (sql.Contains(';') || strsql.Contains("AND") || strsql.Contains("OR") || strsql.Contains("NOT") || strsql.Contains("SELECT") || strsql.Contains("WHERE") || strsql.Contains("AS") || strsql.Contains("IS") || strsql.Contains("EXCEPT") || strsql.Contains("UNION") || strsql.Contains("BETWEEN") || strsql.Contains("CAST") || strsql.Contains("FROM"))
+                    if (sql.Contains(';') || words.Contains("AND") || words.Contains("OR") || words.Contains("NOT") || words.Contains("SELECT") || words.Contains("WHERE") || words.Contains("AS") || words.Contains("IS") || words.Contains("EXCEPT") || words.Contains("UNION") || words.Contains("BETWEEN") || words.Contains("CAST") || words.Contains("FROM"))
                     {
                         throw new Exception();
                     }
