@@ -317,8 +317,7 @@ internal static class BfcpConvertor
                 bitWriter.Write((byte)errorCode.ErrorCode);
                 bitWriter.Write(errorCode.ErrorSpecificDetails);
 
-                int offset = attributeLength - 2 - 1 - errorCode.ErrorSpecificDetails.Length;
-                bitWriter.SkipBytes(offset);
+                bitWriter.SkipBytes(attributeLength - 2 - 1 - errorCode.ErrorSpecificDetails.Length);
                 return;
 
             case BfcpAttributeType.ErrorInfo:
@@ -326,8 +325,7 @@ internal static class BfcpConvertor
                 var errorInfoTextBytes = Encoding.UTF8.GetBytes(errorInfo.Text);
                 bitWriter.Write(errorInfoTextBytes);
 
-                int offset1 = attributeLength - 2 - errorInfoTextBytes.Length;
-                bitWriter.SkipBytes(offset1);
+                bitWriter.SkipBytes(attributeLength - 2 - errorInfoTextBytes.Length);
                 return;
 
             case BfcpAttributeType.ParticipantProviderInfo:
@@ -335,17 +333,15 @@ internal static class BfcpConvertor
                 var participantProviderInfoTextBytes = Encoding.UTF8.GetBytes(participantProviderInfo.Text);
                 bitWriter.Write(participantProviderInfoTextBytes);
 
-                int offset2 = attributeLength - 2 - participantProviderInfoTextBytes.Length;
-                bitWriter.SkipBytes(offset2);
+                bitWriter.SkipBytes(attributeLength - 2 - participantProviderInfoTextBytes.Length);
                 return;
 
             case BfcpAttributeType.StatusInfo:
                 StatusInfoAttribute statusInfo = (StatusInfoAttribute)attribute;
-                var statusInfoInfoTextBytes = Encoding.UTF8.GetBytes(statusInfo.Text);
-                bitWriter.Write(statusInfoInfoTextBytes);
+                var statusInfoTextBytes = Encoding.UTF8.GetBytes(statusInfo.Text);
+                bitWriter.Write(statusInfoTextBytes);
 
-                int offset3 = attributeLength - 2 - statusInfoInfoTextBytes.Length;
-                bitWriter.SkipBytes(offset3);
+                bitWriter.SkipBytes(attributeLength - 2 - statusInfoTextBytes.Length);
                 return;
 
             case BfcpAttributeType.SupportedAttributes:
@@ -355,8 +351,7 @@ internal static class BfcpConvertor
                     bitWriter.Write((int)a, 7);
                     bitWriter.Skip(1);
                 }
-                int offset4 = attributeLength - 2 - supportedAttributes.SupportedAttributes.Length;
-                bitWriter.SkipBytes(offset4);
+                bitWriter.SkipBytes(attributeLength - 2 - supportedAttributes.SupportedAttributes.Length);
                 return;
 
             case BfcpAttributeType.SupportedPrimitives:
@@ -365,8 +360,7 @@ internal static class BfcpConvertor
                 {
                     bitWriter.Write((byte)a);
                 }
-                int offset5 = attributeLength - 2 - supportedPrimitives.SupportedPrimitives.Length;
-                bitWriter.SkipBytes(offset5);
+                bitWriter.SkipBytes(attributeLength - 2 - supportedPrimitives.SupportedPrimitives.Length);
                 return;
 
             case BfcpAttributeType.UserDisplayName:
@@ -374,8 +368,7 @@ internal static class BfcpConvertor
                 var userDisplayNameBytes = Encoding.UTF8.GetBytes(userDisplayName.Text);
                 bitWriter.Write(userDisplayNameBytes);
 
-                int offset6 = attributeLength - 2 - userDisplayNameBytes.Length;
-                bitWriter.SkipBytes(offset6);
+                bitWriter.SkipBytes(attributeLength - 2 - userDisplayNameBytes.Length);
                 return;
 
             case BfcpAttributeType.UserUri:
@@ -383,8 +376,7 @@ internal static class BfcpConvertor
                 var userUriBytes = Encoding.UTF8.GetBytes(userUri.Text);
                 bitWriter.Write(userUriBytes);
 
-                int offset7 = attributeLength - 2 - userUriBytes.Length;
-                bitWriter.SkipBytes(offset7);
+                bitWriter.SkipBytes(attributeLength - 2 - userUriBytes.Length);
                 return;
 
             case BfcpAttributeType.BeneficiaryInformation:
